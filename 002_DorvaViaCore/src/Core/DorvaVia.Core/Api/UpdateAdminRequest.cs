@@ -1,0 +1,6 @@
+namespace DorvaVia.Core.Api
+{
+    public sealed record UpdateAdminRequest(
+        string DisplayName,
+        bool IsActive);
+}

@@ -1,0 +1,7 @@
+namespace DorvaVia.Core.Api
+{
+    public sealed record UpdateCheckDto(
+        string MinimumVersion,
+        bool Blocked,
+        string Message);
+}

@@ -1,0 +1,3 @@
+namespace DorvaVia.Core.Api;
+
+public sealed record OutcomeCategoryCount(string Group, string Sub, int Count);

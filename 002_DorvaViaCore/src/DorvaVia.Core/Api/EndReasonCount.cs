@@ -1,0 +1,3 @@
+namespace DorvaVia.Core.Api;
+
+public sealed record EndReasonCount(string Reason, int Count);
