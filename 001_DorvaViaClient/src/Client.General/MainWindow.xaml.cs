@@ -16,8 +16,6 @@ using DorvaVia.Client.Services;
 using DorvaVia.Client.Viewer;
 using DorvaVia.Client.Services.Service;
 using DorvaVia.Core.Api;
-using DorvaVia.Core.Config;
-using DorvaVia.Core.Crypto;
 
 namespace DorvaVia.Client;
 

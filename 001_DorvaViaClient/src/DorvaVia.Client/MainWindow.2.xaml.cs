@@ -23,7 +23,6 @@ using DorvaVia.Core;
 using DorvaVia.Core.Api;
 using DorvaVia.Core.Protocol;
 using DorvaVia.Core.Transport;
-using DorvaVia.Core.Util;
 
 namespace DorvaVia.Client
 {

@@ -156,7 +156,7 @@ public partial class CompaniesView : UserControl, IPage
         return new SaveCompanyRequest(
             Name: values["name"],
             QuotaMinutes: unlimited ? null : int.Parse(values["quota"]),
-            Unlimited: unlimited,
+            UnlimitedQuota: unlimited,
             Note: values["note"],
             Phone: values["phone"],
             LockNumber: values["lock"],

@@ -106,7 +106,7 @@ public static class CursorReader
             Y: (int)(((y + 0.5) * 65535) / height),
             Shape: shape,
             Visible: visible,
-            ScalePercent: (byte)MathCompat.Clamp(scalePercent, 1, 100));
+            Scale: (byte)MathCompat.Clamp(scalePercent, 1, 100));
         return true;
     }
 

@@ -8,9 +8,7 @@ using System.Threading.Tasks;
 using DorvaVia.Client.Capture.Video;
 using DorvaVia.Client.Compat;
 using DorvaVia.Client.Services;
-using DorvaVia.Core.Codec;
 using DorvaVia.Core.Protocol;
-using DorvaVia.Core.Strings;
 using DorvaVia.Core.Transport;
 
 namespace DorvaVia.Client.Capture;
@@ -422,7 +420,7 @@ public sealed class ScreenStreamer : IFrameStreamer
             var t0 = clock.Elapsed;
 
             var jpeg = JpegEncoder.Encode(Crop(frame, r), quality);
-            var message = new FramePacket(frame.Width, frame.Height, FrameCodec.Jpeg, r.X, r.Y, r.Width, r.Height, jpeg, more: i < rects.Count - 1).ToMessage();
+            var message = new FramePacket(frame.Width, frame.Height, FrameCodec.Jpeg, r.X, r.Y, r.Width, r.Height, jpeg, MoreFollows: i < rects.Count - 1).ToMessage();
 
             var t1 = clock.Elapsed;
             _flow.OnSent(message.Payload.Length, Stopwatch.GetTimestamp());

@@ -12,6 +12,7 @@ namespace DorvaVia.Core.Api
         {
             var options = new JsonSerializerOptions(JsonSerializerDefaults.Web);
             options.Converters.Add(new JsonStringEnumConverter());
+            options.Converters.Add(new DorvaVia.Core.Compat.DateOnlyJsonConverter());
             return options;
         }
 

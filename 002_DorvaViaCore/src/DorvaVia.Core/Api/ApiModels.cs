@@ -1,6 +1,5 @@
 using System;
 using System.Text.Json;
-using DorvaVia.Core.Model;
 
 namespace DorvaVia.Core.Api;
 

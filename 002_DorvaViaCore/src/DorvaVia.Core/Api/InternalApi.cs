@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using DorvaVia.Core.Model;
 using System.Net.Http;
 
 namespace DorvaVia.Core.Api;

@@ -1,4 +1,3 @@
-using DorvaVia.Core.Model;
 
 namespace DorvaVia.Core.Api;
 

@@ -112,7 +112,7 @@ namespace DorvaVia.Core.Compat
                 : new ArraySegment<byte>(memory.ToArray());
 
         private static ArraySegment<byte> Segment(Memory<byte> memory)
-            => MemoryMarshal.TryGetArray(memory, out var segment)
+            => MemoryMarshal.TryGetArray<byte>(memory, out var segment)
                 ? segment
                 : throw new ArgumentException("The buffer must be an array.", nameof(memory));
 

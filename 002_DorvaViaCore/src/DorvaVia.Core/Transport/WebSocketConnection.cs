@@ -77,7 +77,7 @@ public sealed class WebSocketConnection : IConnection, IAsyncDisposable
             while (!part.EndOfMessage);
             return Message.FromBytes(assembled.ToArray());
         }
-        catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException or IOException)
+        catch (Exception ex) when (ex is WebSocketException or ObjectDisposedException or IOException or InvalidDataException)
         {
             return null;
         }

@@ -64,7 +64,8 @@ namespace DorvaVia.Core.Transport
             cts.CancelAfter(AttemptTimeout);
             try
             {
-                using var socket = await ConnectTcpAsync(server.DnsSafeHost, server.Port, cts.Token).ConfigureAwait(false);
+                await ProveAsync(resolved, server.Port, cts.Token).ConfigureAwait(false);
+                ServicePointManager.FindServicePoint(server).BindIPEndPointDelegate = BindServicePoint;
             }
             catch { }
             lock (Gate) _probedAt = DateTime.UtcNow;

@@ -269,7 +269,7 @@ public partial class OfflineWorkView : UserControl, IPage
             int? support = _session.IsAdmin ? SelectedSupport() : null;
             int offset = (int)TimeZoneInfo.Local.GetUtcOffset(DateTime.Now).TotalMinutes;
 
-            Task<OfflineWorkListDto> list = _session.Api.GetOfflineWorkAsync(from, to, support, q: SearchBox.Text);
+            Task<OfflineWorkListDto> list = _session.Api.GetOfflineWorkAsync(from, to, support, text: SearchBox.Text);
             Task<OfflineWorkReport> report = _session.Api.GetOfflineWorkReportAsync(from, to, support, offset);
             await Task.WhenAll(list, report);
 

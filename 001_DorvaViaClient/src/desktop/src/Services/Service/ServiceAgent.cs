@@ -1,7 +1,6 @@
 using System;
 using DorvaVia.Client.Capture;
 using DorvaVia.Core.Api;
-using DorvaVia.Core.Identity;
 using DorvaVia.Core.Protocol;
 using System.Net.Http;
 using System.Threading;
@@ -36,13 +35,10 @@ public static class ServiceAgent
     public static void AnnounceHostInfo(bool unattendedEnabled)
     {
         RemoteClient.LocalHostInfo = new(
-            UnattendedCapable: true,
-            ExperimentalCapture: true,
-            UnattendedAvailable: unattendedEnabled,
-            ScreenControl: true,
-            Panel: true,
-            BlackAnnouncement: true,
-            SwitchDesktop: true);
+            ServiceMode: true,
+            CanRestart: true,
+            UnattendedEnabled: unattendedEnabled,
+            CanSwitchLanguage: true);
     }
 
     /// <summary>
@@ -59,13 +55,10 @@ public static class ServiceAgent
 
         // Unattended access is announced only once the settings have been read after sign-in
         RemoteClient.LocalHostInfo = new HostInfo(
-            UnattendedCapable: true,
-            ExperimentalCapture: true,
-            UnattendedAvailable: false,
-            ScreenControl: true,
-            Panel: true,
-            BlackAnnouncement: true,
-            SwitchDesktop: true);
+            ServiceMode: true,
+            CanRestart: true,
+            UnattendedEnabled: false,
+            CanSwitchLanguage: true);
     }
 
     /// <summary>
