@@ -49,12 +49,16 @@ public class ProtocolTests
     [Fact]
     public void GroupEnvelopeCarriesAddressAndInner()
     {
-        var wrapped = Wire(GroupEnvelope.Wrap("group1", "peer2", new Message(MessageType.GroupOffer, new byte[] { 5 })));
+        var chunk = new FileChunk(4, 0, new byte[] { 5 }).ToMessage();
+        var wrapped = Wire(GroupEnvelope.Wrap("group1", "peer2", chunk));
 
         Assert.True(GroupEnvelope.TryRead(wrapped.Payload, out var group, out var peer, out var inner));
-        Assert.Equal(("group1", "peer2", MessageType.GroupOffer, (byte)5), (group, peer, inner.Type, inner.Payload.Span[0]));
+        Assert.Equal(("group1", "peer2", MessageType.FileData), (group, peer, inner.Type));
+        Assert.Equal(chunk.Payload.ToArray(), inner.Payload.ToArray());
         Assert.False(GroupEnvelope.TryRead(wrapped.Payload[..4], out _, out _, out _));
-        Assert.Throws<ArgumentException>(() => GroupEnvelope.Wrap(new string('g', 256), "p", Message.Empty(MessageType.GroupJoin)));
+        // Group traffic is never nested inside an envelope.
+        Assert.False(GroupEnvelope.TryRead(GroupEnvelope.Wrap("g", "p", Message.Empty(MessageType.GroupJoin)).Payload, out _, out _, out _));
+        Assert.Throws<ArgumentException>(() => GroupEnvelope.Wrap(new string('g', 256), "p", chunk));
     }
 
     [Fact]

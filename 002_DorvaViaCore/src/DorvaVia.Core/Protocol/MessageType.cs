@@ -10,6 +10,9 @@ public enum MessageType : byte
     Hello = 1,
     Welcome = 2,
     Error = 3,
+    /// <summary>Eight bytes the other end sends back as <see cref="Pong"/>: the peer in a session, else the relay.</summary>
+    Ping = 4,
+    Pong = 5,
 
     // Session control (JSON payloads).
     ConnectRequest = 10,
@@ -54,6 +57,7 @@ public enum MessageType : byte
     FileCancel = 74,
     FileRequest = 75,
     FileBrowser = 76,
+    FileRequestDeclined = 77,
 
     // Group traffic, relayed by its envelope.
     GroupJoin = 90,

@@ -46,7 +46,7 @@ public static class GroupEnvelope
         if (b.Length < o + pl + 1) return false;
         peer = System.Text.Encoding.UTF8.GetString(b.Slice(o, pl).ToArray()); o += pl;
         var kind = (MessageType)b[o++];
-        if (group.Length == 0 || peer.Length == 0 || !Carries(kind)) return false;
+        if (group.Length == 0 || peer.Length == 0 || Carries(kind)) return false;
         inner = new Message(kind, payload[o..]);
         return true;
     }
