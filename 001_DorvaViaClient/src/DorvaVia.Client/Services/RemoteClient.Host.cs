@@ -1,0 +1,274 @@
+using System.Diagnostics;
+using System.Globalization;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using DorvaVia.Client.Capture;
+using DorvaVia.Client.Input;
+using DorvaVia.Core.Protocol;
+
+namespace DorvaVia.Client.Services;
+
+// The host's side: copying the screen, streaming it, the pointer, and replaying the viewer's input.
+public sealed partial class RemoteClient
+{
+    private static readonly TimeSpan CursorEvery = TimeSpan.FromMilliseconds(50);
+
+    private readonly object _hostGate = new();
+    private CancellationTokenSource? _hostStop;
+    private IFrameStreamer? _streamer;
+    private uint _sentFrames;
+    private int _hostMonitor = -1;
+    private ScreenArea? _area;
+    private bool _viewerHidden;
+    private bool _captureFailed;
+    private InputInjector? _injector;
+
+    /// <summary>Raised on the host for each input event the viewer sends, before it is replayed.</summary>
+    public event Action<InputEvent>? RemoteInputReceived;
+
+    /// <summary>Raised on the host when the viewer locks or unlocks this computer's own mouse and keyboard.</summary>
+    public event Action<bool>? InputLockChanged;
+
+    private void StartHosting()
+    {
+        _ = TrySendJsonAsync(MessageType.HostInfo, LocalHostInfo ?? new HostInfo(false, false, false));
+        _injector ??= NewInjector();
+        RestartStream();
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static InputInjector NewInjector() => new();
+
+    /// <summary>(Re)starts the stream on the chosen monitor, numbering its frames on from the last stream's.</summary>
+    private void RestartStream()
+    {
+        CancellationTokenSource stop;
+        lock (_hostGate)
+        {
+            _hostStop?.Cancel();
+            if (_streamer is { } old) _sentFrames = old.SentFrames;
+            _streamer = null;
+            stop = _hostStop = new CancellationTokenSource();
+        }
+        if (IsPaused || _connection is not { } connection) return;
+        _ = Task.Run(async () =>
+        {
+            try { await StreamAsync(connection, stop.Token); }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                _captureFailed = true;
+                CrashLog.Write("host stream", ex, false);
+                Log?.Invoke(Loc.T("Log_CaptureFailed", ex.Message));
+            }
+        });
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private async Task StreamAsync(Core.Transport.IConnection connection, CancellationToken ct)
+    {
+        var monitors = Monitors.Enumerate();
+        if (_hostMonitor >= monitors.Count) _hostMonitor = -1;
+        await TrySendJsonAsync(MessageType.MonitorList, new MonitorList(monitors.ToList(), _hostMonitor));
+        var area = _area = Area(monitors, _hostMonitor);
+        using var capture = ScreenCaptureFactory.Create(Settings.CaptureMethod, area);
+        var streamer = new ScreenStreamer(connection, capture, Settings, line => StreamLog.Note("stream", line), _sentFrames);
+        lock (_hostGate)
+        {
+            if (ct.IsCancellationRequested) return;
+            _streamer = streamer;
+        }
+        streamer.SetViewerHidden(_viewerHidden);
+        _captureFailed = false;
+        var cursor = Task.Run(() => CursorLoopAsync(connection, area, ct));
+        try { await streamer.RunAsync(ct); }
+        catch (OperationCanceledException) { }
+        await cursor;
+    }
+
+    private static ScreenArea Area(IReadOnlyList<MonitorDto> monitors, int index)
+    {
+        if (index >= 0) return new ScreenArea(monitors[index].Left, monitors[index].Top, monitors[index].Width, monitors[index].Height);
+        int left = monitors.Min(m => m.Left), top = monitors.Min(m => m.Top);
+        return new ScreenArea(left, top, monitors.Max(m => m.Left + m.Width) - left, monitors.Max(m => m.Top + m.Height) - top);
+    }
+
+    /// <summary>Sends the pointer whenever it moves or changes shape.</summary>
+    private async Task CursorLoopAsync(Core.Transport.IConnection connection, ScreenArea area, CancellationToken ct)
+    {
+        CursorPacket? last = null;
+        while (!ct.IsCancellationRequested)
+        {
+            if (CursorReader.TryRead(area, Settings.ScalePercent, out var packet) && packet != last)
+            {
+                last = packet;
+                try { await connection.SendAsync(packet.ToMessage(), ct); }
+                catch (Exception ex) when (IsLinkFault(ex) || ex is OperationCanceledException) { return; }
+            }
+            try { await Task.Delay(CursorEvery, ct); }
+            catch (OperationCanceledException) { return; }
+        }
+    }
+
+    private void StopHosting()
+    {
+        lock (_hostGate)
+        {
+            _hostStop?.Cancel();
+            _hostStop = null;
+            if (_streamer is { } old) _sentFrames = old.SentFrames;
+            _streamer = null;
+        }
+        if (_injector is { } injector) UnlockInput(injector);
+    }
+
+    private void PauseHosting(bool paused)
+    {
+        if (Role != SessionRole.Host) return;
+        if (paused) StopHosting();
+        else RestartStream();
+    }
+
+    /// <summary>A new stream after the link or the peer came back: its frames are counted from the start again, as the viewer's are.</summary>
+    private void ResumeStreams()
+    {
+        if (Role == SessionRole.Host)
+        {
+            _sentFrames = 0;
+            lock (_hostGate) _streamer = null;
+            RestartStream();
+        }
+        else if (Role.HasValue)
+        {
+            StartViewing();
+        }
+    }
+
+    /// <summary>What the host's stream says of itself, for the viewer: how many rounds it has made and what holds it up.</summary>
+    private (int? Rounds, string? Stall) HostPulse()
+    {
+        if (Role != SessionRole.Host) return (null, null);
+        if (_captureFailed) return (null, "capture_failed");
+        var streamer = _streamer;
+        if (streamer is null) return (null, null);
+        var (rounds, mark) = streamer.Pulse;
+        return (rounds, mark);
+    }
+
+    /// <summary>A fresh whole picture, for a host whose own window changed state in front of what it shares.</summary>
+    public void RefreshHostedDesktop() => _streamer?.RequestKeyFrame();
+
+    private bool DispatchHost(Message message)
+    {
+        if (message.Type is not (MessageType.FrameAck or MessageType.KeyFrameRequest or MessageType.MonitorSelect
+            or MessageType.StreamCapabilities or MessageType.ViewVisibility or MessageType.Input or MessageType.InputLock
+            or MessageType.HostCommand))
+            return false;
+        if (Role != SessionRole.Host) return true;
+        switch (message.Type)
+        {
+            case MessageType.FrameAck:
+                _streamer?.OnAck(FrameAck.Parse(message.Payload).Shown);
+                break;
+            case MessageType.KeyFrameRequest:
+                _streamer?.RequestKeyFrame();
+                break;
+            case MessageType.MonitorSelect:
+                _hostMonitor = Read<MonitorSelect>(message).Index;
+                RestartStream();
+                break;
+            case MessageType.StreamCapabilities:
+                if (Read<StreamCapabilities>(message).Scale is { } scale && StreamScale.IsLevel(scale.Percent))
+                {
+                    Settings.ScalePercent = scale.Percent;
+                    _streamer?.RequestKeyFrame();
+                }
+                break;
+            case MessageType.ViewVisibility:
+                _viewerHidden = !Read<ViewVisibility>(message).Visible;
+                _streamer?.SetViewerHidden(_viewerHidden);
+                break;
+            case MessageType.Input:
+                var input = InputEvent.Parse(message.Payload);
+                if (IsPaused) break;
+                RemoteInputReceived?.Invoke(input);
+                if (_area is { } area) Replay(input, area);
+                break;
+            case MessageType.InputLock:
+                bool locked = Read<InputLock>(message).Locked;
+                if (_injector is { } injector) LockInput(injector, locked);
+                InputLockChanged?.Invoke(locked);
+                break;
+            case MessageType.HostCommand:
+                RunCommand(Read<HostCommand>(message));
+                break;
+        }
+        return true;
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private void Replay(InputEvent input, ScreenArea area) => _injector?.Apply(input, area);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void LockInput(InputInjector injector, bool locked) => injector.LockLocalInput(locked);
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void UnlockInput(InputInjector injector) => injector.LockLocalInput(false);
+
+    private void RunCommand(HostCommand command)
+    {
+        switch (command.Command)
+        {
+            case HostCommands.Restart when LocalHostInfo?.CanRestart == true:
+                Log?.Invoke(Loc.T("Log_RestartRequested", PeerName ?? PeerId ?? ""));
+                try { Process.Start(new ProcessStartInfo("shutdown.exe", "/r /t 5") { UseShellExecute = false, CreateNoWindow = true }); }
+                catch (Exception ex) when (ex is System.ComponentModel.Win32Exception or InvalidOperationException)
+                {
+                    CrashLog.Write("restart", ex, false);
+                }
+                break;
+            case HostCommands.SetLanguage when command.Argument is { } culture:
+                KeyboardLanguage.Set(culture);
+                break;
+            case HostCommands.NextLanguage:
+                KeyboardLanguage.Next();
+                break;
+            case HostCommands.H264Failed:
+                StreamLog.Note("h264-failed", "the viewer cannot decode H.264: " + command.Argument);
+                break;
+        }
+    }
+
+    /// <summary>Switches the keyboard language of the window in front, as the viewer asks.</summary>
+    private static class KeyboardLanguage
+    {
+        private const uint WM_INPUTLANGCHANGEREQUEST = 0x0050;
+        private const int INPUTLANGCHANGE_FORWARD = 0x0002;
+        private const uint KLF_ACTIVATE = 0x00000001;
+
+        [DllImport("user32.dll")]
+        private static extern IntPtr GetForegroundWindow();
+
+        [DllImport("user32.dll")]
+        private static extern bool PostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
+
+        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
+        private static extern IntPtr LoadKeyboardLayout(string klid, uint flags);
+
+        public static void Set(string cultureName)
+        {
+            try
+            {
+                int lcid = CultureInfo.GetCultureInfo(cultureName).KeyboardLayoutId;
+                IntPtr layout = LoadKeyboardLayout(lcid.ToString("X8", CultureInfo.InvariantCulture), KLF_ACTIVATE);
+                if (layout != IntPtr.Zero) PostMessage(GetForegroundWindow(), WM_INPUTLANGCHANGEREQUEST, IntPtr.Zero, layout);
+            }
+            catch (Exception ex) when (ex is CultureNotFoundException or DllNotFoundException or EntryPointNotFoundException) { }
+        }
+
+        public static void Next()
+        {
+            try { PostMessage(GetForegroundWindow(), WM_INPUTLANGCHANGEREQUEST, (IntPtr)INPUTLANGCHANGE_FORWARD, IntPtr.Zero); }
+            catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { }
+        }
+    }
+}
