@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Media;
 using Microsoft.Win32;
+using DorvaVia.Client.Input;
 using DorvaVia.Client.Services;
 using DorvaVia.Client.Services.Service;
 using DorvaVia.Core.Api;

@@ -34,18 +34,7 @@ public sealed class ScreenStreamer : IFrameStreamer
     // The JPEG quality on screens with changing text. Below this a letter stops being legible.
     private const int MinQuality = 25;
 
-    // When this much of the screen changed, one JPEG is smaller than the sum of regions around every changed tile,
-    // and one picture is simpler to hold for the viewer than many.
-    private const double FullFrameThreshold = 0.6;
-
-    private const int Tile = 64;
-
-    // While more than this many regions are left, two of them are joined even if that covers pixels which did not
-    // change. A few larger regions are worth more than the work of finding the cheapest cover of a busy screen.
-    private const int MaxRects = 6;
-
-    // What one more region costs: its header and its own JPEG headers and Huffman tables.
-    private const int RectOverheadTiles = 4;
+    private const int Tile = TileDiff.Tile;
 
     // A tile whose picture is this many quality points below the current target is sent again.
     private const int RefineBelow = 10;
@@ -58,9 +47,8 @@ public sealed class ScreenStreamer : IFrameStreamer
 
     private readonly FlowController _flow;
 
-    // Which tiles of the current frame changed since the frame the viewer holds, marked while the frame is cut into
-    // rectangles and reused the same way every other scratch list here is.
-    private bool[] _dirty;
+    // Which tiles changed, and the regions around them.
+    private readonly TileDiff _tiles = new();
 
     // The quality each tile of the last sent frame was delivered at. 0 is a tile no rectangle has covered yet.
     private byte[] _sentQuality;
@@ -90,7 +78,6 @@ public sealed class ScreenStreamer : IFrameStreamer
         _settings = settings;
         _log = log;
         _flow = new FlowController(connection.Kind != TransportKind.Udp, startIndex);
-        _dirty = Array.Empty<bool>();
         _sentQuality = Array.Empty<byte>();
         _presence = new ViewerPresence();
         _stepSince = Stopwatch.GetTimestamp();
@@ -328,7 +315,7 @@ public sealed class ScreenStreamer : IFrameStreamer
                 List<RectInt>? regions =
                     previous is null || frame2.Width != previous.Width || frame2.Height != previous.Height || keyFrame
                         ? new List<RectInt>(1) { new(0, 0, frame2.Width, frame2.Height) }
-                        : FindChanges(previous.Bgra, frame2);
+                        : _tiles.FindChanges(previous.Bgra, frame2);
 
                 if (regions is not null)
                 {
@@ -469,12 +456,7 @@ public sealed class ScreenStreamer : IFrameStreamer
         }
 
         int floor = target - RefineBelow;
-        if (_dirty.Length < cols * rows)
-        {
-            _dirty = new bool[cols * rows];
-        }
-
-        Array.Clear(_dirty, 0, cols * rows);
+        var dirty = _tiles.Clear(cols, rows);
         int blurred = 0;
         for (int row = 0; row < rows && blurred < RefineRows; row++)
         {
@@ -483,7 +465,7 @@ public sealed class ScreenStreamer : IFrameStreamer
             {
                 if (_sentQuality[row * cols + col] < floor)
                 {
-                    _dirty[row * cols + col] = true;
+                    dirty[row * cols + col] = true;
                     found = true;
                 }
             }
@@ -494,7 +476,7 @@ public sealed class ScreenStreamer : IFrameStreamer
             }
         }
 
-        return blurred == 0 ? null : GroupTiles(cols, rows, width, height);
+        return blurred == 0 ? null : _tiles.GroupTiles(cols, rows, width, height);
     }
 
     /// <summary>
@@ -515,172 +497,6 @@ public sealed class ScreenStreamer : IFrameStreamer
         var pixels = new byte[stride * resized.PixelHeight];
         resized.CopyPixels(pixels, stride, 0);
         return new CapturedFrame(resized.PixelWidth, resized.PixelHeight, stride, pixels);
-    }
-
-    // Which tiles of the frame differ from the previous one, gathered into regions; null when none do.
-    private List<RectInt>? FindChanges(byte[] previous, CapturedFrame current)
-    {
-        int width = current.Width;
-        int height = current.Height;
-        int stride = current.Stride;
-        var now = current.Bgra;
-        int cols = (width + Tile - 1) / Tile;
-        int rows = (height + Tile - 1) / Tile;
-        if (_dirty.Length < cols * rows)
-        {
-            _dirty = new bool[cols * rows];
-        }
-
-        Array.Clear(_dirty, 0, cols * rows);
-        bool any = false;
-
-        for (int row = 0; row < rows; row++)
-        {
-            int y0 = row * Tile;
-            int y1 = Math.Min(height, y0 + Tile);
-
-            // An unchanged stripe of the screen is the common case on quiet screens, and it decides immediately
-            // here by comparing the stripe as one contiguous run of bytes.
-            bool same = previous.AsSpan(y0 * stride, (y1 - y0) * stride).SequenceEqual(now.AsSpan(y0 * stride, (y1 - y0) * stride));
-            if (same)
-            {
-                continue;
-            }
-
-            for (int col = 0; col < cols; col++)
-            {
-                int x0 = col * Tile * 4;
-                int width4 = Math.Min(width, (col + 1) * Tile) * 4 - x0;
-                for (int y = y0; y < y1; y++)
-                {
-                    if (!previous.AsSpan(y * stride + x0, width4).SequenceEqual(now.AsSpan(y * stride + x0, width4)))
-                    {
-                        _dirty[row * cols + col] = true;
-                        any = true;
-                        break;
-                    }
-                }
-            }
-        }
-
-        if (!any)
-        {
-            return null;
-        }
-
-        var rects = GroupTiles(cols, rows, width, height);
-
-        // Once most of the screen changed, one region covering it is cheaper than the rectangles around the changes.
-        long changed = rects.Sum(r => (long)r.Width * r.Height);
-        if (changed > width * (long)height * FullFrameThreshold)
-        {
-            return new List<RectInt>(1) { new(0, 0, width, height) };
-        }
-
-        return rects;
-    }
-
-    private List<RectInt> GroupTiles(int cols, int rows, int width, int height)
-    {
-        // Horizontal runs of changed tiles on one row, grown downwards when the run above them spans the same
-        // columns; any run not continued that way starts a box of its own.
-        var finished = new List<Box>();
-        var open = new List<Box>();
-        for (int row = 0; row < rows; row++)
-        {
-            var runs = new List<Box>();
-            for (int col = 0; col < cols;)
-            {
-                if (!_dirty[row * cols + col])
-                {
-                    col++;
-                    continue;
-                }
-
-                int first = col;
-                while (col < cols && _dirty[row * cols + col])
-                {
-                    col++;
-                }
-
-                int last = col - 1;
-                int continued = open.FindIndex(b => b.X0 == first && b.X1 == last);
-                if (continued >= 0)
-                {
-                    var b = open[continued] with { Y1 = row };
-                    runs.Add(b);
-                    open.RemoveAt(continued);
-                }
-                else
-                {
-                    runs.Add(new Box(first, row, last, row));
-                }
-            }
-
-            finished.AddRange(open);
-            open = runs;
-        }
-
-        finished.AddRange(open);
-
-        MergeBoxes(finished);
-
-        var rects = new List<RectInt>(finished.Count);
-        foreach (var b in finished)
-        {
-            int x = b.X0 * Tile;
-            int y = b.Y0 * Tile;
-            rects.Add(new RectInt(x, y, Math.Min(width, (b.X1 + 1) * Tile) - x, Math.Min(height, (b.Y1 + 1) * Tile) - y));
-        }
-
-        return rects;
-    }
-
-    // Joins regions while that reduces what is sent: the amount they cover beyond their own tiles against what each
-    // extra region costs on the wire.
-    private static void MergeBoxes(List<Box> boxes)
-    {
-        // Over a busy screen the pairwise scan below is quadratic in the number of boxes, one joined per pass. Past
-        // this many boxes one region covering them all is sent instead.
-        if (boxes.Count > 24)
-        {
-            var cover = boxes[0];
-            foreach (var b in boxes)
-            {
-                cover = cover.Union(b);
-            }
-
-            boxes.Clear();
-            boxes.Add(cover);
-            return;
-        }
-
-        while (boxes.Count > 1)
-        {
-            long bestExtra = long.MaxValue;
-            int bestA = 0, bestB = 1;
-            for (int a = 0; a < boxes.Count; a++)
-            {
-                for (int b = a + 1; b < boxes.Count; b++)
-                {
-                    long extra = boxes[a].Union(boxes[b]).Area - boxes[a].Area - boxes[b].Area - RectOverheadTiles;
-                    if (extra < bestExtra)
-                    {
-                        bestExtra = extra;
-                        bestA = a;
-                        bestB = b;
-                    }
-                }
-            }
-
-            if (bestExtra > 0 && boxes.Count <= MaxRects)
-            {
-                break;
-            }
-
-            boxes[bestA] = boxes[bestA].Union(boxes[bestB]);
-            boxes.RemoveAt(bestB);
-        }
     }
 
     private static CapturedFrame Crop(CapturedFrame frame, RectInt r)
@@ -734,8 +550,8 @@ public sealed class ScreenStreamer : IFrameStreamer
 
             if (flow.Active)
             {
-                var (rttMs, kbFlight, intervalMs, kbPerSecond) = flow.Snapshot();
-                log(Loc.T("Log_StreamFlow", rttMs, kbFlight, intervalMs, kbPerSecond, Throttled));
+                var (rttMs, minRttMs, kbPerSecond, kbFlight) = flow.Snapshot();
+                log(Loc.T("Log_StreamFlow", rttMs, kbFlight, minRttMs, kbPerSecond, Throttled));
             }
 
             _windowStart = now;
@@ -744,14 +560,5 @@ public sealed class ScreenStreamer : IFrameStreamer
             Throttled = 0;
             _capture = _encode = _send = TimeSpan.Zero;
         }
-    }
-
-    private readonly record struct RectInt(int X, int Y, int Width, int Height);
-
-    private readonly record struct Box(int X0, int Y0, int X1, int Y1)
-    {
-        public long Area => (long)(X1 - X0 + 1) * (Y1 - Y0 + 1);
-
-        public Box Union(Box other) => new(Math.Min(X0, other.X0), Math.Min(Y0, other.Y0), Math.Max(X1, other.X1), Math.Max(Y1, other.Y1));
     }
 }

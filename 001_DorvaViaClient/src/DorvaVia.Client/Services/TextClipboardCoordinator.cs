@@ -7,13 +7,6 @@ using DorvaVia.Core.Protocol;
 
 namespace DorvaVia.Client.Services;
 
-public sealed record TextClipboardSnapshot(
-    uint Sequence,
-    string? Text,
-    bool Owned,
-    bool Failed = false,
-    string? SourceSession = null);
-
 public sealed class TextClipboardCoordinator : IDisposable
 {
     private sealed class Route
@@ -366,7 +359,7 @@ public sealed class TextClipboardCoordinator : IDisposable
 
     public void SendInput(RemoteClient client, InputEvent input, bool preparePaste = false)
     {
-        if (input.Kind is not (InputKind.Key or InputKind.Text)) Activate(client);
+        if (input.Kind is not (InputKind.Key or InputKind.KeyUp or InputKind.Text)) Activate(client);
         bool fallback = false;
         lock (_gate)
         {

@@ -7,6 +7,8 @@ namespace DorvaVia.Client.Capture.Video
     {
         public static H264Mode Resolve(bool userSetting)
         {
+            // Nothing in this build encodes H.264, so a host streams JPEG whatever is asked.
+            if (!EncoderAvailable) return H264Mode.Off;
             switch ((Environment.GetEnvironmentVariable("DORVAVIA_H264") ?? "").Trim().ToLowerInvariant())
             {
                 case "off": case "false": case "0": return H264Mode.Off;
@@ -17,5 +19,7 @@ namespace DorvaVia.Client.Capture.Video
         }
 
         public static bool DecoderAvailable { get { return false; } }
+
+        public static bool EncoderAvailable { get { return false; } }
     }
 }
