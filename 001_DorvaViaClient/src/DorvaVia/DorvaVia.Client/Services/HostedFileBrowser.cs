@@ -40,11 +40,11 @@ internal sealed class HostedFileBrowser(RemoteClient client, Func<string> config
                 _window = m.Window;
                 revision = _revision;
                 var shared = configured();
-                var folder = await Task.Run(() => string.IsNullOrWhiteSpace(shared)
-                    ? BrowserFolder.Select(FileTransferService.ReceiveFolder, mutable: true)
-                    : BrowserFolder.Select(shared, mutable: false));
+                var opened = await Task.Run(() => string.IsNullOrWhiteSpace(shared)
+                    ? BrowserFolder.Select(FileTransferService.ReceiveFolder, create: true)
+                    : BrowserFolder.Select(shared, create: false));
                 if (revision != _revision || client.BrowserSession != m.Session || _window != m.Window) return;
-                _current = folder;
+                _current = opened;
                 client.OpenBrowserWindow(m.Window);
             }
             else

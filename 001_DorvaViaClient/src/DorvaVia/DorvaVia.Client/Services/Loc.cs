@@ -26,7 +26,7 @@ public static class Loc
 
     /// <summary>The server names each error with a code. A code this version does not know gets the server's own sentence.</summary>
     public static string Api(ApiException e)
-        => Strings.TryGetValue("Api_" + e.Code, out var s) ? s : Strings.GetValueOrDefault("Api_server_error", e.Message);
+        => Strings.TryGetValue("Api_" + e.Code, out var s) ? s : (Strings.TryGetValue("Api_server_error", out var fallback) ? fallback : e.Message);
 
     /// <summary>Whether there is a key, for when a code has a sentence of its own.</summary>
     public static bool Has(string key) => Strings.ContainsKey(key);
