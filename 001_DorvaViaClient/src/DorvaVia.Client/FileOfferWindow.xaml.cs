@@ -48,6 +48,14 @@ public partial class FileOfferWindow : Window
     }
 
     /// <summary>
+    /// The transfer service's prompt (<see cref="FileTransferService.Prompt"/>): asks in this window over
+    /// <paramref name="owner"/>, naming the sender as known when the offer comes. Called from any thread.
+    /// </summary>
+    public static Func<FileOffer, string, CancellationToken, Task<string?>> PromptFor(Window owner, Func<string?> senderName)
+        => (offer, folder, ct) => owner.Dispatcher.InvokeAsync(
+            () => new FileOfferWindow(senderName() ?? "?", offer, folder).AskAsync(owner, ct)).Task.Unwrap();
+
+    /// <summary>
     /// The folder the files go to: the suggested one until the support picks another.
     /// </summary>
     public string? SelectedFolder { get; private set; }

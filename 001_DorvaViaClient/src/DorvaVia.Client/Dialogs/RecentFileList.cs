@@ -21,6 +21,7 @@ public sealed class RecentFileList : ItemsControl
 
     public RecentFileList()
     {
+        ItemTemplate = (DataTemplate)new RecentFileRowTemplate()["Row"];
         // Wired once on the host rather than on each card, and keyed on the record under the Button.
         AddHandler(ButtonBase.ClickEvent, new RoutedEventHandler((_, e) =>
         {

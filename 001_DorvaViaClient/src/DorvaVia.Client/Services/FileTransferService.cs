@@ -111,11 +111,13 @@ public sealed class FileTransferService
     {
         if (paths.Count == 0) return;
         var batch = new List<Transfer>();
+        var sizes = paths.Select(SizeOf).ToList();
         lock (_lock)
         {
-            foreach (var path in paths)
+            for (var i = 0; i < paths.Count; i++)
             {
-                var t = new Transfer(new FileTransferInfo(_nextId, Path.GetFileName(path), SizeOf(path), 0, true, FileTransferState.Queued, null), path);
+                var path = paths[i];
+                var t = new Transfer(new FileTransferInfo(_nextId, Path.GetFileName(path), sizes[i], 0, true, FileTransferState.Queued, null), path);
                 _nextId += 2;
                 _transfers[t.Id] = t;
                 batch.Add(t);
@@ -163,7 +165,8 @@ public sealed class FileTransferService
                     OnOffer(offer);
                     break;
                 case MessageType.FileAnswer when message.ReadJson<FileAnswer>() is { } answer:
-                    if (Find(answer.TransferId, outgoing: true) is { } asked) asked.Reply?.TrySetResult(answer.Accepted);
+                    if (Find(answer.TransferId, outgoing: true) is { Info.State: FileTransferState.Waiting } asked)
+                        asked.Reply?.TrySetResult(answer.Accepted);
                     break;
                 case MessageType.FileData:
                     OnChunk(FileChunk.Parse(message.Payload));
@@ -358,7 +361,7 @@ public sealed class FileTransferService
         if ((end.TransferId & 1) == _parity)
         {
             // The receiver's confirmation of a file of ours.
-            if (Find(end.TransferId, outgoing: true) is { Reply: { } reply } mine)
+            if (Find(end.TransferId, outgoing: true) is { Reply: { } reply, Info.State: FileTransferState.Confirming } mine)
                 reply.TrySetResult(end.Size == mine.Info.Done && string.Equals(end.Sha256, mine.Hash, StringComparison.OrdinalIgnoreCase));
             return;
         }
@@ -477,7 +480,7 @@ public sealed class FileTransferService
 
     private static string Hex(byte[] hash) => BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
 
-    /// <summary>The peer's name as a plain file name: no folders, nothing Windows refuses.</summary>
+    /// <summary>The peer's name as a plain file name: no folders, no characters Windows refuses.</summary>
     private static string SafeName(string? name)
     {
         var last = name?.Substring(name.LastIndexOfAny(['/', '\\']) + 1) ?? "";
