@@ -92,7 +92,7 @@ public sealed partial class RemoteClient
         lock (_grants) open = _browserWindows.Contains(window);
         if (!open || session != BrowserSession) return Task.CompletedTask;
         var paths = names.Select(name => Path.Combine(folder.Path, name)).ToList();
-        return Files.SendBatchAsync(paths, path => folder.Open(path), target);
+        return Files.SendBatchAsync(paths, folder.Open, target);
     }
 
     // --- the text clipboard ---

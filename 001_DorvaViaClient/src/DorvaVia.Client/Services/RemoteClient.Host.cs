@@ -1,7 +1,6 @@
 using System.Diagnostics;
-using System.Globalization;
+using System.IO;
 using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 using DorvaVia.Client.Capture;
 using DorvaVia.Client.Input;
 using DorvaVia.Core.Protocol;
@@ -32,12 +31,16 @@ public sealed partial class RemoteClient
     private void StartHosting()
     {
         _ = TrySendJsonAsync(MessageType.HostInfo, LocalHostInfo ?? new HostInfo(false, false, false));
-        _injector ??= NewInjector();
+        try { _injector ??= NewInjector(); }
+        catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException or TypeLoadException or FileNotFoundException)
+        {
+            Log?.Invoke(Loc.T("Log_InputUnavailable"));
+        }
         RestartStream();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private static InputInjector NewInjector() => new();
+    private InputInjector NewInjector() => new(() => _area);
 
     /// <summary>(Re)starts the stream on the chosen monitor, numbering its frames on from the last stream's.</summary>
     private void RestartStream()
@@ -121,6 +124,17 @@ public sealed partial class RemoteClient
         if (_injector is { } injector) UnlockInput(injector);
     }
 
+    /// <summary>The session is over for this side: held keys and buttons are let go and the input hooks removed.</summary>
+    private void EndHosting()
+    {
+        StopHosting();
+        var injector = Interlocked.Exchange(ref _injector, null);
+        if (injector is not null) DisposeInjector(injector);
+    }
+
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static void DisposeInjector(InputInjector injector) => injector.Dispose();
+
     private void PauseHosting(bool paused)
     {
         if (Role != SessionRole.Host) return;
@@ -191,7 +205,7 @@ public sealed partial class RemoteClient
                 var input = InputEvent.Parse(message.Payload);
                 if (IsPaused) break;
                 RemoteInputReceived?.Invoke(input);
-                if (_area is { } area) Replay(input, area);
+                if (_injector is { } replay) Replay(replay, input);
                 break;
             case MessageType.InputLock:
                 bool locked = Read<InputLock>(message).Locked;
@@ -206,13 +220,13 @@ public sealed partial class RemoteClient
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private void Replay(InputEvent input, ScreenArea area) => _injector?.Apply(input, area);
+    private static void Replay(InputInjector injector, InputEvent input) => injector.Apply(input);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private static void LockInput(InputInjector injector, bool locked) => injector.LockLocalInput(locked);
+    private static void LockInput(InputInjector injector, bool locked) => injector.SetLocked(locked);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private static void UnlockInput(InputInjector injector) => injector.LockLocalInput(false);
+    private static void UnlockInput(InputInjector injector) => injector.SetLocked(false);
 
     private void RunCommand(HostCommand command)
     {
@@ -227,48 +241,14 @@ public sealed partial class RemoteClient
                 }
                 break;
             case HostCommands.SetLanguage when command.Argument is { } culture:
-                KeyboardLanguage.Set(culture);
+                _injector?.SetLanguage(culture);
                 break;
             case HostCommands.NextLanguage:
-                KeyboardLanguage.Next();
+                _injector?.NextLanguage();
                 break;
             case HostCommands.H264Failed:
                 StreamLog.Note("h264-failed", "the viewer cannot decode H.264: " + command.Argument);
                 break;
-        }
-    }
-
-    /// <summary>Switches the keyboard language of the window in front, as the viewer asks.</summary>
-    private static class KeyboardLanguage
-    {
-        private const uint WM_INPUTLANGCHANGEREQUEST = 0x0050;
-        private const int INPUTLANGCHANGE_FORWARD = 0x0002;
-        private const uint KLF_ACTIVATE = 0x00000001;
-
-        [DllImport("user32.dll")]
-        private static extern IntPtr GetForegroundWindow();
-
-        [DllImport("user32.dll")]
-        private static extern bool PostMessage(IntPtr hWnd, uint msg, IntPtr wParam, IntPtr lParam);
-
-        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        private static extern IntPtr LoadKeyboardLayout(string klid, uint flags);
-
-        public static void Set(string cultureName)
-        {
-            try
-            {
-                int lcid = CultureInfo.GetCultureInfo(cultureName).KeyboardLayoutId;
-                IntPtr layout = LoadKeyboardLayout(lcid.ToString("X8", CultureInfo.InvariantCulture), KLF_ACTIVATE);
-                if (layout != IntPtr.Zero) PostMessage(GetForegroundWindow(), WM_INPUTLANGCHANGEREQUEST, IntPtr.Zero, layout);
-            }
-            catch (Exception ex) when (ex is CultureNotFoundException or DllNotFoundException or EntryPointNotFoundException) { }
-        }
-
-        public static void Next()
-        {
-            try { PostMessage(GetForegroundWindow(), WM_INPUTLANGCHANGEREQUEST, (IntPtr)INPUTLANGCHANGE_FORWARD, IntPtr.Zero); }
-            catch (Exception ex) when (ex is DllNotFoundException or EntryPointNotFoundException) { }
         }
     }
 }

@@ -155,7 +155,7 @@ public sealed partial class RemoteClient : IAsyncDisposable
     /// <summary>Lets go of what this client holds besides its link: the host pipeline and the transfers.</summary>
     public Task DisposeOwned()
     {
-        StopHosting();
+        EndHosting();
         Files.CancelAll();
         return Task.CompletedTask;
     }
@@ -530,7 +530,7 @@ public sealed partial class RemoteClient : IAsyncDisposable
     private void EndSessionLocally(string? reason)
     {
         if (!Role.HasValue) return;
-        StopHosting();
+        EndHosting();
         StopViewing();
         Files.CancelAll();
         Role = null;
@@ -599,7 +599,7 @@ public sealed partial class RemoteClient : IAsyncDisposable
     private void OnRoleChanged(RoleChanged changed)
     {
         if (!Role.HasValue) return;
-        StopHosting();
+        EndHosting();
         StopViewing();
         Role = changed.Role;
         if (changed.PeerId is not null) PeerId = changed.PeerId;
