@@ -39,6 +39,14 @@ public partial class App : Application
         ApiClientBase.ClientVersion = AppVersion.Text;
         ErrorReporter.Start(AppSettings.Load().ApiBaseUrl);
 
+        // The group drop box: a helper the main process starts on the desktop
+        // user's screen, fed over the named pipe given after the switch.
+        if (e.Args.Length > 1 && e.Args[0].Equals(FileDropHostLauncher.HelperArgument, StringComparison.OrdinalIgnoreCase))
+        {
+            FileDropHostClient.Run(this, e.Args[1]);
+            return;
+        }
+
         // The interactive half of one service-mode sign-in: the logged-in
         // desktop process spawns this for the service.
         if (e.Args.Any(a => a.Equals("--service-agent", StringComparison.OrdinalIgnoreCase)))

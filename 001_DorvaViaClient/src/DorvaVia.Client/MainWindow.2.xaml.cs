@@ -462,7 +462,7 @@ namespace DorvaVia.Client
                 Prefix = guestId,
                 Participants = RecordingOptions.Participant(supportName, supportId) + "  ·  "
                              + RecordingOptions.Participant(guestName, guestId),
-                Folder = () => _settings.RecordFolder ?? ScreenRecorder.DefaultFolder,
+                Folder = () => RecordFolder,
                 Authorize = () => RecordingConsent.Prompt(_session.User),
                 StillAllowed = async () => (await _session.Api.GetRecordingPermissionAsync()).Allowed
             };

@@ -491,11 +491,11 @@ namespace DorvaVia.Client
             if (vm is null) return;
 
             FileTransferInfo? transfer = slot.LastFile;
-            bool fileLine = transfer is { State: FileTransferState.Waiting or FileTransferState.Transferring };
+            bool fileLine = transfer is { State: FileTransferState.Waiting or FileTransferState.Active };
 
             (vm.Status, vm.Kind) = slot.Client.IsRecovering
                 ? (Loc.T("Recovery_SessionWaiting"), SessionKind.Waiting)
-                : transfer?.State is FileTransferState.Preparing or FileTransferState.Accepting
+                : transfer?.State is FileTransferState.Queued or FileTransferState.Confirming
                     ? (FileStatus.Describe(transfer), SessionKind.Waiting)
                 : fileLine && transfer!.State == FileTransferState.Waiting
                     ? (Loc.T("Status_FileWaiting", transfer.Name), SessionKind.Waiting)
@@ -509,7 +509,7 @@ namespace DorvaVia.Client
                     ? (Loc.T("Status_SwapWaiting"), SessionKind.Waiting)
                 : transfer is { State: FileTransferState.Completed } && !slot.FileChipExpired
                     ? (Loc.T(transfer.Outgoing ? "Status_Sent" : "Status_Received", transfer.Name), SessionKind.FileDone)
-                : transfer?.State is FileTransferState.Failed or FileTransferState.Canceled && !slot.FileChipExpired
+                : transfer?.State is FileTransferState.Failed or FileTransferState.Cancelled && !slot.FileChipExpired
                     ? (FileStatus.Describe(transfer), SessionKind.FileFailed)
                 : transfer is not null && !slot.FileChipExpired
                     ? (Loc.T(transfer.Outgoing ? "Status_SendFailed" : "Status_ReceiveFailed", transfer.Name), SessionKind.FileFailed)

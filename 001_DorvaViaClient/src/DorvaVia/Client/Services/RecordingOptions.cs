@@ -6,7 +6,7 @@ namespace DorvaVia.Client.Services;
 /// <summary>Settings for a screen recording requested by the local client.</summary>
 public sealed class RecordingOptions
 {
-    /// <summary>The watermark text for the recording.</summary>
+    /// <summary>The start of the recording's file names.</summary>
     public required string Prefix { get; init; }
     /// <summary>The participant names shown for the recording.</summary>
     public required string Participants { get; init; }
@@ -24,6 +24,6 @@ public sealed class RecordingOptions
     }
 
     public required Func<string> Folder { get; init; }
-    public required Func<Task<string>> Authorize { get; init; }
+    public required Func<Task<string?>> Authorize { get; init; }
     public required Func<Task<bool?>> StillAllowed { get; init; }
 }
