@@ -54,7 +54,7 @@ public partial class MainWindow
         if (UsesService)
         {
             var serviceSignedIn = _session.IsGuest
-                ? Services.Service.ServiceManager.Query() != ServiceStatus.NotInstalled : ServiceIsMine();
+                ? Services.Service.ServiceManager.Query() != ServiceState.NotInstalled : ServiceIsMine();
             if (serviceSignedIn && newPassword is not null && !UpdateServicePassword(newPassword))
                 AddLog(Loc.T("Log_ServicePasswordStale"));
         }

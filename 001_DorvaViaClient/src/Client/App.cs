@@ -121,7 +121,7 @@ public partial class App : Application
             // Machine policy the user does not own is not ours to restore.
         }
 
-        CrashLog.StartFinished(success: false);
+        CrashLog.StartFinished(windowShown: false);
         ErrorReporter.Shutdown();
         SingleInstance.Release();
         LeaveForSure(e.ApplicationExitCode);
@@ -193,7 +193,7 @@ public partial class App : Application
         catch (Exception ex) when (ex is not OutOfMemoryException)
         {
             // Enumerating installed fonts has been seen to throw on broken font caches.
-            CrashLog.Write("fonts", ex, visible: false);
+            CrashLog.Write("fonts", ex, terminating: false);
             hasIconFont = false;
         }
 
@@ -259,7 +259,7 @@ public partial class App : Application
         ThemeManager.Apply(settings.Theme);
         var login = new LoginWindow(settings, notice, autoSignIn, blockedMessage);
         // Once the login window has drawn, the start counts as finished.
-        login.ContentRendered += (_, _) => CrashLog.StartFinished(success: true);
+        login.ContentRendered += (_, _) => CrashLog.StartFinished(windowShown: true);
         if (login.ShowDialog() != true || login.Session is null)
         {
             Shutdown();

@@ -50,7 +50,7 @@ namespace DorvaVia.Client
         {
             if (!UsesService || ServiceAgent.IsRunning)
                 return null;
-            if (ServiceManager.Query() == ServiceState.None)
+            if (ServiceManager.Query() == ServiceState.NotInstalled)
                 return null; // nothing is installed, so there is nothing for an update to do
 
             string guest = ServiceConfig.HostedGuestId();
@@ -383,8 +383,8 @@ namespace DorvaVia.Client
                 return;
 
             var state = ServiceManager.Query();
-            var programPath = state != ServiceState.None ? ServiceManager.ProgramPath() : null;
-            var installed = state != ServiceState.None;
+            var programPath = state != ServiceState.NotInstalled ? ServiceManager.ProgramPath() : null;
+            var installed = state != ServiceState.NotInstalled;
             // The guest the installed service hosts.
             var hostedGuest = installed ? ServiceConfig.HostedGuestId() : null;
 
@@ -455,7 +455,7 @@ namespace DorvaVia.Client
 
         private void ShowMaintenanceDialog()
         {
-            var installed = ServiceManager.Query() != ServiceState.None;
+            var installed = ServiceManager.Query() != ServiceState.NotInstalled;
             if (installed && !ServiceManager.IsAdministrator())
             {
                 ShowAlert(Loc.T("Service_NeedAdmin"));

@@ -457,7 +457,7 @@ namespace DorvaVia.Client
         {
             if (!_session.IsGuest || ServiceAgent.IsRunning) return false;
             var state = ServiceManager.Query();
-            if (state is not (ServiceState.Running or ServiceState.Starting)) return false;
+            if (state is not (ServiceState.Running or ServiceState.Changing)) return false;
             var hosted = ServiceConfig.HostedGuestId();
             if (hosted == null) return Directory.Exists(ServiceConfig.Folder);
             return string.Equals(hosted, _session.User.Username, StringComparison.OrdinalIgnoreCase);

@@ -283,6 +283,40 @@ namespace DorvaVia.Client.Services.Service
 
         internal static bool RelayConnecting(string? id) => RelayStatusMatches(id + "\nconnecting");
 
+        /// <summary>The agent asks the relay again every minute while it holds the account elsewhere, so a
+        /// hold it stopped repeating is over.</summary>
+        private static readonly TimeSpan RelayHoldLifetime = TimeSpan.FromMinutes(3);
+
+        /// <summary>Records the relay's reason (its error code) for keeping this account's connection away from
+        /// this PC, so the signed-in window can say why; a null code clears it.</summary>
+        public static void PublishRelayHold(string? id, string? code)
+        {
+            try
+            {
+                var folder = new DirectoryInfo(Path.GetDirectoryName(RelayHoldPath)!);
+                if (folder.Exists && (folder.Attributes & FileAttributes.ReparsePoint) != 0) return;
+                if (string.IsNullOrWhiteSpace(id) || string.IsNullOrWhiteSpace(code)) { File.Delete(RelayHoldPath); return; }
+                folder.Create();
+                File.WriteAllText(RelayHoldPath, id + "\n" + code);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
+
+        /// <summary>The relay's reason for holding this account elsewhere, or null when there is none.</summary>
+        public static string? ReadRelayHold(string id)
+        {
+            try
+            {
+                var info = new FileInfo(RelayHoldPath);
+                if (!info.Exists || info.Length > 256 || (info.Attributes & FileAttributes.ReparsePoint) != 0
+                    || !IsFresh(info.LastWriteTimeUtc, RelayHoldLifetime)) return null;
+                var lines = File.ReadAllLines(RelayHoldPath);
+                return lines.Length >= 2 && string.Equals(lines[0].Trim(), id, StringComparison.OrdinalIgnoreCase)
+                    && lines[1].Trim().Length > 0 ? lines[1].Trim() : null;
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return null; }
+        }
+
         private static bool RelayStatusMatches(string? status)
         {
             try
