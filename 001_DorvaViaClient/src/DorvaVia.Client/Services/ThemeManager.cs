@@ -1,6 +1,7 @@
 using System.IO;
 using System.Security;
 using System.Windows;
+using System.Windows.Markup;
 using Microsoft.Win32;
 
 namespace DorvaVia.Client.Services;
@@ -47,10 +48,16 @@ public static class ThemeManager
                 try
                 {
                     if (!Loaded.TryGetValue(dark, out var other))
-                        Loaded[dark] = other = new ResourceDictionary { Source = Swap(merged[index].Source, dark) };
+                    {
+                        // A relative source is read from where the XAML that merged it lives.
+                        var source = Swap(merged[index].Source, dark);
+                        if (!source.IsAbsoluteUri && ((IUriContext)merged[index]).BaseUri is { IsAbsoluteUri: true } from)
+                            source = new Uri(from, source);
+                        Loaded[dark] = other = new ResourceDictionary { Source = source };
+                    }
                     merged[index] = other;
                 }
-                catch (Exception e) when (e is IOException or System.Windows.Markup.XamlParseException)
+                catch (Exception e) when (e is IOException or UriFormatException or XamlParseException)
                 {
                     return;
                 }
