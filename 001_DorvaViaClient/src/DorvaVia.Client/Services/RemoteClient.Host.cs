@@ -72,7 +72,8 @@ public sealed partial class RemoteClient
         var monitors = Monitors.Enumerate();
         if (_hostMonitor >= monitors.Count) _hostMonitor = -1;
         await TrySendJsonAsync(MessageType.MonitorList, new MonitorList(monitors.ToList(), _hostMonitor));
-        var area = _area = Area(monitors, _hostMonitor);
+        var area = Area(monitors, _hostMonitor);
+        _area = area;
         using var capture = ScreenCaptureFactory.Create(Settings.CaptureMethod, area);
         var streamer = new ScreenStreamer(connection, capture, Settings, line => StreamLog.Note("stream", line), _sentFrames);
         lock (_hostGate)
@@ -226,7 +227,10 @@ public sealed partial class RemoteClient
     private static void LockInput(InputInjector injector, bool locked) => injector.SetLocked(locked);
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    private static void UnlockInput(InputInjector injector) => injector.SetLocked(false);
+    private static void UnlockInput(InputInjector injector)
+    {
+        if (injector.Locked) injector.SetLocked(false);
+    }
 
     private void RunCommand(HostCommand command)
     {
