@@ -68,6 +68,33 @@ public partial class CompaniesView : UserControl, IPage
         }
     }
 
+    private CompanyRow ToRow(CompanyDto c)
+    {
+        double percent = CompanyRows.PercentUsed(c);
+        string brush = c.RemainingMinutes is <= 0d ? "DangerBrush" : percent >= 80 ? "WarningBrush" : "TextBrush";
+        string details = CompanyRows.Details(c);
+        return new CompanyRow(
+            c,
+            c.Name,
+            c.Note ?? "",
+            Shown(!string.IsNullOrWhiteSpace(c.Note)),
+            string.IsNullOrEmpty(c.CreatedBy) ? "" : Loc.T("Team_DefinedBy", c.CreatedBy),
+            Shown(!string.IsNullOrEmpty(c.CreatedBy)),
+            c.QuotaMinutes is { } quota ? Format.Minutes(quota) : Loc.T("Value_Unlimited"),
+            Format.Minutes(c.UsedMinutes),
+            c.RemainingMinutes is { } left ? Format.Minutes(left) : Loc.T("Value_Unlimited"),
+            TryFindResource(brush) as System.Windows.Media.Brush ?? System.Windows.Media.Brushes.Gray,
+            percent,
+            Shown(c.QuotaMinutes is not null),
+            CompanyRows.Status(c),
+            Loc.T("Companies_Guests", c.GuestCount),
+            CompanyRows.Period(c),
+            details,
+            Shown(details.Length > 0));
+    }
+
+    private static Visibility Shown(bool on) => on ? Visibility.Visible : Visibility.Collapsed;
+
     /// <summary>جست‌وجو: نام، یادداشت، جزئیات و ثبت‌کننده. بدون نیاز به برگشت به سرور.</summary>
     private void ApplyFilter()
     {
@@ -267,5 +294,39 @@ public partial class CompaniesView : UserControl, IPage
             ErrorText.Text = Loc.T("Report_ExportFailed", ex.Message);
             ErrorBar.Visibility = Visibility.Visible;
         }
+    }
+}
+
+/// <summary>The texts and the usage share of a company's row, apart from the page's controls.</summary>
+internal static class CompanyRows
+{
+    /// <summary>Used minutes as a share of the quota, 0 to 100; 0 without a quota.</summary>
+    internal static double PercentUsed(CompanyDto c) => c.QuotaMinutes switch
+    {
+        null => 0,
+        <= 0 => c.UsedMinutes > 0 ? 100 : 0,
+        { } quota => Math.Min(100, c.UsedMinutes / quota * 100),
+    };
+
+    internal static string Status(CompanyDto c) => c.QuotaMinutes is { } quota
+        ? Loc.T("Companies_Status", Format.Minutes(c.UsedMinutes), Format.Minutes(quota), Format.Minutes(c.RemainingMinutes ?? 0))
+        : Loc.T("Companies_Status_Unlimited", Format.Minutes(c.UsedMinutes));
+
+    /// <summary>The chosen period: minutes and sessions, with paused and offline time when there is any.</summary>
+    internal static string Period(CompanyDto c)
+    {
+        var parts = new List<string> { Format.Minutes(c.PeriodMinutes), Loc.T("Fmt_Sessions", c.PeriodSessions) };
+        if (c.PeriodPausedMinutes > 0) parts.Add(Loc.T("Fmt_Wasted", Format.Minutes(c.PeriodPausedMinutes)));
+        if (c.PeriodOfflineMinutes > 0) parts.Add(Loc.T("Fmt_Offline", Format.Minutes(c.PeriodOfflineMinutes)));
+        return Loc.T("Companies_Period", string.Join(" · ", parts));
+    }
+
+    /// <summary>Phone, lock number and type, taxpayers and the Jalali purchase date, those that are set.</summary>
+    internal static string Details(CompanyDto c)
+    {
+        var parts = new[] { c.Phone, c.LockNumber, c.LockType }.Where(p => !string.IsNullOrWhiteSpace(p)).Select(p => p.Trim()).ToList();
+        if (c.TaxpayerCount is { } taxpayers) parts.Add(Loc.T("Guests_Taxpayers", taxpayers));
+        if (c.PurchaseDate is { } bought) parts.Add(Loc.T("Companies_Purchase", Format.JalaliDate(bought)));
+        return string.Join(" · ", parts);
     }
 }

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Media;
 using System.Windows.Threading;
 using DorvaVia.Client.Dialogs;
 using DorvaVia.Client.Services;
@@ -82,6 +83,37 @@ namespace DorvaVia.Client.Views
                 _refreshing = false;
             }
         }
+
+        private GuestRow ToRow(GuestDto g)
+        {
+            var (presenceText, brushKey) = GuestRows.Presence(g.Presence);
+            return new GuestRow(
+                g,
+                g.DisplayName,
+                Format.Id(g.Username),
+                GuestRows.Quota(g),
+                Format.Minutes(g.MinutesUsed),
+                GuestRows.Remaining(g),
+                g.IsActive,
+                Loc.T(g.IsActive ? "Status_Active" : "Status_Inactive"),
+                Shown(_session!.CanConnect),
+                Loc.T("Guests_Balance", Format.Minutes(g.MinutesUsed), GuestRows.Quota(g), GuestRows.Remaining(g)),
+                g.CompanyName ?? "",
+                Shown(!string.IsNullOrEmpty(g.CompanyName)),
+                GuestRows.Contact(g),
+                Shown(GuestRows.Contact(g).Length > 0),
+                presenceText,
+                TryFindResource(brushKey) as Brush ?? Brushes.Gray,
+                Shown(_session.User.CanGrantMinutes),
+                string.IsNullOrEmpty(g.CreatedBy) ? "" : Loc.T("Team_DefinedBy", g.CreatedBy),
+                Shown(!string.IsNullOrEmpty(g.CreatedBy)),
+                GuestRows.Tags(g.Tags),
+                Shown(GuestRows.Tags(g.Tags).Length > 0),
+                g.Note ?? "",
+                Shown(!string.IsNullOrWhiteSpace(g.Note)));
+        }
+
+        private static Visibility Shown(bool on) => on ? Visibility.Visible : Visibility.Collapsed;
 
         // Filtering is local — the list is short enough that a round-trip
         // per keystroke would be the one genuinely silly thing here.
@@ -469,5 +501,38 @@ namespace DorvaVia.Client.Views
             dialog.Owner = Owner;
             dialog.ShowDialog();
         }
+    }
+
+    /// <summary>The texts of a guest's row, apart from the page's controls.</summary>
+    internal static class GuestRows
+    {
+        /// <summary>A guest in a company spends the company's balance; its own quota is the base plus what was granted.</summary>
+        internal static string Quota(GuestDto g) =>
+            g.CompanyId != null ? Loc.T("Guests_CompanyQuota")
+            : g.MaxMinutes is { } max ? Format.Minutes(max + g.ExtraMinutes) : Loc.T("Value_Unlimited");
+
+        internal static string Remaining(GuestDto g)
+        {
+            double? left = g.CompanyId != null ? g.CompanyMinutesRemaining : g.MinutesRemaining;
+            return left is { } minutes ? Format.Minutes(minutes) : Loc.T("Value_Unlimited");
+        }
+
+        internal static string Contact(GuestDto g)
+        {
+            var parts = new[] { g.Phone, g.LockNumber, g.LockType }.Where(p => !string.IsNullOrWhiteSpace(p)).Select(p => p!.Trim()).ToList();
+            if (g.TaxpayerCount is { } taxpayers) parts.Add(Loc.T("Guests_Taxpayers", taxpayers));
+            return string.Join(" · ", parts);
+        }
+
+        internal static string Tags(string? tags) =>
+            string.Join("، ", (tags ?? "").Split(',').Select(t => t.Trim()).Where(t => t.Length > 0));
+
+        /// <summary>The same words and colours as the colleagues card.</summary>
+        internal static (string Text, string BrushKey) Presence(string presence) => presence switch
+        {
+            "online" => (Loc.T("Presence_Online"), "SuccessBrush"),
+            "busy" => (Loc.T("Presence_Busy"), "WarningBrush"),
+            _ => (Loc.T("Presence_Offline"), "TextFaintBrush"),
+        };
     }
 }

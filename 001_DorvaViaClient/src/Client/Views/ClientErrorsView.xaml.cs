@@ -12,6 +12,7 @@ using System.Windows.Threading;
 using DorvaVia.Client.Dialogs;
 using DorvaVia.Client.Services;
 using DorvaVia.Core.Api;
+using static DorvaVia.Client.Views.ClientErrorSummary;
 
 namespace DorvaVia.Client.Views;
 
@@ -36,8 +37,6 @@ public partial class ClientErrorsView : UserControl, IPage
         };
     }
 
-    private static readonly string[] Kinds = ["fatal", "ui", "thread", "task", "handled", "first-chance"];
-
     public void Initialize(UserSession session, Action<ApiException> apiError)
     {
         _session = session;
@@ -50,8 +49,6 @@ public partial class ClientErrorsView : UserControl, IPage
         ShowSelection();
         _suppress = false;
     }
-
-    private static string KindText(string kind) => Loc.Has("Errors_Kind_" + kind) ? Loc.T("Errors_Kind_" + kind) : kind;
 
     private static Brush KindBrush(string kind) => (Brush)Application.Current.FindResource(kind switch
     {
@@ -113,32 +110,20 @@ public partial class ClientErrorsView : UserControl, IPage
         if (_shown.Count == 0) return;
 
         // By Windows version – the first question a developer asks about a crash.
-        var byWindows = _shown.GroupBy(i => WindowsFamily(i.Report.System))
-            .Select(g => new[]
-            {
-                g.Key, g.Select(i => i.Report.System.DeviceId).Distinct().Count().ToString(),
-                g.Count().ToString(), g.Count(i => i.Report.Kind is "fatal" or "thread").ToString(),
-                string.Join("، ", g.Select(i => i.Report.AppVersion).Distinct().OrderByDescending(x => x).Take(4)),
-            }).OrderByDescending(r => int.Parse(r[2])).ToList();
+        var byWindows = ByWindows(_shown);
         SummaryHost.Children.Add(Title("Errors_ByWindows_Title"));
         SummaryHost.Children.Add(SimpleTable.Build(
             [Loc.T("Errors_Col_Windows"), Loc.T("Errors_Col_Pcs"), Loc.T("Errors_Col_Reports"), Loc.T("Errors_Col_Fatal"), Loc.T("Errors_Col_Version")],
             [2.2, 1, 1, 1, 2],
-            byWindows, center: [0, 4]));
+            byWindows, ltrColumns: [0, 4]));
 
         // The same bug millions of times is one row with a bigger number.
-        var top = _shown.GroupBy(i => (i.Report.Kind, i.Report.ExceptionType, Site(i.Report.Stack)))
-            .Select(g => new[]
-            {
-                KindText(g.Key.Kind), g.Key.ExceptionType + "\n" + g.Key.Item3,
-                g.Sum(i => i.Report.Count).ToString(), g.Select(i => i.Report.System.DeviceId).Distinct().Count().ToString(),
-                string.Join("، ", g.Select(i => WindowsFamily(i.Report.System)).Distinct().OrderBy(x => x)),
-            }).OrderByDescending(r => long.Parse(r[2])).Take(15).ToList();
+        var top = TopErrors(_shown);
         SummaryHost.Children.Add(Title("Errors_Top_Title"));
         SummaryHost.Children.Add(SimpleTable.Build(
             [Loc.T("Errors_Col_Kind"), Loc.T("Errors_Col_Error"), Loc.T("Errors_Col_Count"), Loc.T("Errors_Col_Pcs"), Loc.T("Errors_Col_Windows")],
             [1, 4, .8, .8, 2.4],
-            top, center: [1, 4]));
+            top, ltrColumns: [1, 4]));
     }
 
     private static TextBlock Title(string key) => new()
@@ -146,22 +131,6 @@ public partial class ClientErrorsView : UserControl, IPage
         Text = Loc.T(key), Style = (Style)Application.Current.FindResource("SectionText"),
         Margin = new Thickness(0, 14, 0, 10),
     };
-
-    /// <summary>The first two words of the OS name, marked when the system is 32-bit.</summary>
-    private static string WindowsFamily(ClientSystemInfo s)
-    {
-        var words = s.OsName.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        return string.Join(" ", words.Take(2)) + (s.Is64BitOs ? "" : " (32-bit)");
-    }
-
-    private static string Site(string? stack)
-    {
-        // The first stack frame without its file and line, enough to tell bugs apart.
-        var frame = (stack ?? "").Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("at ", StringComparison.Ordinal)) ?? "";
-        int cut = frame.IndexOf(" in ", StringComparison.Ordinal);
-        if (cut > 0) frame = frame[..cut];
-        return frame.Length <= 140 ? frame : frame[..140];
-    }
 
     private static string Short(string id) => id.Length <= 8 ? id : id[..8];
 
@@ -327,5 +296,49 @@ public partial class ClientErrorsView : UserControl, IPage
             ErrorText.Text = Loc.T("Report_ExportFailed", ex.Message);
             ErrorBar.Visibility = Visibility.Visible;
         }
+    }
+}
+
+/// <summary>The summary tables above the list, apart from the page's controls.</summary>
+internal static class ClientErrorSummary
+{
+    internal static readonly string[] Kinds = ["fatal", "ui", "thread", "task", "handled", "first-chance"];
+
+    internal static string KindText(string kind) => Loc.Has("Errors_Kind_" + kind) ? Loc.T("Errors_Kind_" + kind) : kind;
+
+    /// <summary>By Windows family: devices, reports, fatal ones and the newest versions; most reports first.</summary>
+    internal static List<string[]> ByWindows(List<ClientErrorDto> rows) =>
+        rows.GroupBy(i => WindowsFamily(i.Report.System))
+            .Select(g => new[]
+            {
+                g.Key, g.Select(i => i.Report.System.DeviceId).Distinct().Count().ToString(),
+                g.Count().ToString(), g.Count(i => i.Report.Kind is "fatal" or "thread").ToString(),
+                string.Join("، ", g.Select(i => i.Report.AppVersion).Distinct().OrderByDescending(x => x).Take(4)),
+            }).OrderByDescending(r => int.Parse(r[2])).ToList();
+
+    /// <summary>The same error from the same place is one row; the 15 most frequent.</summary>
+    internal static List<string[]> TopErrors(List<ClientErrorDto> rows) =>
+        rows.GroupBy(i => (i.Report.Kind, i.Report.ExceptionType, Site(i.Report.Stack)))
+            .Select(g => new[]
+            {
+                KindText(g.Key.Kind), g.Key.ExceptionType + "\n" + g.Key.Item3,
+                g.Sum(i => i.Report.Count).ToString(), g.Select(i => i.Report.System.DeviceId).Distinct().Count().ToString(),
+                string.Join("، ", g.Select(i => WindowsFamily(i.Report.System)).Distinct().OrderBy(x => x)),
+            }).OrderByDescending(r => long.Parse(r[2])).Take(15).ToList();
+
+    /// <summary>The first two words of the OS name, marked when the system is 32-bit.</summary>
+    internal static string WindowsFamily(ClientSystemInfo s)
+    {
+        var words = s.OsName.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        return string.Join(" ", words.Take(2)) + (s.Is64BitOs ? "" : " (32-bit)");
+    }
+
+    internal static string Site(string? stack)
+    {
+        // The first stack frame without its file and line, enough to tell bugs apart.
+        var frame = (stack ?? "").Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.StartsWith("at ", StringComparison.Ordinal)) ?? "";
+        int cut = frame.IndexOf(" in ", StringComparison.Ordinal);
+        if (cut > 0) frame = frame[..cut];
+        return frame.Length <= 140 ? frame : frame[..140];
     }
 }

@@ -19,8 +19,7 @@ namespace DorvaVia.Client.Views
     /// verbleibende Zeit (sofern der Tarif sie kennt) und laesst sich live WEITERVERFOLGEN.
     /// Nur fuer Administratoren.
     /// </summary>
-    // IStyleConnector traegt den Event-Handler der Watch-Schaltflaeche im DataTemplate.
-    public partial class LiveSessionsView : UserControl, IPage, System.Windows.Markup.IStyleConnector
+    public partial class LiveSessionsView : UserControl, IPage
     {
         private UserSession? _session;
         private Func<LiveSessionDto, Task<string?>> _watch = _ => Task.FromResult<string?>(null);

@@ -7,17 +7,12 @@ using System.Windows.Controls;
 using DorvaVia.Client.Compat;
 using DorvaVia.Client.Services;
 using DorvaVia.Core.Api;
+using static DorvaVia.Client.Views.MgmtRank;
 
 namespace DorvaVia.Client.Views;
 
 public partial class ManagementReportView : UserControl, IPage
 {
-    private const int Top = 3;
-
-    /// <summary>Below this many decided sessions, a rate is statistical noise — printed as nothing at all.</summary>
-    private const int MinOutcomesForRate = 3;
-    private const int MinSessionsForAverage = 3;
-
     /// <summary>Quiet hours are only looked for between these hours.</summary>
     private const int QuietFromHour = 8;
     private const int QuietToHour = 20;
@@ -128,19 +123,6 @@ public partial class ManagementReportView : UserControl, IPage
         }
     }
 
-    private static string Percent(double fraction) => Loc.T("Mgmt_Note_Share", Math.Round(fraction * 100));
-
-    private static string SupportLabel(ManagementSupportRow r) =>
-        r.SupportName.Length > 0 ? $"{r.SupportName} ({r.SupportUsername})" : r.SupportUsername;
-
-    /// <summary>Same basis the panel uses; below <see cref="MinOutcomesForRate"/> it is not a rate at all.</summary>
-    private static double? ResolveRate(int resolved, int referred) =>
-        resolved + referred < MinOutcomesForRate ? null : (double)resolved / (resolved + referred);
-
-    /// <summary>Paused as a share of the time the session was open. 0 when there was no session time.</summary>
-    private static double PausedShare(double minutes, double paused) =>
-        minutes + paused > 0 ? paused / (minutes + paused) : 0;
-
     private MgmtCard Card(string titleKey, string? hint, IEnumerable<MgmtLine> rows)
     {
         var lines = rows.ToList();
@@ -155,10 +137,6 @@ public partial class ManagementReportView : UserControl, IPage
 
     private MgmtKpi Kpi(string labelKey, string value, string note) =>
         new(labelKey, Loc.T(labelKey), value, note, _pinned.Contains(labelKey));
-
-    private static IEnumerable<MgmtLine> Ranked<T>(IEnumerable<T> rows, Func<T, string> label, Func<T, string> value,
-        Func<T, string> note, int take = Top) =>
-        rows.Take(take).Select((r, i) => new MgmtLine((i + 1).ToString(), label(r), value(r), note(r)));
 
     private void RenderCharts(ManagementReport r)
     {
@@ -271,26 +249,7 @@ public partial class ManagementReportView : UserControl, IPage
         KpiList.ItemsSource = kpiRest;
         PinnedKpis.ItemsSource = kpiPinned;
 
-        var rated = r.Supports.Where(s => s.RatingAverage != null).ToList();
-        var ratedHint = Loc.T("Mgmt_Card_Rated_Hint", 5);
-
-        var supportCards = new List<MgmtCard>
-        {
-            Card("Mgmt_Card_TopMinutes", "", Ranked(r.Supports.OrderByDescending(s => s.Minutes), s => SupportLabel(s), s => Format.Minutes(s.Minutes), s => Loc.T("Mgmt_Note_Sessions", s.Sessions))),
-            Card("Mgmt_Card_TopSessions", "", Ranked(r.Supports.OrderByDescending(s => s.Sessions).ThenByDescending(s => s.Minutes), s => SupportLabel(s), s => s.Sessions.ToString(), s => Format.Minutes(s.Minutes))),
-            Card("Mgmt_Card_MostPaused", Loc.T("Mgmt_Card_MostPaused_Hint"), Ranked(r.Supports.Where(s => s.PausedMinutes > 0).OrderByDescending(s => s.PausedMinutes), s => SupportLabel(s), s => Format.Minutes(s.PausedMinutes), s => Loc.T("Mgmt_Note_PausedShare", Math.Round(PausedShare(s.SessionMinutes ?? s.Minutes, s.PausedMinutes) * 100)))),
-            Card("Mgmt_Card_MostOffline", Loc.T("Mgmt_Card_MostOffline_Hint"), Ranked(r.Supports.Where(s => s.OfflineMinutes > 0).OrderByDescending(s => s.OfflineMinutes), s => SupportLabel(s), s => Format.Minutes(s.OfflineMinutes), s => Loc.T("Mgmt_Note_OfflineEntries", s.OfflineEntries))),
-            Card("Mgmt_Card_BestRated", ratedHint, Ranked(rated.OrderByDescending(s => s.RatingAverage).ThenByDescending(s => s.RatingCount), s => SupportLabel(s), s => Format.Rating((decimal)s.RatingAverage!.Value), s => Loc.T("Mgmt_Note_Ratings", s.RatingCount))),
-            Card("Mgmt_Card_WorstRated", ratedHint, Ranked(rated.OrderBy(s => s.RatingAverage).ThenByDescending(s => s.RatingCount), s => SupportLabel(s), s => Format.Rating((decimal)s.RatingAverage!.Value), s => Loc.T("Mgmt_Note_Ratings", s.RatingCount))),
-            Card("Mgmt_Card_LowRatings", "", Ranked(r.Supports.Where(s => s.LowRatings > 0).OrderByDescending(s => s.LowRatings), s => SupportLabel(s), s => s.LowRatings.ToString(), s => Loc.T("Mgmt_Note_Ratings", s.RatingCount))),
-            Card("Mgmt_Card_BestResolve", Loc.T("Mgmt_Card_BestResolve_Hint"), Ranked(r.Supports.Where(s => ResolveRate(s.Resolved, s.Referred) != null).OrderByDescending(s => ResolveRate(s.Resolved, s.Referred)), s => SupportLabel(s), s => Percent(ResolveRate(s.Resolved, s.Referred)!.Value), s => Loc.T("Mgmt_Note_ResolveOf", s.Resolved, s.Resolved + s.Referred))),
-            Card("Mgmt_Card_Incomplete", "", Ranked(r.Supports.Where(s => s.Incomplete > 0).OrderByDescending(s => s.Incomplete), s => SupportLabel(s), s => s.Incomplete.ToString(), s => Loc.T("Mgmt_Note_Sessions", s.Sessions))),
-            Card("Mgmt_Card_NoOutcome", "", Ranked(r.Supports.Where(s => s.NoOutcome > 0).OrderByDescending(s => s.NoOutcome), s => SupportLabel(s), s => s.NoOutcome.ToString(), s => Loc.T("Mgmt_Note_Sessions", s.Sessions))),
-            Card("Mgmt_Card_Short", "", Ranked(r.Supports.Where(s => s.ShortSessions > 0).OrderByDescending(s => s.ShortSessions), s => SupportLabel(s), s => s.ShortSessions.ToString(), s => Loc.T("Mgmt_Note_Sessions", s.Sessions))),
-            Card("Mgmt_Card_MostGuests", "", Ranked(r.Supports.OrderByDescending(s => s.Guests), s => SupportLabel(s), s => s.Guests.ToString(), s => Loc.T("Mgmt_Note_Sessions", s.Sessions))),
-            Card("Mgmt_Card_ActiveDays", "", Ranked(r.Supports.OrderByDescending(s => s.ActiveDays), s => SupportLabel(s), s => Loc.T("Mgmt_Note_Days", s.ActiveDays), s => Loc.T("Mgmt_Note_Sessions", s.Sessions))),
-            Card("Mgmt_Card_LongestAvg", Loc.T("Mgmt_Card_LongestAvg_Hint"), Ranked(r.Supports.Where(s => s.Sessions >= MinSessionsForAverage).OrderByDescending(s => (s.SessionMinutes ?? s.Minutes) / s.Sessions), s => SupportLabel(s), s => Format.Minutes((s.SessionMinutes ?? s.Minutes) / s.Sessions), s => Loc.T("Mgmt_Note_Sessions", s.Sessions)))
-        };
+        var supportCards = SupportRankings(r.Supports).Select(c => Card(c.Id, c.Hint, c.Rows)).ToList();
 
         var (supportPinned, supportRest) = Split(supportCards, c => c.Id);
         SupportCards.ItemsSource = supportRest;
@@ -407,5 +366,59 @@ public partial class ManagementReportView : UserControl, IPage
         if (sender is not RadioButton { Tag: string tag }) return;
         _range = tag;
         if (IsLoaded && _session is not null) await RefreshAsync();
+    }
+}
+
+/// <summary>The report's rates and rankings, apart from the page's controls.</summary>
+internal static class MgmtRank
+{
+    internal const int Top = 3;
+
+    /// <summary>Below this many decided sessions, a rate is statistical noise — printed as nothing at all.</summary>
+    internal const int MinOutcomesForRate = 3;
+    internal const int MinSessionsForAverage = 3;
+
+    internal static string Percent(double fraction) => Loc.T("Mgmt_Note_Share", Math.Round(fraction * 100));
+
+    internal static string SupportLabel(ManagementSupportRow r) =>
+        r.SupportName.Length > 0 ? $"{r.SupportName} ({r.SupportUsername})" : r.SupportUsername;
+
+    /// <summary>Same basis the panel uses; below <see cref="MinOutcomesForRate"/> it is not a rate at all.</summary>
+    internal static double? ResolveRate(int resolved, int referred) =>
+        resolved + referred < MinOutcomesForRate ? null : (double)resolved / (resolved + referred);
+
+    /// <summary>Paused as a share of the time the session was open. 0 when there was no session time.</summary>
+    internal static double PausedShare(double minutes, double paused) =>
+        minutes + paused > 0 ? paused / (minutes + paused) : 0;
+
+    internal static IEnumerable<MgmtLine> Ranked<T>(IEnumerable<T> rows, Func<T, string> label, Func<T, string> value,
+        Func<T, string> note, int take = Top) =>
+        rows.Take(take).Select((r, i) => new MgmtLine((i + 1).ToString(), label(r), value(r), note(r)));
+
+    /// <summary>The support cards' ranked lines: card key, hint and the top rows.</summary>
+    internal static List<(string Id, string Hint, IEnumerable<MgmtLine> Rows)> SupportRankings(List<ManagementSupportRow> supports)
+    {
+        var rated = supports.Where(s => s.RatingAverage != null).ToList();
+        var ratedHint = Loc.T("Mgmt_Card_Rated_Hint", 5);
+
+        return new List<(string Id, string Hint, IEnumerable<MgmtLine> Rows)>
+        {
+            Card("Mgmt_Card_TopMinutes", "", Ranked(supports.OrderByDescending(s => s.Minutes), s => SupportLabel(s), s => Format.Minutes(s.Minutes), s => Loc.T("Mgmt_Note_Sessions", s.Sessions))),
+            Card("Mgmt_Card_TopSessions", "", Ranked(supports.OrderByDescending(s => s.Sessions).ThenByDescending(s => s.Minutes), s => SupportLabel(s), s => s.Sessions.ToString(), s => Format.Minutes(s.Minutes))),
+            Card("Mgmt_Card_MostPaused", Loc.T("Mgmt_Card_MostPaused_Hint"), Ranked(supports.Where(s => s.PausedMinutes > 0).OrderByDescending(s => s.PausedMinutes), s => SupportLabel(s), s => Format.Minutes(s.PausedMinutes), s => Loc.T("Mgmt_Note_PausedShare", Math.Round(PausedShare(s.SessionMinutes ?? s.Minutes, s.PausedMinutes) * 100)))),
+            Card("Mgmt_Card_MostOffline", Loc.T("Mgmt_Card_MostOffline_Hint"), Ranked(supports.Where(s => s.OfflineMinutes > 0).OrderByDescending(s => s.OfflineMinutes), s => SupportLabel(s), s => Format.Minutes(s.OfflineMinutes), s => Loc.T("Mgmt_Note_OfflineEntries", s.OfflineEntries))),
+            Card("Mgmt_Card_BestRated", ratedHint, Ranked(rated.OrderByDescending(s => s.RatingAverage).ThenByDescending(s => s.RatingCount), s => SupportLabel(s), s => Format.Rating((decimal)s.RatingAverage!.Value), s => Loc.T("Mgmt_Note_Ratings", s.RatingCount))),
+            Card("Mgmt_Card_WorstRated", ratedHint, Ranked(rated.OrderBy(s => s.RatingAverage).ThenByDescending(s => s.RatingCount), s => SupportLabel(s), s => Format.Rating((decimal)s.RatingAverage!.Value), s => Loc.T("Mgmt_Note_Ratings", s.RatingCount))),
+            Card("Mgmt_Card_LowRatings", "", Ranked(supports.Where(s => s.LowRatings > 0).OrderByDescending(s => s.LowRatings), s => SupportLabel(s), s => s.LowRatings.ToString(), s => Loc.T("Mgmt_Note_Ratings", s.RatingCount))),
+            Card("Mgmt_Card_BestResolve", Loc.T("Mgmt_Card_BestResolve_Hint"), Ranked(supports.Where(s => ResolveRate(s.Resolved, s.Referred) != null).OrderByDescending(s => ResolveRate(s.Resolved, s.Referred)), s => SupportLabel(s), s => Percent(ResolveRate(s.Resolved, s.Referred)!.Value), s => Loc.T("Mgmt_Note_ResolveOf", s.Resolved, s.Resolved + s.Referred))),
+            Card("Mgmt_Card_Incomplete", "", Ranked(supports.Where(s => s.Incomplete > 0).OrderByDescending(s => s.Incomplete), s => SupportLabel(s), s => s.Incomplete.ToString(), s => Loc.T("Mgmt_Note_Sessions", s.Sessions))),
+            Card("Mgmt_Card_NoOutcome", "", Ranked(supports.Where(s => s.NoOutcome > 0).OrderByDescending(s => s.NoOutcome), s => SupportLabel(s), s => s.NoOutcome.ToString(), s => Loc.T("Mgmt_Note_Sessions", s.Sessions))),
+            Card("Mgmt_Card_Short", "", Ranked(supports.Where(s => s.ShortSessions > 0).OrderByDescending(s => s.ShortSessions), s => SupportLabel(s), s => s.ShortSessions.ToString(), s => Loc.T("Mgmt_Note_Sessions", s.Sessions))),
+            Card("Mgmt_Card_MostGuests", "", Ranked(supports.OrderByDescending(s => s.Guests), s => SupportLabel(s), s => s.Guests.ToString(), s => Loc.T("Mgmt_Note_Sessions", s.Sessions))),
+            Card("Mgmt_Card_ActiveDays", "", Ranked(supports.OrderByDescending(s => s.ActiveDays), s => SupportLabel(s), s => Loc.T("Mgmt_Note_Days", s.ActiveDays), s => Loc.T("Mgmt_Note_Sessions", s.Sessions))),
+            Card("Mgmt_Card_LongestAvg", Loc.T("Mgmt_Card_LongestAvg_Hint"), Ranked(supports.Where(s => s.Sessions >= MinSessionsForAverage).OrderByDescending(s => (s.SessionMinutes ?? s.Minutes) / s.Sessions), s => SupportLabel(s), s => Format.Minutes((s.SessionMinutes ?? s.Minutes) / s.Sessions), s => Loc.T("Mgmt_Note_Sessions", s.Sessions)))
+        };
+
+        static (string Id, string Hint, IEnumerable<MgmtLine> Rows) Card(string id, string hint, IEnumerable<MgmtLine> rows) => (id, hint, rows);
     }
 }

@@ -131,23 +131,6 @@ public partial class ReportsView
         double.TryParse(IdText.Normalize(text).Replace('٫', '.').Replace(',', '.'),
             NumberStyles.Float, CultureInfo.InvariantCulture, out value) && value >= 0;
 
-    /// <summary>A shamsi date (the one everything displays), as the range boundary the
-    /// report expects in UTC; false on a malformed date.</summary>
-    static bool TryJalali(string text, out DateTime utc, bool nextDay = false)
-    {
-        utc = default;
-        string[] parts = IdText.Normalize(text).Split(new[] { '/', '-', '.' }, StringSplitOptions.RemoveEmptyEntries);
-        if (parts.Length != 3 || !int.TryParse(parts[0], out int y) || !int.TryParse(parts[1], out int m) || !int.TryParse(parts[2], out int day)) return false;
-        try
-        {
-            DateTime local = new System.Globalization.PersianCalendar().ToDateTime(y, m, day, 0, 0, 0, 0);
-            if (nextDay) local = local.AddDays(1);
-            utc = DateTime.SpecifyKind(local, DateTimeKind.Local).ToUniversalTime();
-            return true;
-        }
-        catch (ArgumentOutOfRangeException) { return false; }
-    }
-
     bool TryReadFilter(out ReportFilter filter)
     {
         filter = new ReportFilter();
@@ -156,12 +139,12 @@ public partial class ReportsView
 
         if (FromDateBox.Text.Trim().Length > 0)
         {
-            if (TryJalali(FromDateBox.Text, out var d)) from = d;
+            if (ReportBuckets.TryJalali(FromDateBox.Text, out var d)) from = d;
             else error = Loc.T("Filter_BadDate", Loc.T("Filter_FromDate"));
         }
         if (error is null && ToDateBox.Text.Trim().Length > 0)
         {
-            if (TryJalali(ToDateBox.Text, out var d, true)) to = d;
+            if (ReportBuckets.TryJalali(ToDateBox.Text, out var d, true)) to = d;
             else error = Loc.T("Filter_BadDate", Loc.T("Filter_ToDate"));
         }
         if (error is null && from is { } f && to is { } t && f >= t)

@@ -54,40 +54,7 @@ public partial class ReportsView
         StatSupports.Text = people.ToString(CultureInfo.InvariantCulture);
         StatWasted.Text = Format.Minutes(_usage.TotalPausedMinutes);
         StatOffline.Text = Format.Minutes(_usage.TotalOfflineMinutes);
-        Supports.ItemsSource = GroupByGuest.IsChecked == true ? ToGuestCards(rows) : rows.Select(ToCard).ToList();
-    }
-
-    /// <summary>Same numbers as the by-support list, regrouped: one card per customer.
-    /// Every row keeps the support that did the work, so the rating note goes away.</summary>
-    static List<SupportCard> ToGuestCards(List<SupportUsageRow> rows)
-    {
-        return rows.SelectMany(r => r.Guests.Select(g => (Support: r, Guest: g)))
-            .GroupBy(x => x.Guest.GuestUserId)
-            .Select(group =>
-            {
-                GuestUsageRow guest = group.First().Guest;
-                double minutes = group.Sum(x => x.Guest.Minutes);
-                int sessions = group.Sum(x => x.Guest.Sessions);
-                double paused = group.Sum(x => x.Guest.PausedMinutes);
-                double offline = group.Sum(x => x.Guest.OfflineMinutes);
-                List<GuestLine> lines = group.OrderByDescending(x => x.Guest.Minutes).ThenByDescending(x => x.Guest.OfflineMinutes)
-                    .Select(x => new GuestLine(x.Support.SupportName, x.Support.SupportUsername, Format.Minutes(x.Guest.Minutes), WithExtras(x.Guest.Sessions, x.Guest.PausedMinutes, x.Guest.OfflineMinutes), minutes > 0 ? x.Guest.Minutes / minutes * 100 : 0))
-                    .ToList();
-                return (Minutes: minutes, Card: new SupportCard(guest.GuestName, Format.Id(guest.GuestId), Format.Minutes(minutes), WithExtras(sessions, paused, offline), lines, ""));
-            })
-            .OrderByDescending(x => x.Minutes)
-            .ThenBy(x => x.Card.Name)
-            .Select(x => x.Card)
-            .ToList();
-    }
-
-    static string WithExtras(int sessions, double pausedMinutes, double offlineMinutes)
-    {
-        var extra = new List<string>();
-        if (sessions > 0 || (pausedMinutes <= 0 && offlineMinutes <= 0)) extra.Add(Loc.T("Fmt_Sessions", sessions));
-        if (pausedMinutes > 0) extra.Add(Loc.T("Fmt_Wasted", Format.Minutes(pausedMinutes)));
-        if (offlineMinutes > 0) extra.Add(Loc.T("Fmt_Offline", Format.Minutes(offlineMinutes)));
-        return string.Join(" · ", extra);
+        Supports.ItemsSource = GroupByGuest.IsChecked == true ? ReportBuckets.ToGuestCards(rows) : rows.Select(ToCard).ToList();
     }
 
     SupportCard ToCard(SupportUsageRow row)
@@ -106,12 +73,12 @@ public partial class ReportsView
             row.SupportName,
             row.SupportUsername,
             Format.Minutes(row.TotalMinutes),
-            WithExtras(row.Sessions, row.PausedMinutes, row.OfflineMinutes),
+            ReportBuckets.WithExtras(row.Sessions, row.PausedMinutes, row.OfflineMinutes),
             row.Guests.Select(g => new GuestLine(
                 g.GuestName,
                 Format.Id(g.GuestId),
                 Format.Minutes(g.Minutes),
-                WithExtras(g.Sessions, g.PausedMinutes, g.OfflineMinutes),
+                ReportBuckets.WithExtras(g.Sessions, g.PausedMinutes, g.OfflineMinutes),
                 guestMinutes > 0 ? g.Minutes / guestMinutes * 100 : 0)).ToList(),
             note);
     }
@@ -142,56 +109,9 @@ public partial class ReportsView
     void RenderTimeline()
     {
         if (_activity is null) { TimelineList.ItemsSource = null; return; }
-        var daily = _activity.Days.ToDictionary(d => d.Date, d => (Minutes: d.Minutes, Sessions: d.Sessions, Offline: d.OfflineMinutes));
-        var buckets = new List<(string Label, double Minutes, int Sessions, double Offline)>();
-        if (daily.Count > 0)
-        {
-            DateOnly first = daily.Keys.Min();
-            DateOnly last = daily.Keys.Max();
-            switch (SelectedGrouping)
-            {
-                case Grouping.Day:
-                    for (DateOnly day = first; day <= last; day = day.AddDays(1))
-                    {
-                        (double minutes, int sessions, double offline) = daily.GetValueOrDefault(day);
-                        buckets.Add(($"{Format.WeekdayName(day)} {Format.JalaliDate(day)}", minutes, sessions, offline));
-                    }
-                    break;
-                case Grouping.Week:
-                    for (DateOnly week = Format.WeekStart(first); week <= last; week = week.AddDays(7))
-                    {
-                        (double minutes, int sessions, double offline) = Sum(daily, week, week.AddDays(6));
-                        buckets.Add((Loc.T("Fmt_Week", Format.JalaliDate(week), Format.JalaliDate(week.AddDays(6))), minutes, sessions, offline));
-                    }
-                    break;
-                case Grouping.Month:
-                    (int firstYear, int firstMonth) = Format.Jalali(first);
-                    (int lastYear, int lastMonth) = Format.Jalali(last);
-                    for (int year = firstYear, month = firstMonth; year < lastYear || year == lastYear && month <= lastMonth; )
-                    {
-                        DateOnly from = Format.JalaliMonthStart(year, month);
-                        int nextYear = month == 12 ? year + 1 : year;
-                        int nextMonth = month == 12 ? 1 : month + 1;
-                        (double minutes, int sessions, double offline) = Sum(daily, from, Format.JalaliMonthStart(nextYear, nextMonth).AddDays(-1));
-                        buckets.Add((Loc.T("Fmt_Month", Format.MonthName(month), year.ToString(CultureInfo.InvariantCulture)), minutes, sessions, offline));
-                        year = nextYear;
-                        month = nextMonth;
-                    }
-                    break;
-            }
-        }
-
+        List<(string Label, double Minutes, int Sessions, double Offline)> buckets = ReportBuckets.Timeline(_activity.Days, SelectedGrouping);
         buckets.Reverse();
         TimelineList.ItemsSource = ToBars(buckets.Take(MaxTimelineRows).ToList());
-    }
-
-    static (double Minutes, int Sessions, double Offline) Sum(Dictionary<DateOnly, (double Minutes, int Sessions, double Offline)> daily, DateOnly from, DateOnly to)
-    {
-        double minutes = 0, offline = 0;
-        int sessions = 0;
-        for (DateOnly day = from; day <= to; day = day.AddDays(1))
-            if (daily.TryGetValue(day, out var activity)) { minutes += activity.Minutes; sessions += activity.Sessions; offline += activity.Offline; }
-        return (minutes, sessions, offline);
     }
 
     void RenderHours()
@@ -306,11 +226,119 @@ public partial class ReportsView
             ErrorBar.Visibility = Visibility.Visible;
         }
     }
+}
 
-    enum Grouping
+internal enum Grouping
+{
+    Day,
+    Week,
+    Month,
+}
+
+/// <summary>The page's sums and regroupings, apart from its controls.</summary>
+internal static class ReportBuckets
+{
+    /// <summary>The timeline's rows, oldest first: every day, week (from its first weekday) or Jalali month
+    /// from the first day with activity to the last, gaps included.</summary>
+    internal static List<(string Label, double Minutes, int Sessions, double Offline)> Timeline(IEnumerable<DayBucket> days, Grouping grouping)
     {
-        Day,
-        Week,
-        Month,
+        var daily = days.ToDictionary(d => d.Date, d => (Minutes: d.Minutes, Sessions: d.Sessions, Offline: d.OfflineMinutes));
+        var buckets = new List<(string Label, double Minutes, int Sessions, double Offline)>();
+        if (daily.Count > 0)
+        {
+            DateOnly first = daily.Keys.Min();
+            DateOnly last = daily.Keys.Max();
+            switch (grouping)
+            {
+                case Grouping.Day:
+                    for (DateOnly day = first; day <= last; day = day.AddDays(1))
+                    {
+                        (double minutes, int sessions, double offline) = daily.GetValueOrDefault(day);
+                        buckets.Add(($"{Format.WeekdayName(day)} {Format.JalaliDate(day)}", minutes, sessions, offline));
+                    }
+                    break;
+                case Grouping.Week:
+                    for (DateOnly week = Format.WeekStart(first); week <= last; week = week.AddDays(7))
+                    {
+                        (double minutes, int sessions, double offline) = Sum(daily, week, week.AddDays(6));
+                        buckets.Add((Loc.T("Fmt_Week", Format.JalaliDate(week), Format.JalaliDate(week.AddDays(6))), minutes, sessions, offline));
+                    }
+                    break;
+                case Grouping.Month:
+                    (int firstYear, int firstMonth, _) = Format.Jalali(first);
+                    (int lastYear, int lastMonth, _) = Format.Jalali(last);
+                    for (int year = firstYear, month = firstMonth; year < lastYear || year == lastYear && month <= lastMonth; )
+                    {
+                        DateOnly from = Format.JalaliMonthStart(year, month);
+                        int nextYear = month == 12 ? year + 1 : year;
+                        int nextMonth = month == 12 ? 1 : month + 1;
+                        (double minutes, int sessions, double offline) = Sum(daily, from, Format.JalaliMonthStart(nextYear, nextMonth).AddDays(-1));
+                        buckets.Add((Loc.T("Fmt_Month", Format.MonthName(month), year.ToString(CultureInfo.InvariantCulture)), minutes, sessions, offline));
+                        year = nextYear;
+                        month = nextMonth;
+                    }
+                    break;
+            }
+        }
+        return buckets;
+    }
+
+    internal static (double Minutes, int Sessions, double Offline) Sum(Dictionary<DateOnly, (double Minutes, int Sessions, double Offline)> daily, DateOnly from, DateOnly to)
+    {
+        double minutes = 0, offline = 0;
+        int sessions = 0;
+        for (DateOnly day = from; day <= to; day = day.AddDays(1))
+            if (daily.TryGetValue(day, out var activity)) { minutes += activity.Minutes; sessions += activity.Sessions; offline += activity.Offline; }
+        return (minutes, sessions, offline);
+    }
+
+    /// <summary>Same numbers as the by-support list, regrouped: one card per customer.
+    /// Every row keeps the support that did the work, so the rating note goes away.</summary>
+    internal static List<SupportCard> ToGuestCards(List<SupportUsageRow> rows)
+    {
+        return rows.SelectMany(r => r.Guests.Select(g => (Support: r, Guest: g)))
+            .GroupBy(x => x.Guest.GuestUserId)
+            .Select(group =>
+            {
+                GuestUsageRow guest = group.First().Guest;
+                double minutes = group.Sum(x => x.Guest.Minutes);
+                int sessions = group.Sum(x => x.Guest.Sessions);
+                double paused = group.Sum(x => x.Guest.PausedMinutes);
+                double offline = group.Sum(x => x.Guest.OfflineMinutes);
+                List<GuestLine> lines = group.OrderByDescending(x => x.Guest.Minutes).ThenByDescending(x => x.Guest.OfflineMinutes)
+                    .Select(x => new GuestLine(x.Support.SupportName, x.Support.SupportUsername, Format.Minutes(x.Guest.Minutes), WithExtras(x.Guest.Sessions, x.Guest.PausedMinutes, x.Guest.OfflineMinutes), minutes > 0 ? x.Guest.Minutes / minutes * 100 : 0))
+                    .ToList();
+                return (Minutes: minutes, Card: new SupportCard(guest.GuestName, Format.Id(guest.GuestId), Format.Minutes(minutes), WithExtras(sessions, paused, offline), lines, ""));
+            })
+            .OrderByDescending(x => x.Minutes)
+            .ThenBy(x => x.Card.Name)
+            .Select(x => x.Card)
+            .ToList();
+    }
+
+    internal static string WithExtras(int sessions, double pausedMinutes, double offlineMinutes)
+    {
+        var extra = new List<string>();
+        if (sessions > 0 || (pausedMinutes <= 0 && offlineMinutes <= 0)) extra.Add(Loc.T("Fmt_Sessions", sessions));
+        if (pausedMinutes > 0) extra.Add(Loc.T("Fmt_Wasted", Format.Minutes(pausedMinutes)));
+        if (offlineMinutes > 0) extra.Add(Loc.T("Fmt_Offline", Format.Minutes(offlineMinutes)));
+        return string.Join(" · ", extra);
+    }
+
+    /// <summary>A shamsi date (the one everything displays), as the range boundary the
+    /// report expects in UTC; false on a malformed date.</summary>
+    internal static bool TryJalali(string text, out DateTime utc, bool nextDay = false)
+    {
+        utc = default;
+        string[] parts = IdText.Normalize(text).Split(new[] { '/', '-', '.' }, StringSplitOptions.RemoveEmptyEntries);
+        if (parts.Length != 3 || !int.TryParse(parts[0], out int y) || !int.TryParse(parts[1], out int m) || !int.TryParse(parts[2], out int day)) return false;
+        try
+        {
+            DateTime local = new System.Globalization.PersianCalendar().ToDateTime(y, m, day, 0, 0, 0, 0);
+            if (nextDay) local = local.AddDays(1);
+            utc = DateTime.SpecifyKind(local, DateTimeKind.Local).ToUniversalTime();
+            return true;
+        }
+        catch (ArgumentOutOfRangeException) { return false; }
     }
 }

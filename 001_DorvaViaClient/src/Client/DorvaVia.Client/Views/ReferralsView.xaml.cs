@@ -124,19 +124,11 @@ public partial class ReferralsView : UserControl, IPage
             StatOpen.Text = stats.Open.ToString(CultureInfo.InvariantCulture);
             StatProgress.Text = stats.InProgress.ToString(CultureInfo.InvariantCulture);
             StatDone.Text = stats.Done.ToString(CultureInfo.InvariantCulture);
-            StatAverage.Text = Minutes(stats.AverageCompletionMinutes);
+            StatAverage.Text = ReferralStats.Minutes(stats.AverageCompletionMinutes);
             List.ItemsSource = _items.Select(ToLine).ToList();
-            Assignees.ItemsSource = stats.Assignees.Select(a => new ReferralAssigneeLine(
-                $"{a.Name} ({a.Username})", a.Total.ToString(CultureInfo.InvariantCulture),
-                a.Open.ToString(CultureInfo.InvariantCulture), a.InProgress.ToString(CultureInfo.InvariantCulture),
-                a.Done.ToString(CultureInfo.InvariantCulture), a.Cancelled.ToString(CultureInfo.InvariantCulture),
-                Minutes(a.AverageCompletionMinutes))).ToList();
-            Guests.ItemsSource = stats.Guests.Take(15).Select(g => new ReferralGuestLine(
-                $"{g.GuestName} ({Format.Id(g.GuestId)})", g.Total.ToString(CultureInfo.InvariantCulture),
-                g.Done.ToString(CultureInfo.InvariantCulture))).ToList();
-            Days.ItemsSource = stats.Days.OrderByDescending(d => d.Date).Take(14).Select(d => new ReferralDayLine(
-                $"{Format.WeekdayName(d.Date)} {Format.JalaliDate(d.Date)}",
-                d.Created.ToString(CultureInfo.InvariantCulture), d.Completed.ToString(CultureInfo.InvariantCulture))).ToList();
+            Assignees.ItemsSource = ReferralStats.Assignees(stats);
+            Guests.ItemsSource = ReferralStats.Guests(stats);
+            Days.ItemsSource = ReferralStats.Days(stats);
             TruncatedText.Text = Loc.T("Ref_Truncated", list.Result.Limit);
             TruncatedText.Visibility = list.Result.Truncated ? Visibility.Visible : Visibility.Collapsed;
             StateText.Text = _items.Count == 0 ? Loc.T(_session.IsManager ? "Ref_None" : "Ref_None_Mine") : "";
@@ -153,7 +145,7 @@ public partial class ReferralsView : UserControl, IPage
             {
                 _apiError(ex);
             }
-            ErrorText.Text = ex.Status is 404 or 409 ? Loc.T("Ref_ApiOutdated") : Loc.Api(ex);
+            ErrorText.Text = ex.Status is 404 or 405 ? Loc.T("Ref_ApiOutdated") : Loc.Api(ex);
             ErrorBar.Visibility = Visibility.Visible;
         }
     }
@@ -176,8 +168,6 @@ public partial class ReferralsView : UserControl, IPage
         _countChanged(_items.Count(r => r.AssignedToUserId == me
                                         && r.Status is "open" or "in_progress"));
     }
-
-    private static string Minutes(double? minutes) => minutes is { } m ? Format.Minutes(m) : "—";
 
     /// <summary>Loaded once per page: after that the assignee filter keeps its choice.</summary>
     private async Task LoadAssigneesAsync()
@@ -589,4 +579,27 @@ public partial class ReferralsView : UserControl, IPage
             ErrorBar.Visibility = Visibility.Visible;
         }
     }
+}
+
+/// <summary>The report's tables as the page lists them: every assignee, the first 15 guests, the last 14 days newest first.</summary>
+internal static class ReferralStats
+{
+    internal static List<ReferralAssigneeLine> Assignees(ReferralReport stats) =>
+        stats.Assignees.Select(a => new ReferralAssigneeLine(
+                $"{a.Name} ({a.Username})", a.Total.ToString(CultureInfo.InvariantCulture),
+                a.Open.ToString(CultureInfo.InvariantCulture), a.InProgress.ToString(CultureInfo.InvariantCulture),
+                a.Done.ToString(CultureInfo.InvariantCulture), a.Cancelled.ToString(CultureInfo.InvariantCulture),
+                Minutes(a.AverageCompletionMinutes))).ToList();
+
+    internal static List<ReferralGuestLine> Guests(ReferralReport stats) =>
+        stats.Guests.Take(15).Select(g => new ReferralGuestLine(
+                $"{g.GuestName} ({Format.Id(g.GuestId)})", g.Total.ToString(CultureInfo.InvariantCulture),
+                g.Done.ToString(CultureInfo.InvariantCulture))).ToList();
+
+    internal static List<ReferralDayLine> Days(ReferralReport stats) =>
+        stats.Days.OrderByDescending(d => d.Date).Take(14).Select(d => new ReferralDayLine(
+                $"{Format.WeekdayName(d.Date)} {Format.JalaliDate(d.Date)}",
+                d.Created.ToString(CultureInfo.InvariantCulture), d.Completed.ToString(CultureInfo.InvariantCulture))).ToList();
+
+    internal static string Minutes(double? minutes) => minutes is { } m ? Format.Minutes(m) : "—";
 }

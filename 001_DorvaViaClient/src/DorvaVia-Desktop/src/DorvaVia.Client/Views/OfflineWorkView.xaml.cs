@@ -1,6 +1,7 @@
 using DorvaVia.Client.Dialogs;
 using DorvaVia.Client.Services;
 using DorvaVia.Core.Api;
+using static DorvaVia.Client.Views.OfflineRows;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -286,9 +287,7 @@ public partial class OfflineWorkView : UserControl, IPage
             StatLive.Text = Format.Minutes(total.TotalLiveMinutes);
             StatTotal.Text = Format.Minutes(total.TotalOfflineMinutes + total.TotalLiveMinutes);
 
-            Supports.ItemsSource = total.Supports.Select(s => new OfflineSupportLine(
-                $"{s.SupportName} ({s.SupportUsername})", Format.Minutes(s.OfflineMinutes), Format.Minutes(s.LiveMinutes),
-                s.Entries.ToString(CultureInfo.InvariantCulture), string.Join("، ", s.Guests.Take(3).Select(g => $"{g.GuestName} {Format.Minutes(g.Minutes)}")))).ToList();
+            Supports.ItemsSource = OfflineSupportLines(total);
 
             List.ItemsSource = _items.Select(ToLine).ToList();
 
@@ -320,8 +319,9 @@ public partial class OfflineWorkView : UserControl, IPage
             $"{w.GuestName} ({Format.Id(w.GuestId)})",
             Format.Minutes(w.Minutes),
             w.Note ?? "",
-            own ? Visibility.Visible : Visibility.Collapsed,
-            mutable ? Visibility.Visible : Visibility.Collapsed);
+            mutable ? Visibility.Visible : Visibility.Collapsed,
+            mutable ? Visibility.Visible : Visibility.Collapsed)
+        { OwnVisibility = own ? Visibility.Visible : Visibility.Collapsed };
     }
 
     private async void Refresh_Click(object? sender, RoutedEventArgs e) => await RefreshAsync();
@@ -544,4 +544,14 @@ public partial class OfflineWorkView : UserControl, IPage
             ErrorBar.Visibility = Visibility.Visible;
         }
     }
+}
+
+/// <summary>The per-support table of the offline work report, apart from the page's controls.</summary>
+internal static class OfflineRows
+{
+    /// <summary>One line per support, with their first three guests.</summary>
+    internal static List<OfflineSupportLine> OfflineSupportLines(OfflineWorkReport total) =>
+        total.Supports.Select(s => new OfflineSupportLine(
+                $"{s.SupportName} ({s.SupportUsername})", Format.Minutes(s.OfflineMinutes), Format.Minutes(s.LiveMinutes),
+                s.Entries.ToString(CultureInfo.InvariantCulture), string.Join("، ", s.Guests.Take(3).Select(g => $"{g.GuestName} {Format.Minutes(g.Minutes)}")))).ToList();
 }
