@@ -199,7 +199,7 @@ internal static class RelayCrlWindows
         X509Certificate2 cert, StoreHandle store)
     {
         fixed (byte* oid = ServerAuthOid)
-        fixed (char* server = "service.example")
+        fixed (char* server = DorvaVia.Core.Transport.WebSocketConnection.RelayHost)
         {
             byte* oids = oid;
             var parameters = new ChainParameters

@@ -73,7 +73,7 @@ internal sealed partial class FrameworkWebSocket
     private static Func<X509Certificate, X509Chain, CachedRelayRevocationStatus>? GetCachedCheck(Uri address)
     {
         return address.Scheme == "wss" && address.Port == 443 &&
-            string.Equals(address.IdnHost, "relay.example", StringComparison.OrdinalIgnoreCase)
+            string.Equals(address.IdnHost, WebSocketConnection.RelayHost, StringComparison.OrdinalIgnoreCase)
             ? WebSocketConnection.GetCachedRelayRevocationCheck?.Invoke() : null;
     }
 

@@ -26,6 +26,9 @@ public sealed class WebSocketConnection : IConnection, IAsyncDisposable
         get; set;
     }
 
+    /// <summary>The relay's host name: the cached revocation check applies to its certificate only.</summary>
+    public static string RelayHost { get; set; } = "relay.example";
+
     public static async Task<WebSocketConnection> ConnectAsync(string host, int port, CancellationToken ct = default)
     {
         string scheme = TransportFactory.RequiresTls(host) ? "wss" : "ws";
