@@ -13,7 +13,6 @@ using System.Windows.Threading;
 using DorvaVia.Client.Compat;
 using DorvaVia.Client.Dialogs;
 using DorvaVia.Client.Services;
-using DorvaVia.Client.Viewer;
 using DorvaVia.Client.Services.Service;
 using DorvaVia.Core.Api;
 
@@ -106,7 +105,7 @@ public partial class MainWindow
             slot.TransferHide.Stop();
         }
 
-        var work = new List<Task> { Quietly(() => _individual.StopAsync()) };
+        var work = new List<Task> { Quietly(() => _client.StopAsync()) };
         work.Add(Quietly(FinishOwnRecordingAsync));
         foreach (var viewer in AllViewers())
             work.Add(Quietly(viewer.FinishRecordingAsync));

@@ -38,7 +38,6 @@ public partial class App : Application
         Loc.Load(Resources);
         base.OnStartup(e);
         ApiClientBase.ClientVersion = AppVersion.Text;
-        ErrorReporter.Start(AppSettings.Load().ApiBaseUrl);
 
         // The group drop box: a helper the main process starts on the desktop
         // user's screen, fed over the named pipe given after the switch.
@@ -55,6 +54,7 @@ public partial class App : Application
             StartAgent();
             return;
         }
+        ErrorReporter.Start(AppSettings.Load().ApiBaseUrl);
 
         // This build has no H.264 decoder, so the codec test only says so.
         if (e.Args.Any(a => a.Equals("--codec-test", StringComparison.OrdinalIgnoreCase)))
@@ -240,6 +240,7 @@ public partial class App : Application
             return;
         }
         var (agentSettings, session) = agentSession;
+        ErrorReporter.Start(agentSettings.ApiBaseUrl);
 
         ThemeManager.Apply(agentSettings.Theme);
         ErrorReporter.SetUser(session.User.Username, session.User.Role.ToString());

@@ -118,11 +118,11 @@ namespace DorvaVia.Client
             {
                 bool connected = _client.IsConnected && _client.ClientId != null && !_client.IsRecovering;
                 bool recovering = _session.IsGuest && MainRelayDialInProgress && _heldElsewhere == null;
-                var status = connected ? ServerState.Hosted : recovering ? ServerState.Connecting : ServerState.Stopped;
+                var status = connected ? ServerState.Hosted : recovering ? ServerState.Connecting : ServerState.Offline;
                 if (_heldElsewhere != "support_here")
                     retriedWhileSupportHeld = false;
                 if (previousStatus != status ||
-                    (status != ServerState.Stopped && DateTime.UtcNow - heartbeatUtc >= TimeSpan.FromSeconds(4)))
+                    (status != ServerState.Offline && DateTime.UtcNow - heartbeatUtc >= TimeSpan.FromSeconds(4)))
                 {
                     if (status == ServerState.Connecting)
                         ServiceConfig.PublishRelayConnecting(_session.User.Username);

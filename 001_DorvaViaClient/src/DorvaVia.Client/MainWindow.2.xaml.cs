@@ -18,7 +18,6 @@ using DorvaVia.Client.Compat;
 using DorvaVia.Client.Dialogs;
 using DorvaVia.Client.Services;
 using DorvaVia.Client.Services.Service;
-using DorvaVia.Client.Services.Update;
 using DorvaVia.Core;
 using DorvaVia.Core.Api;
 using DorvaVia.Core.Protocol;
@@ -154,7 +153,7 @@ namespace DorvaVia.Client
                 var guestName = start.GuestName ?? live.GuestName;
                 var who = supportName + " ← " + guestName;
 
-                var viewer = new ViewerView(observer, who, observeOnly: true, fileControls: false);
+                var viewer = new ViewerView(observer, who, observeOnly: true);
                 viewer.Closed += async (_, _) =>
                 {
                     _observers.Remove(observer);

@@ -12,9 +12,9 @@ public partial class MainWindow
     {
         public RemoteClient Client { get; }
         public bool IsMain => Client.Slot == 0;
-        public RecentFileTransfers RecentFiles { get; } = new();
-        public DispatcherTimer Countdown { get; } = new() { Interval = TimeSpan.FromSeconds(1) };
-        public DispatcherTimer TransferHide { get; } = new() { Interval = TimeSpan.FromSeconds(1) };
+        public RecentFileTransfers RecentFiles { get; }
+        public DispatcherTimer Countdown { get; }
+        public DispatcherTimer TransferHide { get; }
     }
 
     // Görüntüleme penceresi, sekmelerden biri; başlık ile kapat düğmesi sekme çubuğunun parçasıdır.
@@ -76,15 +76,5 @@ public partial class MainWindow
         public void ActivateHost() => _owner.SelectViewerTab(this);
         public void CloseHost() => _owner.CloseViewerTab(this);
         public void ApplyFullscreen(bool on) => _owner.SetViewerFullscreen(on);
-    }
-
-    private enum ServerState
-    {
-        Offline,
-        Connecting,
-        Online,
-        Hosted,
-        ServiceWaiting,
-        ServiceUnconfirmed
     }
 }

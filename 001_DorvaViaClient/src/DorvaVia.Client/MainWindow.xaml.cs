@@ -254,10 +254,10 @@ namespace DorvaVia.Client
             {
                 ShowAlert(Loc.T("Restart_Waiting", name));
                 DateTime started = DateTime.UtcNow, until = started + RestartGiveUpAfter;
-                bool Away() => _leaving || !_serverOnline;
+                bool Away() => _leaving || _serverState != ServerState.Online;
 
                 while (DateTime.UtcNow < until && Away())
-                    await Task.Delay(MaxLogLines);
+                    await Task.Delay(RestartPollEvery);
                 bool wentOffline = false;
                 while (DateTime.UtcNow < until)
                 {
@@ -265,7 +265,7 @@ namespace DorvaVia.Client
                     if (Away()) return;
                     try
                     {
-                        var presence = (await _session.Api.GetGuestsAsync()).FirstOrDefault(g => g.Id == guestId)?.Presence ?? "offline";
+                        var presence = (await _session.Api.GetGuestsAsync()).FirstOrDefault(g => g.Username == guestId)?.Presence ?? "offline";
                         if (presence == "offline") { wentOffline = true; continue; }
                         if (!wentOffline && DateTime.UtcNow - started < RestartShutdownGrace) continue;
                         if (presence == "busy" || _serverState != ServerState.Online || _pendingSlot != null) continue;

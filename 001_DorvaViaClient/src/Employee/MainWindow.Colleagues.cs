@@ -44,7 +44,7 @@ public partial class MainWindow
         {
             var rows = await _session.Api.GetColleaguesAsync();
             if (_leaving) return;
-            ColleagueList.ItemsSource = rows.Select(d => new ColleagueRow(d)).ToList();
+            ColleagueList.ItemsSource = rows.Select(ToColleagueRow).ToList();
             ColleaguesEmptyText.Visibility = rows.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         }
         catch (ApiException ex)

@@ -65,7 +65,7 @@ public class SettingsTests
     {
         var settings = new AppSettings { Transport = TransportKind.Tcp, ServerPort = 7000 };
         settings.SelectTransport(TransportKind.Udp);
-        Assert.Equal((TransportKind.Udp, (int?)null), (settings.Transport, settings.ServerPort));
+        Assert.Equal((TransportKind.Udp, (int?)null), (settings.Transport, settings.SavedPort));
 
         settings.ServerPort = 8443;
         settings.SelectTransport(TransportKind.WebSocket);

@@ -347,7 +347,7 @@ namespace DorvaVia.Client
                 if (client is null || !_slots.TryGetValue(client, out Slot? slot))
                 {
                     // Every desk needs a relay connection of its own, and none is free.
-                    ShowAlert(Loc.T("Request_NoConnection", 6));
+                    ShowAlert(Loc.T("Request_NoConnection", _session.IsGuest ? 3 : 6));
                     return;
                 }
 

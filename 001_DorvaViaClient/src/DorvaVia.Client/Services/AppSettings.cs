@@ -38,8 +38,17 @@ public sealed class AppSettings
     // The server and the relay.
     public string ApiBaseUrl { get; set; } = "https://service.example";
     public string ServerHost { get; set; } = "relay.example";
-    /// <summary>Null: the transport's own port.</summary>
-    public int? ServerPort { get; set; }
+    /// <summary>The relay's port as saved; null: the transport's own.</summary>
+    [JsonPropertyName("ServerPort")]
+    public int? SavedPort { get; set; }
+
+    /// <summary>The port to dial: the saved one, else the transport's own (443 where the relay needs TLS).</summary>
+    [JsonIgnore]
+    public int ServerPort
+    {
+        get => SavedPort ?? (TransportFactory.RequiresTls(ServerHost) && Transport != TransportKind.Udp ? 443 : TransportFactory.DefaultPort(Transport));
+        set => SavedPort = value;
+    }
     public TransportKind Transport { get; set; } = TransportKind.Tcp;
 
     // How this PC's screen is sent and what the program looks like.
@@ -98,7 +107,7 @@ public sealed class AppSettings
         var settings = Load();
         if (config.ApiBaseUrl.Length > 0) settings.ApiBaseUrl = config.ApiBaseUrl;
         if (config.ServerHost.Length > 0) settings.ServerHost = config.ServerHost;
-        settings.ServerPort = config.ServerPort;
+        settings.SavedPort = config.ServerPort;
         settings.Transport = config.Transport;
         return settings;
     }
@@ -155,7 +164,7 @@ public sealed class AppSettings
     /// <summary>Picks the transport; a port that was the old transport's own goes back to the new one's.</summary>
     public void SelectTransport(TransportKind kind)
     {
-        if (ServerPort == TransportFactory.DefaultPort(Transport)) ServerPort = null;
+        if (SavedPort == TransportFactory.DefaultPort(Transport)) SavedPort = null;
         Transport = kind;
     }
 
