@@ -76,6 +76,7 @@ public static class Program
         try
         {
             var path = ProcessInfo.Path ?? throw new InvalidOperationException();
+            CredentialHandover.Write(); // the updated client signs in on its own
             using var child = Process.Start(new ProcessStartInfo(path, ServiceRestartArgument)
             {
                 UseShellExecute = false,
