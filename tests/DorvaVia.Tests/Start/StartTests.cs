@@ -48,3 +48,19 @@ public class StartTests
         Assert.False(File.Exists(path));
     }
 }
+
+public class ServiceStateTests
+{
+    [Fact]
+    public void TheServiceStateIsReadFromScsNumberNotItsWords()
+    {
+        Assert.Equal(DorvaVia.Client.Services.Service.ServiceState.NotInstalled,
+            DorvaVia.Client.Services.Service.ServiceManager.StateOf(1060, "[SC] OpenService FAILED 1060"));
+        Assert.Equal(DorvaVia.Client.Services.Service.ServiceState.Running,
+            DorvaVia.Client.Services.Service.ServiceManager.StateOf(0, "        STATE              : 4  RUNNING"));
+        Assert.Equal(DorvaVia.Client.Services.Service.ServiceState.Stopped,
+            DorvaVia.Client.Services.Service.ServiceManager.StateOf(0, "        STATE              : 1  ANGEHALTEN"));
+        Assert.Equal(DorvaVia.Client.Services.Service.ServiceState.Changing,
+            DorvaVia.Client.Services.Service.ServiceManager.StateOf(0, "        STATE              : 2  START_PENDING"));
+    }
+}

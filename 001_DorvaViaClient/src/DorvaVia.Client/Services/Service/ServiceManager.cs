@@ -24,6 +24,12 @@ namespace DorvaVia.Client.Services.Service
         public static ServiceState Query()
         {
             var (code, output) = Sc("query", "DorvaViaHost");
+            return StateOf(code, output);
+        }
+
+        /// <summary>What sc.exe's answer to a query says of the service.</summary>
+        internal static ServiceState StateOf(int code, string output)
+        {
             if (code == ServiceDoesNotExist) return ServiceState.NotInstalled;
 
             // The output carries "STATE : 4  RUNNING"; the number is the whole point, the
