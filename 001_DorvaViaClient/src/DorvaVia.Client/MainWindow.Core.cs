@@ -378,18 +378,12 @@ public partial class MainWindow
 
     private void RefreshRecent() => RecentList.ItemsSource = _settings.RecentDevices.ToList();
 
-    private void ShowRecentView()
-    {
-        bool tiles = _settings.RecentView == "tiles";
-        (tiles ? RecentViewTiles : RecentViewList).IsChecked = true;
-        RecentList.ItemsPanel = new ItemsPanelTemplate(new FrameworkElementFactory(tiles ? typeof(WrapPanel) : typeof(StackPanel)));
-    }
+    // The list lays itself out as tiles while that choice is checked.
+    private void ShowRecentView() => (_settings.RecentView == "tiles" ? RecentViewTiles : RecentViewList).IsChecked = true;
 
     private void RecentView_Checked(object sender, RoutedEventArgs e)
     {
-        if (_loading || sender is not FrameworkElement { Tag: string mode }) return;
-        OnRecentViewChanged(mode);
-        ShowRecentView();
+        if (!_loading && sender is FrameworkElement { Tag: string mode }) OnRecentViewChanged(mode);
     }
 
     private void RecentConnect_Click(object sender, RoutedEventArgs e)
