@@ -93,7 +93,7 @@ public partial class MainWindow
     /// </summary>
     private async Task TearDownAsync()
     {
-        var windows = Application.Current.Windows.OfType<Window>().Where(w => !ReferenceEquals(w, this)).ToArray();
+        var windows = Application.Current.Windows.OfType<Window>().Where(IsOtherWindow).ToArray();
 
         _saveTimer.Stop();
         _pendingTimer.Stop();
@@ -118,6 +118,8 @@ public partial class MainWindow
         await Task.WhenAll(busy);
         foreach (var client in _connections.All)
             work.Add(Quietly(() => client.DisposeOwned()));
+        work.Add(Quietly(DisposeConnectionsAsync));
+        work.Add(Quietly(SaveSettingsAsync));
         work.Add(Quietly(SignOutServiceAsync));
 
         foreach (var slot in _slots.Values)

@@ -91,6 +91,8 @@ namespace DorvaVia.Client
             client.BrowserReset += () => Dispatcher.InvokeAsync(browser.Reset);
 
             client.Files.DefaultFolder = () => _settings.ReceiveFolder;
+            // A support is asked before a guest's file is taken; the guest's side takes what its support sends.
+            if (_session.CanConnect) client.Files.Prompt = FileOfferWindow.PromptFor(this, () => slot.PeerName ?? client.PeerName);
             client.Files.Changed += info => Dispatcher.InvokeAsync(() => OnFileChanged(slot, info));
             client.FileRequested += hint => Dispatcher.InvokeAsync(() => OnFileRequested(slot, hint));
             client.InputLockChanged += locked => Dispatcher.InvokeAsync(() => OnInputLockChanged(slot, locked));
