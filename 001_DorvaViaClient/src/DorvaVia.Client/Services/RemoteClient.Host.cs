@@ -75,7 +75,7 @@ public sealed partial class RemoteClient
         var area = Area(monitors, _hostMonitor);
         _area = area;
         using var capture = ScreenCaptureFactory.Create(Settings.CaptureMethod, area);
-        var streamer = new ScreenStreamer(connection, capture, Settings, line => StreamLog.Note("stream", line), _sentFrames);
+        var streamer = new ScreenStreamer(connection, capture, Settings, line => Log?.Invoke(line), _sentFrames);
         lock (_hostGate)
         {
             if (ct.IsCancellationRequested) return;
