@@ -159,7 +159,8 @@ public class RemoteClientTests
         var chat = Signal<ChatLine>();
         host.ChatLineAdded += line => chat.TrySetResult(line);
         Assert.True(await viewer.SendChatAsync("سلام"));
-        Assert.Equal(("Support", "سلام", false), ((await Within(chat.Task)).From, chat.Task.Result.Text, chat.Task.Result.Mine));
+        var line = await Within(chat.Task);
+        Assert.Equal(("Support", "سلام", false), (line.From, line.Text, line.Mine));
 
         string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         string source = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".txt");

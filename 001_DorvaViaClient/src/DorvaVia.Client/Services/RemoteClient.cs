@@ -237,12 +237,23 @@ public sealed partial class RemoteClient : IAsyncDisposable
             StopHosting();
             SetScreenState(RemoteScreenState.LocalConnectionLost);
             RecoveryChanged?.Invoke(true);
+            _ = GiveUpRecoveryAsync(_sessionId);
         }
         else if (Role.HasValue)
         {
             EndSessionLocally(leaving ? null : "connection_lost");
         }
         Disconnected?.Invoke();
+    }
+
+    /// <summary>A session the relay no longer holds ends here too, once its time to be resumed has passed.</summary>
+    private async Task GiveUpRecoveryAsync(string? session)
+    {
+        await Task.Delay(_resumeUntil - DateTime.UtcNow is { Ticks: > 0 } left ? left : TimeSpan.Zero);
+        if (!IsRecovering || IsConnected || _sessionId != session) return;
+        IsRecovering = false;
+        RecoveryChanged?.Invoke(false);
+        EndSessionLocally("connection_lost");
     }
 
     private static bool IsLinkFault(Exception ex) =>
