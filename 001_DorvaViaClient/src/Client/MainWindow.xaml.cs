@@ -612,6 +612,7 @@ namespace DorvaVia.Client
                 _serviceTakesOver = false;
                 ShowHostedSessions();
                 HideAlert();
+                StayOnline = true;
                 await ConnectToServerAsync(startup: true);
             }
         }

@@ -320,6 +320,7 @@ namespace DorvaVia.Client
                 UnattendedState.Text = "";
                 AddLog(Loc.T("Log_UnattendedOff"));
                 _settings.Save();           // written at once, not after the usual second
+                AnnounceHostInfo();
                 TellServiceNow();
                 QueueSave();
             }
@@ -348,6 +349,7 @@ namespace DorvaVia.Client
             _settings.UnattendedEnabled = true;
             AddLog(Loc.T("Log_UnattendedOn"));
             _settings.Save();           // at once, not after the usual second
+            AnnounceHostInfo();
 
             var told = TellServiceNow();
             var status = Loc.T("Unattended_Saved", pass);

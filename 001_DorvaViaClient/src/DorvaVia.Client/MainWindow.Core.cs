@@ -113,7 +113,9 @@ public partial class MainWindow
         _pendingTimer.Tick += PendingTimer_Tick;
         _sessionClock.Tick += (_, _) => { foreach (var vm in SessionsPanel.Items.OfType<SessionVm>()) vm.Tick(); };
         _sessionClock.Start();
+        SourceInitialized += (_, _) => DarkTitleBar.Apply(this);
 
+        SetUpConnections();
         LoadSettingsIntoUi();
         ApplySettings();
         ShowRecentView();
@@ -121,7 +123,6 @@ public partial class MainWindow
 
         ShowNavigation();
         InitializePages();
-        SetUpConnections();
         HookPower();
         HookUac();
         ApplyUac();
@@ -141,13 +142,22 @@ public partial class MainWindow
             _sessionClock.Stop();
         };
         StartColleagues();
-        if (_session.IsAdmin) _ = LoadRatingSettingsAsync();
-        // The service's agent announces its own; the window hosts with what a signed-in user can offer.
+        if (_session.IsAdmin)
+        {
+            RatingsSettingsCard.Visibility = Visibility.Visible;
+            _ = LoadRatingSettingsAsync();
+        }
+        AnnounceHostInfo();
+        RefreshRecent();
+        Loaded += OnLoaded;
+    }
+
+    // The service's agent announces its own; the window hosts with what a signed-in user can offer.
+    private void AnnounceHostInfo()
+    {
         if (!ServiceAgent.IsRunning)
             RemoteClient.LocalHostInfo = new HostInfo(ServiceMode: false, CanRestart: _session.IsGuest,
                 UnattendedEnabled: _settings.UnattendedEnabled, CanSwitchLanguage: true);
-        RefreshRecent();
-        Loaded += OnLoaded;
     }
 
     private async void OnLoaded(object sender, RoutedEventArgs e)
@@ -175,15 +185,15 @@ public partial class MainWindow
     {
         bool staff = !_session.IsGuest;
         void Show(UIElement nav, bool allowed) => nav.Visibility = allowed ? Visibility.Visible : Visibility.Collapsed;
-        Show(NavGuests, _session.CanConnect);
+        Show(NavGuests, staff);
         Show(NavAdmins, _session.IsSuperAdmin);
         Show(NavCompanies, _session.IsManager);
-        Show(NavSupportUsers, _session.IsAdmin);
+        Show(NavSupportUsers, _session.IsManager);
         Show(NavReports, staff);
         Show(NavManagement, _session.IsManager);
         Show(NavSessions, staff);
         Show(NavLive, _session.IsAdmin);
-        Show(NavChats, staff);
+        Show(NavChats, true);
         Show(NavReferrals, staff);
         Show(NavOffline, staff);
         Show(NavAudit, _session.IsAdmin);
