@@ -212,4 +212,39 @@ public class RemoteClientTests
         await viewer.DisposeAsync();
         await host.DisposeAsync();
     }
+
+    [Fact]
+    public async Task TheEndedSessionsPeerStaysKnownForItsRating()
+    {
+        await using var relay = new LoopbackRelay();
+        var (host, hostId) = await ConnectAsync(relay, "Guest");
+        var (viewer, viewerId) = await ConnectAsync(relay, "Support");
+        host.ApproveRequest = _ => Task.FromResult(true);
+        Assert.Null(await StartSessionAsync(viewer, host, hostId));
+        bool ended = false;
+        host.SessionEnded += _ => ended = true;
+        await host.EndSessionAsync();
+        Assert.Equal((true, viewerId), (ended, host.PeerId));
+        await viewer.DisposeAsync();
+        await host.DisposeAsync();
+    }
+
+    [Fact]
+    public async Task AHostStillAskingAboutOneRequestRefusesTheNextAsBusy()
+    {
+        await using var relay = new LoopbackRelay();
+        var (host, hostId) = await ConnectAsync(relay, "Guest");
+        var (first, _) = await ConnectAsync(relay, "Support");
+        var (second, _) = await ConnectAsync(relay, "Other");
+        var asked = Signal<bool>();
+        var answer = Signal<bool>();
+        host.ApproveRequest = _ => { asked.TrySetResult(true); return answer.Task; };
+        await first.RequestSessionAsync(hostId, null);
+        await Within(asked.Task);
+        Assert.Equal("target_busy", await StartSessionAsync(second, host, hostId));
+        answer.TrySetResult(false);
+        await first.DisposeAsync();
+        await second.DisposeAsync();
+        await host.DisposeAsync();
+    }
 }

@@ -40,6 +40,9 @@ public static class ElevatedDrop
 
     private sealed class Hook : IDisposable
     {
+        // The hooks on each window, and how many have refused the drop being handed round them.
+        private static readonly Dictionary<HwndSource, int> Hooks = new();
+        private static int _refusals;
         private readonly HwndSource _source;
         private readonly Func<IReadOnlyList<string>, Point, bool> _onDrop;
 
@@ -48,6 +51,7 @@ public static class ElevatedDrop
             _source = source;
             _onDrop = onDrop;
             source.AddHook(WndProc);
+            Hooks[source] = Hooks.TryGetValue(source, out var count) ? count + 1 : 1;
         }
 
         private nint WndProc(nint window, int message, nint wParam, nint lParam, ref bool handled)
@@ -57,6 +61,7 @@ public static class ElevatedDrop
                 return 0;
             }
 
+            bool taken = true;   // a drop that fails is let go, not handed on
             try
             {
                 var count = DragQueryFile(wParam, uint.MaxValue, null, 0);
@@ -70,20 +75,28 @@ public static class ElevatedDrop
 
                 DragQueryPoint(wParam, out var point);
                 ClientToScreen(window, ref point);
-                _onDrop(paths, new Point(point.X, point.Y));
+                taken = _onDrop(paths, new Point(point.X, point.Y));
             }
             finally
             {
-                DragFinish(wParam);
+                // A refused drop is left to the window's next hook; the last of them lets it go.
+                handled = taken || ++_refusals >= Hooks[_source];
+                if (handled)
+                {
+                    _refusals = 0;
+                    DragFinish(wParam);
+                }
             }
 
-            handled = true;
             return 0;
         }
 
         public void Dispose()
         {
             _source.RemoveHook(WndProc);
+            // Drops stay on while another viewer of the window hooks it.
+            if (--Hooks[_source] > 0) return;
+            Hooks.Remove(_source);
             if (!_source.IsDisposed)
             {
                 DragAcceptFiles(_source.Handle, false);

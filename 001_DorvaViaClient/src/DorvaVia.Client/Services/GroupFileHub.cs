@@ -157,7 +157,7 @@ public sealed class GroupFileHub
         {
             var group = client.Group;
             if (group == null || !group.Members.Any(m => Same(m.Id, peerId))) continue;
-            if (Same(group.Group, _me) && !Same(client.PeerId, peerId)) continue;
+            if (Same(group.Group, _me) && (client.Role is null || !Same(client.PeerId, peerId))) continue;
             return (group.Group, client);
         }
 

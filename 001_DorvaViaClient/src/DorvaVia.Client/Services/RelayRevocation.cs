@@ -84,7 +84,7 @@ internal static class RelayRevocation
             if (!CrlSource.TryGetApiPath(source.AbsoluteUri, out string apiPath))
                 return;
 
-            var address = new Uri(new Uri("https://service.example"), apiPath);
+            var address = new Uri(new Uri(AppSettings.Load().ApiBaseUrl), apiPath);
             await DirectRoute.PrepareAsync(address, ct).ConfigureAwait(false);
             using HttpResponseMessage response = await Mirror.GetAsync(address, ct).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)

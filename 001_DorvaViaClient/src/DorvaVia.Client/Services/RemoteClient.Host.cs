@@ -129,6 +129,7 @@ public sealed partial class RemoteClient
     private void EndHosting()
     {
         StopHosting();
+        (_sentFrames, _viewerHidden) = (0, false);   // the next hosted session starts counting and visible anew
         var injector = Interlocked.Exchange(ref _injector, null);
         if (injector is not null) DisposeInjector(injector);
     }

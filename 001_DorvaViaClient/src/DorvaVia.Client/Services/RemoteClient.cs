@@ -252,7 +252,6 @@ public sealed partial class RemoteClient : IAsyncDisposable
         await Task.Delay(_resumeUntil - DateTime.UtcNow is { Ticks: > 0 } left ? left : TimeSpan.Zero);
         if (!IsRecovering || IsConnected || _sessionId != session) return;
         IsRecovering = false;
-        RecoveryChanged?.Invoke(false);
         EndSessionLocally("connection_lost");
     }
 
@@ -377,7 +376,6 @@ public sealed partial class RemoteClient : IAsyncDisposable
             else
             {
                 // The relay let the session go while this side was away.
-                RecoveryChanged?.Invoke(false);
                 EndSessionLocally("connection_lost");
             }
         }
@@ -420,7 +418,7 @@ public sealed partial class RemoteClient : IAsyncDisposable
             var extra = MultiHost && !request.PeerView && HostConnection is { } more ? await more() : null;
             if (extra is null)
             {
-                await Refuse(Role.HasValue ? "target_busy" : "request_pending");
+                await Refuse("target_busy");
                 return;
             }
             answering = extra;
@@ -554,7 +552,6 @@ public sealed partial class RemoteClient : IAsyncDisposable
         _sessionId = null;
         ResetChannels();
         SessionEnded?.Invoke(reason);
-        PeerId = PeerName = null;
     }
 
     private void OnSessionRecovery(SessionRecovery recovery)
