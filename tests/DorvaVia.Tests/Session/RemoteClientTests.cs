@@ -186,6 +186,7 @@ public class RemoteClientTests
         await viewer.EndSessionAsync();
         Assert.Equal(SessionEndReasons.Ended, await Within(hostEnded.Task));
         Assert.Null(viewer.Role);
+        Assert.Equal(hostId, viewer.PeerId);   // still known to ask for the ended session's rating
         Assert.Null(host.Role);
         await viewer.DisposeAsync();
         await host.DisposeAsync();
@@ -209,22 +210,6 @@ public class RemoteClientTests
         Assert.False(asked);
         Assert.Null(await StartSessionAsync(viewer, host, hostId, "12345678"));
         Assert.Equal(("12345678", false), (typed, asked));
-        await viewer.DisposeAsync();
-        await host.DisposeAsync();
-    }
-
-    [Fact]
-    public async Task TheEndedSessionsPeerStaysKnownForItsRating()
-    {
-        await using var relay = new LoopbackRelay();
-        var (host, hostId) = await ConnectAsync(relay, "Guest");
-        var (viewer, viewerId) = await ConnectAsync(relay, "Support");
-        host.ApproveRequest = _ => Task.FromResult(true);
-        Assert.Null(await StartSessionAsync(viewer, host, hostId));
-        bool ended = false;
-        host.SessionEnded += _ => ended = true;
-        await host.EndSessionAsync();
-        Assert.Equal((true, viewerId), (ended, host.PeerId));
         await viewer.DisposeAsync();
         await host.DisposeAsync();
     }

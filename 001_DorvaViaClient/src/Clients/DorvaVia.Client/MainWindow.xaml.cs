@@ -327,7 +327,7 @@ namespace DorvaVia.Client
             // a support pass. Typing a handle and watching it be free-typed all over again is worse than
             // one local answer; the relay still says no to anything this check cannot see.
             string wanted = IdText.Normalize(target);
-            if (Sessions.Any(s => s.Client.Role.HasValue && string.Equals(s.Client.PeerId, wanted, StringComparison.OrdinalIgnoreCase)))
+            if (Sessions.Any(s => string.Equals(s.Client.PeerId, wanted, StringComparison.OrdinalIgnoreCase)))
             {
                 ShowAlert(Loc.T("Request_AlreadyConnected", Format.Id(target)));
                 return;
