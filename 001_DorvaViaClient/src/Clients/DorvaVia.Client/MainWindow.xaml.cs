@@ -45,7 +45,7 @@ namespace DorvaVia.Client
         }
         // The desks under way, each one lit up about a session with its own people, or told to do so.
         // `Peer` marks the ones that sit on `_slots` for the pass they wait out, not for work of their own.
-        private IEnumerable<Slot> Sessions => _slots.Values.Where(s => !s.Peer && s.Client.Role.HasValue);
+        private IEnumerable<Slot> Sessions => _slots.Values.Where(s => !s.Peer && s.BusyClient);
 
         #region --- One desk ---
 
