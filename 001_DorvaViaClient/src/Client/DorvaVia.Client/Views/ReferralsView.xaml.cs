@@ -407,7 +407,9 @@ public partial class ReferralsView : UserControl, IPage
         }
         catch (ApiException ex)
         {
+            await RefreshAsync();
             Fail(ex);
+            return;
         }
         await RefreshAsync();
     }
