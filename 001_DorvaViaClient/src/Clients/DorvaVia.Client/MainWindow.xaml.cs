@@ -357,11 +357,13 @@ namespace DorvaVia.Client
                 string password = accessPassword ?? AccessPasswordBox.Password;
                 _pendingSend = () => client.RequestSessionAsync(target, password);
                 try { await _pendingSend(); }
-                catch
+                catch (Exception e)
                 {
                     if (ReferenceEquals(_pendingSlot, slot)) ClearPending();
                     await _connections.ReleaseAsync(client);
-                    throw;
+                    if (e is not (IOException or ObjectDisposedException or SocketException or WebSocketException)) throw;
+                    ShowAlert(Loc.T("Hint_NeedServer"));
+                    return;
                 }
                 AddLog(Loc.T("Log_Requested", Format.Id(target)));
             }
