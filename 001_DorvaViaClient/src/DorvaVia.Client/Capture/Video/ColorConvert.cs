@@ -6,7 +6,7 @@ namespace DorvaVia.Client.Capture.Video
     public static class ColorConvert
     {
         // BT.601 studio range, coefficients scaled by 256.
-        public static int Nv12Size(int width, int height) { return width * height * 3 / 2; }
+        public static int Nv12Size(int width, int height) { return width * height + width * ((height + 1) / 2); }
 
         public static unsafe void BgraToNv12(byte[] bgra, int stride, int width, int height, byte[] nv12)
         {
@@ -26,9 +26,9 @@ namespace DorvaVia.Client.Capture.Video
                     while (y < yEnd)
                     {
                         byte* line0 = (byte*)((long)src + (long)y * stride);
-                        byte* line1 = line0 + stride;
+                        byte* line1 = y + 1 < height ? line0 + stride : line0;
                         byte* luma0 = (byte*)((long)dst + (long)y * width);
-                        byte* luma1 = luma0 + width;
+                        byte* luma1 = y + 1 < height ? luma0 + width : luma0;
                         byte* chroma = (byte*)((long)dst + (long)width * height + (long)(y >> 1) * width);
                         for (int x = 0; x < width; x += 2)
                         {
