@@ -215,6 +215,42 @@ public class RemoteClientTests
     }
 
     [Fact]
+    public async Task ASessionResumedAndDroppedAgainIsHeldUntilItsNewDeadline()
+    {
+        int port = LoopbackHttp.FreePort();
+        await using var relay = new TcpConnectionListener(IPAddress.Loopback, port);
+        var viewer = new RemoteClient();
+        var started = Signal<bool>();
+        using var recovery = new SemaphoreSlim(0);
+        string? ended = "none";
+        viewer.SessionStarted += _ => started.TrySetResult(true);
+        viewer.SessionEnded += reason => ended = reason;
+        viewer.RecoveryChanged += _ => recovery.Release();
+        async Task<IConnection> LinkAsync(Welcome welcome)
+        {
+            var accepting = relay.AcceptAsync().AsTask();
+            await viewer.ConnectAsync(TransportKind.Tcp, "127.0.0.1", port, "Support", null);
+            var link = await Within(accepting);
+            await link.ReceiveAsync();
+            await link.SendAsync(Message.FromJson(MessageType.Welcome, welcome));
+            return link;
+        }
+
+        var first = await LinkAsync(new Welcome("101", "resume", ResumeSeconds: 2));
+        await first.SendAsync(Message.FromJson(MessageType.SessionStarted, new SessionStarted("102", "Guest", SessionRole.Viewer, SessionId: "s")));
+        await Within(started.Task);
+        await first.DisposeAsync();
+        Assert.True(await recovery.WaitAsync(Patience));
+        var second = await LinkAsync(new Welcome("101", "resume", ResumeSeconds: 10, Resumed: true));
+        Assert.True(await recovery.WaitAsync(Patience));
+        await second.DisposeAsync();
+        Assert.True(await recovery.WaitAsync(Patience));
+        await Task.Delay(TimeSpan.FromSeconds(2.5));   // past the first link's deadline
+        Assert.Equal(("none", SessionRole.Viewer, true), (ended, viewer.Role, viewer.IsRecovering));
+        await viewer.DisposeAsync();
+    }
+
+    [Fact]
     public async Task AHostStillAskingAboutOneRequestRefusesTheNextAsBusy()
     {
         await using var relay = new LoopbackRelay();

@@ -249,7 +249,7 @@ public sealed partial class RemoteClient : IAsyncDisposable
     /// <summary>A session the relay no longer holds ends here too, once its time to be resumed has passed.</summary>
     private async Task GiveUpRecoveryAsync(string? session)
     {
-        await Task.Delay(_resumeUntil - DateTime.UtcNow is { Ticks: > 0 } left ? left : TimeSpan.Zero);
+        while (_resumeUntil - DateTime.UtcNow is { Ticks: > 0 } left) await Task.Delay(left);
         if (!IsRecovering || IsConnected || _sessionId != session) return;
         IsRecovering = false;
         EndSessionLocally("connection_lost");
