@@ -78,9 +78,19 @@ namespace DorvaVia.Client.Services.Service
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(HostMarkerPath)!);
                 if (!File.Exists(HostMarkerPath) || File.ReadAllText(HostMarkerPath).Trim() != content)
-                    File.WriteAllText(HostMarkerPath, content);
+                    WriteAfresh(HostMarkerPath, content);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
+        }
+
+        /// <summary>Writes a file of the host-writable folder as a new one, so a link left at its name is
+        /// replaced rather than written through.</summary>
+        private static void WriteAfresh(string path, string text)
+        {
+            File.Delete(path);
+            using var file = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+            using var writer = new StreamWriter(file, new UTF8Encoding(false));
+            writer.Write(text);
         }
 
         /// <summary>Whether the marker records this machine as hosted for support rather than for the device owner.</summary>
@@ -297,7 +307,7 @@ namespace DorvaVia.Client.Services.Service
                 if (folder.Exists && (folder.Attributes & FileAttributes.ReparsePoint) != 0) return;
                 if (string.IsNullOrWhiteSpace(id) || string.IsNullOrWhiteSpace(code)) { File.Delete(RelayHoldPath); return; }
                 folder.Create();
-                File.WriteAllText(RelayHoldPath, id + "\n" + code);
+                WriteAfresh(RelayHoldPath, id + "\n" + code);
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
@@ -345,7 +355,7 @@ namespace DorvaVia.Client.Services.Service
                     return;
                 }
                 Directory.CreateDirectory(Path.GetDirectoryName(SessionsPath)!);
-                File.WriteAllLines(SessionsPath, names);
+                WriteAfresh(SessionsPath, string.Concat(names.Select(name => name + Environment.NewLine)));
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
         }
