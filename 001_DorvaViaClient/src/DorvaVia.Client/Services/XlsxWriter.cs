@@ -148,7 +148,8 @@ namespace DorvaVia.Client.Services
             for (var c = 0; c < cells.Length; c++)
             {
                 var value = cells[c];
-                if (value is null || value is double d && (double.IsNaN(d) || double.IsInfinity(d))) continue;
+                if (value is null || value is double d && (double.IsNaN(d) || double.IsInfinity(d))
+                    || value is float f && (float.IsNaN(f) || float.IsInfinity(f))) continue;
                 xml.WriteStartElement("c", Main);
                 xml.WriteAttributeString("r", Column(c) + row.ToString(CultureInfo.InvariantCulture));
                 switch (value)
