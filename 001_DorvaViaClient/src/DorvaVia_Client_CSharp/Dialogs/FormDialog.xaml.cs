@@ -73,6 +73,19 @@ public partial class FormDialog : Window
             {
                 var suggestion = field.FillFrom!(source.SelectedValue?.ToString() ?? "");
                 if (suggestion == null) return;
+                if (_dates.TryGetValue(field.Key, out var date))
+                {
+                    var current = DateValue(date);
+                    if (current.Length == 0 || current == filled)
+                    {
+                        var p = DorvaVia.Core.Api.IdText.Normalize(suggestion).Split(new[] { '/', '-', '.' }, StringSplitOptions.RemoveEmptyEntries);
+                        date.y.Text = p.Length > 0 ? p[0] : "";
+                        date.m.Text = p.Length > 1 ? p[1] : "";
+                        date.d.Text = p.Length > 2 ? p[2] : "";
+                        filled = DateValue(date);
+                    }
+                    return;
+                }
                 if (target.Text.Trim().Length == 0 || target.Text == filled)
                     target.Text = filled = suggestion;
             };
