@@ -66,6 +66,34 @@ public class TransportTests
     }
 
     [Fact]
+    public async Task UdpKeepsAMessageWhoseChunksStillArriveAfterTwoSeconds()
+    {
+        int port = LoopbackHttp.FreePort();
+        await using var listener = new UdpConnectionListener(IPAddress.Loopback, port, TimeSpan.FromSeconds(30));
+        using var raw = new UdpClient();
+        raw.Connect(IPAddress.Loopback, port);
+        byte[] data = Enumerable.Range(0, 3000).Select(i => (byte)i).ToArray();
+        byte[] bytes = new FileChunk(1, 0, data).ToMessage().ToBytes();
+        int count = (bytes.Length + 1199) / 1200;
+        for (int index = 0; index < count; index++)
+        {
+            if (index > 0) await Task.Delay(TimeSpan.FromSeconds(1.2));
+            byte[] chunk = bytes.Skip(index * 1200).Take(1200).ToArray();
+            byte[] datagram = new byte[8 + chunk.Length];
+            BitConverter.GetBytes(7u).CopyTo(datagram, 0);
+            BitConverter.GetBytes((ushort)index).CopyTo(datagram, 4);
+            BitConverter.GetBytes((ushort)count).CopyTo(datagram, 6);
+            chunk.CopyTo(datagram, 8);
+            await raw.SendAsync(datagram, datagram.Length);
+        }
+        using var timeout = new CancellationTokenSource(Patience);
+        await using var server = await listener.AcceptAsync(timeout.Token);
+        var received = await server.ReceiveAsync(timeout.Token);
+
+        Assert.Equal(data, FileChunk.Parse(received!.Value.Payload).Data.ToArray());
+    }
+
+    [Fact]
     public async Task RawTransportsRefuseAnyHostButLoopback()
     {
         Assert.True(TransportFactory.RequiresTls("relay.example"));

@@ -22,6 +22,7 @@ internal sealed class UdpReassembler
         public int Received;
         public int Bytes;
         public readonly long Created = Stopwatch.GetTimestamp();
+        public long LastSeen = Stopwatch.GetTimestamp();
     }
     private const int MaxPartials = 16, MaxBufferedBytes = 78_642_000;
     private readonly Dictionary<uint, Partial> _partials = new();
@@ -42,7 +43,7 @@ internal sealed class UdpReassembler
         {
             long cutoff = now - Stopwatch.Frequency * 2;
             _nextSweep = now + Stopwatch.Frequency / 2;
-            foreach (uint expired in _partials.Where(p => p.Value.Created < cutoff)
+            foreach (uint expired in _partials.Where(p => p.Value.LastSeen < cutoff)
                 .Select(p => p.Key).ToArray()) Remove(expired);
         }
         if (count == 1)
@@ -61,6 +62,7 @@ internal sealed class UdpReassembler
         if (partial.Parts.Length != count || partial.Parts[index] is not null) return false;
         while (_bytes + chunk.Length > MaxBufferedBytes) RemoveOldestExcept(id);
         partial.Parts[index] = chunk.ToArray();
+        partial.LastSeen = now;
         partial.Bytes += chunk.Length;
         _bytes += chunk.Length;
         if (++partial.Received < count) return false;
