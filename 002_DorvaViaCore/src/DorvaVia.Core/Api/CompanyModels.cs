@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace DorvaVia.Core.Api
 {
-    // --- AJOUT ENTREPRISES : Modèles pour la communication ---
+    // --- ENTREPRISES : Modèles pour la communication ---
 
     public sealed record CompanyDto(
        int Id,

@@ -16,7 +16,7 @@ public sealed record EndSessionRequest(
     string Reason,
     int PausedSeconds = 0);
 
-/// <summary>Corrección de reloj y estado de pausa (CU-06b / CU-07b).</summary>
+/// <summary>Corrección de reloj y estado de pausa.</summary>
 public sealed record SessionClockRequest(
     int PausedSeconds,
     bool Paused,
