@@ -3,8 +3,8 @@ using System.Collections.Generic;
 
 namespace DorvaVia.Core.Api;
 
-/// <summary>A management-report request — the traffic-page panel's filters (design
-/// NTFY-4 §3.5). Every dimension is optional; <c>From</c>/<c>To</c> are local-calendar-
+/// <summary>A management-report request — the traffic-page panel's filters.
+/// Every dimension is optional; <c>From</c>/<c>To</c> are local-calendar-
 /// day bounds like the session report's window.</summary>
 public sealed record ManagementReportRequest
 {
@@ -16,8 +16,8 @@ public sealed record ManagementReportRequest
     public int? RatingMin { get; init; }
 }
 
-/// <summary>Per-calendar-day session activity (design NTFY-4 §2.5, v25 TRAFFIC
-/// TREND) — LOCAL days (server-side, plan-review correction #7), dense over
+/// <summary>Per-calendar-day session activity (TRAFFIC
+/// TREND) — LOCAL days (server-side), dense over
 /// every day in [from, to] inclusive like <c>HourBucket</c>.</summary>
 public sealed record DayBucket
 {
@@ -26,7 +26,7 @@ public sealed record DayBucket
     public required double Minutes { get; init; }
 }
 
-/// <summary>Per-support aggregates (NTFY-4 §3.5.2).</summary>
+/// <summary>Per-support aggregates.</summary>
 public sealed record ManagementSupportRow
 {
     public required int SupportId { get; init; }
@@ -42,47 +42,47 @@ public sealed record ManagementSupportRow
     /// <summary>Rated sessions' own Rated stamps; null when none of them is
     /// attributed (the server falls back to valuation <c>updated_at</c>).</summary>
     public required DateTime? RatedLast { get; init; }
-    /// <summary>v25: the person's own company ("WORK WITH").</summary>
+    /// <summary>The person's own company ("WORK WITH").</summary>
     public string? Company { get; init; }
 }
 
-/// <summary>Per-guest-device aggregates (NTFY-4 §3.5.3).</summary>
+/// <summary>Per-guest-device aggregates.</summary>
 public sealed record GuestUsageRow
 {
-    /// <summary><c>support_clients.id</c> (v22, design HWI-1) — null for a pre-v22
-    /// server (fresh v22+ servers resolve every session's client, v22.1 FB-22-1).
+    /// <summary><c>support_clients.id</c> — null for an older
+    /// server (fresh servers resolve every session's client).
     /// The hover popover's strict key (<c>TrafficPageViewModel.PopoverArgsFor</c>)
     /// and hover fallback candidate (<c>PopoverEquals</c>).</summary>
     public int? ClientId { get; init; }
-    /// <summary><c>git_clients.id</c> (v30, design CLIENT-INVENTORY) — the
+    /// <summary><c>git_clients.id</c> — the
     /// git-linked identity tier. null until migrated away from the
-    /// <c>g:</c>-prefixed <c>GuestDeviceId</c>; grouping key (v30) and popover
-    /// Git-detail lookup key before the v33 <c>ClientId</c> fallback existed.</summary>
+    /// <c>g:</c>-prefixed <c>GuestDeviceId</c>; grouping key and popover
+    /// Git-detail lookup key before the <c>ClientId</c> fallback existed.</summary>
     public int? GitClientId { get; init; }
     public required string GuestDeviceId { get; init; }
     public required string GuestDisplay { get; init; }
-    /// <summary>v22: which <c>support_clients</c> ROW values matched — see
-    /// <c>GuestUsageRow.ClientMatchKind</c>. Default <c>"device_name"</c> so a
-    /// pre-v22 server's row (no field) deserializes unchanged for its strict,
-    /// never-ghost consumers (HC-9/HC-10) — the PDF older targets and the
-    /// traffic page's fresh-only ghost-marking gate. Never the causal ROW KEY
-    /// (FB2-1); every in-tree list-row build site writes the field explicitly.</summary>
+    /// <summary>Which <c>support_clients</c> ROW values matched — see
+    /// <c>GuestUsageRow.ClientMatchKind</c>. Default <c>"device_name"</c> so an
+    /// older server's row (no field) deserializes unchanged for its strict,
+    /// never-ghost consumers — the PDF older targets and the
+    /// traffic page's fresh-only ghost-marking gate. Never the causal ROW KEY;
+    /// every in-tree list-row build site writes the field explicitly.</summary>
     public string ClientMatchKind { get; init; } = "device_name";
     public required int SessionCount { get; init; }
     public required double TotalMinutes { get; init; }
     /// <summary>DISTINCT calendar days (LOCAL, server-side) with ≥1 ended session
-    /// attributed to this ROW — v33 (V1 design §2.5): IP tier merges spans across
+    /// attributed to this ROW: IP tier merges spans across
     /// <c>support_clients</c> regardless of device name, so this dedups days
     /// ACROSS those rows (each merged row has its own days).
-    /// v34: a <c>git</c>-tier ROW's <c>ClientId</c> is null (never a cross-key —
+    /// A <c>git</c>-tier ROW's <c>ClientId</c> is null (never a cross-key —
     /// its <c>support_clients</c> rows can span multiple devices); its
     /// <c>GitClientId</c> must resolve to exactly one <c>git_clients</c> row
-    /// (read-path assert, VAL-1).</summary>
+    /// (read-path assert).</summary>
     public required int DaysUsed { get; init; }
     /// <summary>Total ended session minutes ∩ local hours [08,17) — overlap-pro-
-    /// rated, DST-corrected per design WH-1 §2. v33: also spans merged in from
+    /// rated, DST-corrected. Also spans merged in from
     /// every other <c>support_clients</c> ROW resolving to the same ego.v13
-    /// anchor (verdict §4.3); 0 when the merge pool is empty (RJ-2
+    /// anchor; 0 when the merge pool is empty (the
     /// archived-only-history quirk).</summary>
     public required double BusinessHoursMinutes { get; init; }
     /// <summary>Local calendar days with ≥1 business-hours session — 0 when every
@@ -97,39 +97,38 @@ public sealed record GuestUsageRow
     public required double ComputableMinutes { get; init; }
     public required double UncomputableMinutes { get; init; }
     /// <summary>Distinct supporters who supported this ROW (display mode + → Support,
-    /// v33: across every <c>support_clients</c> ROW this ROW merges — verdict D1/
-    /// D5 regression fix §4.3 item 5).</summary>
+    /// across every <c>support_clients</c> ROW this ROW merges).</summary>
     public required List<ManagementSupportRow> Supports { get; init; }
     public required DateTime LastUsed { get; init; }
-    /// <summary>v33 (V1 design §2.5, verdict §2.4): this infrastructure ROW's
+    /// <summary>This infrastructure ROW's
     /// device name(s) — server-built, sorted <c>first_seen</c> ASC, capped at
     /// 5 distinct values + an <c>OtherNames</c> count of the rest — non-empty
-    /// ONLY on an <c>ip</c>- or <c>git</c>-tier ROW that merged ≥2 names; an
-    /// ODAT-237 <c>client_labels</c> name layers on top verbatim (never
-    /// papered over, verdict §1.7).</summary>
+    /// ONLY on an <c>ip</c>- or <c>git</c>-tier ROW that merged ≥2 names; a
+    /// <c>client_labels</c> name layers on top verbatim (never
+    /// papered over).</summary>
     public List<string> DeviceNames { get; init; } = new();
     public int OtherNames { get; init; }
-    /// <summary>v33 (V1 design §2.6, verdict D1): the full list of device
+    /// <summary>The full list of device
     /// names (<c>ClientMatchKind</c> = <c>"device_name"</c>), a single
     /// <c>hardware</c>-tier ROW's merged serials (<c>"hardware"</c>), or this
     /// <c>git</c>-tier ROW's merged <c>origin_urls</c> (<c>"git"</c>) — for the
     /// traffic page's device/serial/remote hover popover, uncapped (the row
     /// shows only the 5-name subset above). Additive-default empty.</summary>
     public List<string> AllNames { get; init; } = new();
-    /// <summary>v33 (V1 design §2.6): this ROW's unique name-or-value count
+    /// <summary>This ROW's unique name-or-value count
     /// (<c>AllNames.Count</c> — device_name/git-remote count; hardware-serial
     /// count; 1 for a singleton ROW).</summary>
     public int SerialCount { get; init; }
 }
 
-/// <summary>Per-reason ended-session counts (NTFY-4 §3.5.4).</summary>
+/// <summary>Per-reason ended-session counts.</summary>
 public sealed record EndReasonCount
 {
     public required string Reason { get; init; }  // 'client' | 'owner'
     public required int Count { get; init; }
 }
 
-/// <summary>Per-company ended-session counts (design NTFY-4 §3.5.5/§11.2 — the v25
+/// <summary>Per-company ended-session counts (the
 /// COMPANY dimension). Ungrouped only: per-guest device stats don't split by a
 /// guest's single company.</summary>
 public sealed record ManagementCompanyRow
@@ -140,10 +139,10 @@ public sealed record ManagementCompanyRow
     public required double TotalMinutes { get; init; }
 }
 
-/// <summary>Per-hour-of-day session activity (NTFY-7 §2.4.3, v26 BUSIEST HOURS) —
+/// <summary>Per-hour-of-day session activity (BUSIEST HOURS) —
 /// LOCAL hour (server-side, support-owner offset), ALL 24 hours of [from, to]
 /// present even at count=0. NOTE: <c>Hours</c> serializes as a JSON ARRAY ([0..23]
-/// positionally, v19-chart precedent), NOT an object keyed "0".."23" as the design
+/// positionally), NOT an object keyed "0".."23" as the design
 /// doc text suggested.</summary>
 public sealed record HourBucket
 {
@@ -151,11 +150,11 @@ public sealed record HourBucket
     public required int Count { get; init; }
 }
 
-/// <summary>Per-weekday session activity (NTFY-7 §2.4.3, v26 WEEKLY PATTERN) —
+/// <summary>Per-weekday session activity (WEEKLY PATTERN) —
 /// LOCAL <c>DayOfWeek</c> (Sunday=0..Saturday=6, matching C#'s own enum), ALL 7
 /// days of [from, to]'s actual days present even at count=0: a true 0 never
 /// arrives as a missing key. NOTE: like <c>ManagementReport.Hours</c>, a designed
-/// object shape is transported as a JSON ARRAY (v19-chart precedent).</summary>
+/// object shape is transported as a JSON ARRAY.</summary>
 public sealed record WeekdayBucket
 {
     public required int DayOfWeek { get; init; }
@@ -163,10 +162,9 @@ public sealed record WeekdayBucket
 }
 
 /// <summary>Per-outcome-category resolved/referred/total counts + its OWN chip
-/// (NTFY-7 §2.4 — the v26 OUTCOME CATEGORIES breakdown + hourly chart
+/// (the OUTCOME CATEGORIES breakdown + hourly chart
 /// categories-mode). Only in-window USED categories are present; the server/SQL
-/// already computed them, so the client renders directly (no client re-derivation
-/// — v21.8 + v25 precedent).</summary>
+/// already computed them, so the client renders directly (no client re-derivation).</summary>
 public sealed record OutcomeCategoryCount
 {
     public required int Id { get; init; }
@@ -177,25 +175,25 @@ public sealed record OutcomeCategoryCount
     public required int Resolved { get; init; }
     public required int Referred { get; init; }
     /// <summary>Explicit ENDED sessions tagged with THIS category — resolved +
-    /// referred + incomplete (v28.6, ODAT-177), NOT resolved + referred.</summary>
+    /// referred + incomplete, NOT resolved + referred.</summary>
     public required int Total { get; init; }
-    /// <summary>v27 DELETED bucket (NTFY-7 §2.4.1): true ONLY on the synthetic
-    /// bucket for a deleted category id. Additive-default false (pre-v27 JSON
+    /// <summary>DELETED bucket: true ONLY on the synthetic
+    /// bucket for a deleted category id. Additive-default false (older JSON
     /// rows shape-unchanged but a real 0 never arrives as a missing key).</summary>
     public bool IsDeletedFallback { get; init; }
     /// <summary>Explicit ENDED sessions in this category with &lt;5 min of
     /// SESSION TIMER — the SHORT informational colouring: OVERLAPS Resolved/
     /// Referred/Total (which break down by OUTCOME, not minutes), so never
-    /// rendered as a 4th outcome tile or reconciled against them (ODAT-146
-    /// #29/#30). Mirrors TrafficInsights.ShortSessions' &lt;5-min threshold.
+    /// rendered as a 4th outcome tile or reconciled against them.
+    /// Mirrors TrafficInsights.ShortSessions' &lt;5-min threshold.
     /// Additive-default 0.</summary>
     public int Short { get; init; }
-    /// <summary>INCOMPLETE count (v28.6, ODAT-177 §3.4 MANAGEMENT panel) —
+    /// <summary>INCOMPLETE count (MANAGEMENT panel) —
     /// explicit ENDED, empty-string outcome whiteboard id, per LEFT JOIN
     /// category.id bucket: a user explicitly ended the session without
     /// tagging an outcome (V2's nudge is dismissed/expired/force-ended on a
     /// tagged category — this is the UNTAGGED case). Category order/chips
     /// (what this endpoint already groups by) are unchanged by this field.
-    /// Additive-default 0 so a pre-v28.6 row deserializes unchanged.</summary>
+    /// Additive-default 0 so an older row deserializes unchanged.</summary>
     public int Incomplete { get; init; }
 }
