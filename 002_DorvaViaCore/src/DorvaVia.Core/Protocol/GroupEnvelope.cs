@@ -15,20 +15,20 @@ public static class GroupEnvelope
 
     public static Message Wrap(string group, string peer, Message inner)
     {
-        byte[] g = System.Text.Encoding.UTF8.GetBytes(group);
-        byte[] p = System.Text.Encoding.UTF8.GetBytes(peer);
-        if (g.Length > 255 || p.Length > 255) throw new ArgumentException("ID too long for a group envelope.");
+        byte[] groupBytes = System.Text.Encoding.UTF8.GetBytes(group);
+        byte[] peerBytes = System.Text.Encoding.UTF8.GetBytes(peer);
+        if (groupBytes.Length > 255 || peerBytes.Length > 255) throw new ArgumentException("ID too long for a group envelope.");
 
-        byte[] body = new byte[3 + g.Length + p.Length + inner.Payload.Length];
-        int o = 0;
-        body[o++] = (byte)g.Length;
-        g.CopyTo(body, o);
-        o += g.Length;
-        body[o++] = (byte)p.Length;
-        p.CopyTo(body, o);
-        o += p.Length;
-        body[o++] = (byte)inner.Type;
-        inner.Payload.CopyTo(body.AsMemory(o));
+        byte[] body = new byte[3 + groupBytes.Length + peerBytes.Length + inner.Payload.Length];
+        int offset = 0;
+        body[offset++] = (byte)groupBytes.Length;
+        groupBytes.CopyTo(body, offset);
+        offset += groupBytes.Length;
+        body[offset++] = (byte)peerBytes.Length;
+        peerBytes.CopyTo(body, offset);
+        offset += peerBytes.Length;
+        body[offset++] = (byte)inner.Type;
+        inner.Payload.CopyTo(body.AsMemory(offset));
         return new Message(MessageType.GroupFile, body);
     }
 
@@ -36,18 +36,18 @@ public static class GroupEnvelope
     public static bool TryRead(ReadOnlyMemory<byte> payload, out string group, out string peer, out Message inner)
     {
         group = peer = ""; inner = default;
-        ReadOnlySpan<byte> b = payload.Span;
-        int o = 0;
-        if (b.Length < 3) return false;
-        int gl = b[o++];
-        if (b.Length < o + gl + 2) return false;
-        group = System.Text.Encoding.UTF8.GetString(b.Slice(o, gl).ToArray()); o += gl;
-        int pl = b[o++];
-        if (b.Length < o + pl + 1) return false;
-        peer = System.Text.Encoding.UTF8.GetString(b.Slice(o, pl).ToArray()); o += pl;
-        var kind = (MessageType)b[o++];
+        ReadOnlySpan<byte> span = payload.Span;
+        int offset = 0;
+        if (span.Length < 3) return false;
+        int groupLength = span[offset++];
+        if (span.Length < offset + groupLength + 2) return false;
+        group = System.Text.Encoding.UTF8.GetString(span.Slice(offset, groupLength).ToArray()); offset += groupLength;
+        int peerLength = span[offset++];
+        if (span.Length < offset + peerLength + 1) return false;
+        peer = System.Text.Encoding.UTF8.GetString(span.Slice(offset, peerLength).ToArray()); offset += peerLength;
+        var kind = (MessageType)span[offset++];
         if (group.Length == 0 || peer.Length == 0 || Carries(kind)) return false;
-        inner = new Message(kind, payload[o..]);
+        inner = new Message(kind, payload[offset..]);
         return true;
     }
 }
