@@ -44,4 +44,4 @@ public sealed record RatingReport(
     int Eligible,
     List<int> Distribution,
     List<SupportRatingRow> Supports,
-    int MinRatingsForAverage = 5);
+    int MinRatingsForAverage = RatingLimits.MinRatingsForAverage);

@@ -30,7 +30,7 @@ public sealed class UdpConnection : IConnection, IAsyncDisposable
 
     public TransportKind Kind => TransportKind.Udp;
     public string RemoteEndPoint { get; }
-    internal TimeSpan IdleTime => TimeSpan.FromTicks((long)((Stopwatch.GetTimestamp() - Interlocked.Read(ref _lastSeen)) * (10_000_000d / Stopwatch.Frequency)));
+    internal TimeSpan IdleTime => TimeSpan.FromTicks((long)((Stopwatch.GetTimestamp() - Interlocked.Read(ref _lastSeen)) * ((double)TimeSpan.TicksPerSecond / Stopwatch.Frequency)));
 
     internal void OnDatagram(ReadOnlySpan<byte> datagram)
     {
