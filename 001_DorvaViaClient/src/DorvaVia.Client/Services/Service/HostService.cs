@@ -8,7 +8,7 @@ using System.Threading;
 namespace DorvaVia.Client.Services.Service;
 
 /// <summary>
-/// The Guest Host service (SCOPES §6, Service unattended mode, v1.2): a Windows service whose entire
+/// The Guest Host service: a Windows service whose entire
 /// job is to launch DorvaVia in the console session, in guest mode, with the credentials given at
 /// installation, so the machine receives unattended connections before anybody signs in - and keep
 /// it running if the program is closed or crashes

@@ -10,8 +10,7 @@ namespace DorvaVia.Client.Services.Service;
 
 /// <summary>
 /// The copy of the program that the Guest Host service starts in the console session: not the
-/// interface, but the same code running where a screen can be seen (SCOPES §6, Service unattended
-/// mode, v1.2)
+/// interface, but the same code running where a screen can be seen
 ///
 /// It exists because a Windows service runs in session 0, with nothing on a screen. So the service
 /// starts a copy of the program in the console session, which can see the screen, and this is the
