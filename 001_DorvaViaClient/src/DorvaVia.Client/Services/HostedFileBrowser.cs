@@ -28,46 +28,46 @@ internal sealed class HostedFileBrowser(RemoteClient client, Func<string> config
         _parents.Clear();
     }
 
-    public async void Receive(FileBrowserMessage m)
+    public async void Receive(FileBrowserMessage message)
     {
-        if (client.Role != SessionRole.Host || client.BrowserSession != m.Session) return;
+        if (client.Role != SessionRole.Host || client.BrowserSession != message.Session) return;
         var revision = _revision;
         try
         {
-            if (m.Kind == "open")
+            if (message.Kind == "open")
             {
                 Reset();
-                _window = m.Window;
+                _window = message.Window;
                 revision = _revision;
                 var shared = configured();
                 var opened = await Task.Run(() => string.IsNullOrWhiteSpace(shared)
                     ? BrowserFolder.Select(FileTransferService.ReceiveFolder, create: true)
                     : BrowserFolder.Select(shared, create: false));
-                if (revision != _revision || client.BrowserSession != m.Session || _window != m.Window) return;
+                if (revision != _revision || client.BrowserSession != message.Session || _window != message.Window) return;
                 _current = opened;
-                client.OpenBrowserWindow(m.Window);
+                client.OpenBrowserWindow(message.Window);
             }
             else
             {
-                if (_window != m.Window) return;
-                if (m.Kind == "close") { Reset(); return; }
-                if (_current is null || _token != m.Folder)
+                if (_window != message.Window) return;
+                if (message.Kind == "close") { Reset(); return; }
+                if (_current is null || _token != message.Folder)
                 {
                     await Fail(Loc.T("Browser_Changed"));
                     return;
                 }
-                if (m.Kind == "get")
+                if (message.Kind == "get")
                 {
-                    var names = m.Names.Distinct(StringComparer.Ordinal).ToArray();
+                    var names = message.Names.Distinct(StringComparer.Ordinal).ToArray();
                     if (names.Any(n => !_entries.Any(e => !e.Directory && e.Name == n)))
                     {
                         await Fail(Loc.T("Browser_FileMissing"));
                         return;
                     }
-                    await client.SendBrowserFiles(m.Session, m.Window, m.Target, _current, names);
+                    await client.SendBrowserFiles(message.Session, message.Window, message.Target, _current, names);
                     return;
                 }
-                if (m.Kind == "child" && !_entries.Any(e => e.Directory && e.Name == m.Name))
+                if (message.Kind == "child" && !_entries.Any(e => e.Directory && e.Name == message.Name))
                 {
                     await Fail(Loc.T("Browser_FolderMissing"));
                     return;
@@ -75,31 +75,31 @@ internal sealed class HostedFileBrowser(RemoteClient client, Func<string> config
             }
 
             var parent = _current!;
-            var folder = m.Kind is "child"
-                ? new BrowserFolder(Path.Combine(parent.Path, m.Name!), parent.Sid)
-                : m.Kind is "up" && _parents.Count > 0
+            var folder = message.Kind is "child"
+                ? new BrowserFolder(Path.Combine(parent.Path, message.Name!), parent.Sid)
+                : message.Kind is "up" && _parents.Count > 0
                     ? _parents.Peek()
                     : parent;
             revision = ++_revision;
-            var page = await Task.Run(() => folder.List(m.Page));
-            if (revision != _revision || client.BrowserSession != m.Session || _window != m.Window) return;
-            if (m.Kind == "child") _parents.Push(parent);
-            if (m.Kind == "up" && _parents.Count > 0) _parents.Pop();
+            var page = await Task.Run(() => folder.List(message.Page));
+            if (revision != _revision || client.BrowserSession != message.Session || _window != message.Window) return;
+            if (message.Kind == "child") _parents.Push(parent);
+            if (message.Kind == "up" && _parents.Count > 0) _parents.Pop();
             _current = folder;
-            _token = client.GrantFolder(m.Window!, folder);
+            _token = client.GrantFolder(message.Window!, folder);
             _entries = page.Item1;
             var path = string.Join(" / ",
                 _parents.Reverse().Append(folder).Select(f => new DirectoryInfo(f.Path).Name));
-            await client.SendBrowserAsync(new FileBrowserMessage(m.Session, m.Window, "page", m.Page, _token,
+            await client.SendBrowserAsync(new FileBrowserMessage(message.Session, message.Window, "page", message.Page, _token,
                 null, path.Length > 1024 ? path.Substring(path.Length - 1024) : path,
                 null, _entries, page.Item2, _parents.Count > 0));
         }
         catch (Exception ex) when (BrowserFolder.Expected(ex))
         {
-            if (revision == _revision && _window == m.Window && client.BrowserSession == m.Session)
+            if (revision == _revision && _window == message.Window && client.BrowserSession == message.Session)
                 await Fail(Loc.T("Browser_AccessDenied"));
         }
         Task Fail(string reason) => client.SendBrowserAsync(new FileBrowserMessage(
-            m.Session, m.Window, "error", 0, null, null, reason, null, null, false, false));
+            message.Session, message.Window, "error", 0, null, null, reason, null, null, false, false));
     }
 }
