@@ -428,14 +428,14 @@ public sealed class TextClipboardCoordinator : IDisposable
 
     public void Dispose()
     {
-        RemoteClient[] routes;
+        RemoteClient[] clients;
         lock (_gate)
         {
             if (_disposed) return;
-            routes = _routes.Keys.ToArray();
+            clients = _routes.Keys.ToArray();
         }
         _desktop.Changed -= ClipboardChanged;
-        foreach (var client in routes) Detach(client);
+        foreach (var client in clients) Detach(client);
         lock (_gate)
         {
             _disposed = true;
