@@ -15,21 +15,21 @@ namespace DorvaVia.Client.Capture.Video
             if (Interlocked.Exchange(ref _jpegChecked, 1) != 0) return true;
             try
             {
-                var side = Math.Min(256, frame.Width);
+                var width = Math.Min(256, frame.Width);
                 var height = Math.Min(256, frame.Height);
-                var x = (frame.Width - side) / 2;
+                var x = (frame.Width - width) / 2;
                 var y = (frame.Height - height) / 2;
-                var sample = new byte[side * height * 4];
+                var sample = new byte[width * height * 4];
                 for (var row = 0; row < height; row++)
-                    Buffer.BlockCopy(frame.Bgra, (y + row) * frame.Stride + x * 4, sample, row * side * 4, side * 4);
-                var source = new CapturedFrame(side, height, side * 4, sample);
+                    Buffer.BlockCopy(frame.Bgra, (y + row) * frame.Stride + x * 4, sample, row * width * 4, width * 4);
+                var source = new CapturedFrame(width, height, width * 4, sample);
                 // A black desktop can be the correct capture result, and it proves nothing about the compressor.
                 if (IsBlank(source)) return true;
                 var converted = new FormatConvertedBitmap(JpegEncoder.Decode(JpegEncoder.Encode(source, 60)),
                     PixelFormats.Bgra32, null, 0);
-                var output = new byte[side * height * 4];
-                converted.CopyPixels(output, side * 4, 0);
-                var roundTrip = new CapturedFrame(side, height, side * 4, output);
+                var output = new byte[width * height * 4];
+                converted.CopyPixels(output, width * 4, 0);
+                var roundTrip = new CapturedFrame(width, height, width * 4, output);
                 if (!IsBlank(roundTrip) && !Differs(source, roundTrip)) return true;
                 log("Compression check: JPEG did not give the picture back.");
                 return false;
