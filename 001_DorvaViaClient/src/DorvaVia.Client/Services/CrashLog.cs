@@ -160,7 +160,7 @@ public static partial class CrashLog
     }
 
     /// <summary>Whether this process runs elevated.</summary>
-    private static bool ServiceAdmin()
+    private static bool RunsElevated()
     {
         try
         {
