@@ -47,7 +47,7 @@ public static class FileDropHostLauncher
     /// <summary>Opens a dropped file for reading with the rights of the user who dropped it.</summary>
     public static Stream OpenRead(string path, string? sid) =>
         AsDesktopUser(sid ?? throw new UnauthorizedAccessException(Loc.T("Browser_NoDesktop")),
-            () => (Stream)new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read));
+            () => new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read));
 
     /// <summary>Starts the drop box helper on the desktop user's screen, as that user, to talk over <paramref name="pipe"/>.</summary>
     internal static Process Start(string pipe)

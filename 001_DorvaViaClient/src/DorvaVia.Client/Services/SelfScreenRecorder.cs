@@ -187,7 +187,7 @@ namespace DorvaVia.Client.Services
                             throw new InvalidOperationException(Loc.T("SelfRecord_NoPicture"));
                     }
 
-                    CursorPacket? cursor = CursorReader.TryRead(current, 100, out CursorPacket read) ? read : (CursorPacket?)null;
+                    CursorPacket? cursor = CursorReader.TryRead(current, 100, out CursorPacket read) ? read : null;
                     DateTime now = DateTime.Now;
                     long second = now.Ticks / TimeSpan.TicksPerSecond;
 
