@@ -93,8 +93,7 @@ public static class CursorReader
         var visible = x >= 0 && y >= 0 && x < width && y < height
             && (info.Flags & CURSOR_SHOWING) != 0;
 
-        var byHandle = ByHandle();
-        var shape = byHandle.TryGetValue(info.Cursor, out var id)
+        var shape = ByHandle().TryGetValue(info.Cursor, out var id)
             ? id
             : (byte)CursorShape.Arrow;
 

@@ -299,12 +299,10 @@ public sealed class ScreenStreamer : IFrameStreamer
 
             if (sent is not null)
             {
-                var frame2 = sent;
-
                 // The first screen sent checks that the JPEG writer works.
                 if (previous is null)
                 {
-                    JpegCheck.JpegWorks(frame2, _log);
+                    JpegCheck.JpegWorks(sent, _log);
                 }
 
                 // The whole screen is sent when there is no previous screen to be unchanged from, when the size changes
@@ -313,9 +311,9 @@ public sealed class ScreenStreamer : IFrameStreamer
                 bool keyFrame = keyRequested || Clock.ElapsedSince(lastKeyFrame) > keyFrameInterval;
 
                 List<RectInt>? regions =
-                    previous is null || frame2.Width != previous.Width || frame2.Height != previous.Height || keyFrame
-                        ? new List<RectInt>(1) { new(0, 0, frame2.Width, frame2.Height) }
-                        : _tiles.FindChanges(previous.Bgra, frame2);
+                    previous is null || sent.Width != previous.Width || sent.Height != previous.Height || keyFrame
+                        ? new List<RectInt>(1) { new(0, 0, sent.Width, sent.Height) }
+                        : _tiles.FindChanges(previous.Bgra, sent);
 
                 if (regions is not null)
                 {
@@ -323,28 +321,28 @@ public sealed class ScreenStreamer : IFrameStreamer
                     if (regions is not null && regions.Count == 1)
                     {
                         var only = regions[0];
-                        if (only.X == 0 && only.Y == 0 && only.Width == frame2.Width && only.Height == frame2.Height)
+                        if (only.X == 0 && only.Y == 0 && only.Width == sent.Width && only.Height == sent.Height)
                         {
                             lastKeyFrame = Stopwatch.GetTimestamp();
                         }
                     }
 
                     // A change this large is motion: the text over it is refined again when it stops.
-                    if (regions.Sum(r => (long)r.Width * r.Height) > frame2.Width * (long)frame2.Height * MotionShare)
+                    if (regions.Sum(r => (long)r.Width * r.Height) > sent.Width * (long)sent.Height * MotionShare)
                     {
                         lastMotion = Stopwatch.GetTimestamp();
                     }
 
                     // Only the tiles that changed are put on the wire, each region as its own JPEG.
-                    var (bytesOut, encodeTime, sendTime) = await SendRectsAsync(frame2, regions, quality, start, ct);
+                    var (bytesOut, encodeTime, sendTime) = await SendRectsAsync(sent, regions, quality, start, ct);
 
                     // The previous frame is given back to the scaler unless the new frame is the same object.
-                    if (!ReferenceEquals(previous, frame2))
+                    if (!ReferenceEquals(previous, sent))
                     {
                         scale.ReleasePrevious(previous);
                     }
 
-                    previous = frame2;
+                    previous = sent;
                     refining = false;
 
                     // Without acknowledgements, the send time tells how the link keeps up.

@@ -166,8 +166,7 @@ public sealed partial class RemoteClient
         if (_captureFailed) return (null, "capture_failed");
         var streamer = _streamer;
         if (streamer is null) return (null, null);
-        var (rounds, mark) = streamer.Pulse;
-        return (rounds, mark);
+        return streamer.Pulse;
     }
 
     /// <summary>A fresh whole picture, for a host whose own window changed state in front of what it shares.</summary>
