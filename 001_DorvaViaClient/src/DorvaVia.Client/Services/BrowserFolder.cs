@@ -80,11 +80,11 @@ internal sealed record BrowserFolder(string Path, string Sid)
             .Where(i => (i.Attributes & (FileAttributes.System | FileAttributes.ReparsePoint)) == 0)
             .OrderByDescending(i => i is DirectoryInfo)
             .ThenBy(i => i.Name, StringComparer.CurrentCultureIgnoreCase)
-            .Skip(page * 48)
-            .Take(49) // One more, so that the client knows whether to offer a next page.
+            .Skip(page * FileBrowserMessage.PageSize)
+            .Take(FileBrowserMessage.PageSize + 1) // One more, so that the client knows whether to offer a next page.
             .Select(i => new BrowserEntry(i.Name, i is DirectoryInfo, (i as FileInfo)?.Length ?? 0))
             .ToArray();
-        return (entries.Take(48).ToArray(), entries.Length > 48);
+        return (entries.Take(FileBrowserMessage.PageSize).ToArray(), entries.Length > FileBrowserMessage.PageSize);
     }, create: false);
 
     /// <summary>Reads one file chosen from the current listing.</summary>
