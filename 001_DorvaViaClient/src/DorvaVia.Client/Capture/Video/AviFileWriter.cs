@@ -91,7 +91,7 @@ namespace DorvaVia.Client.Capture.Video
             _out.Write((uint)2);
             _out.Write(0L);
             Four("strf"); _out.Write((uint)16);
-            _out.Write((ushort)1); _out.Write((ushort)1); _out.Write(44100); _out.Write(88200);
+            _out.Write((ushort)1); _out.Write((ushort)1); _out.Write(RecordingAudio.SampleRate); _out.Write(88200);
             _out.Write((ushort)2); _out.Write((ushort)16);
             return length;
         }

@@ -33,7 +33,7 @@ namespace DorvaVia.Client.Capture.Video
             _thread = new System.Threading.Thread(Work) { IsBackground = true, Name = "DorvaVia.Microphone" };
             try
             {
-                var format = new WaveIn.Format { Tag = 1, Channels = 1, SamplesPerSecond = 44100, BytesPerSecond = 88200, BlockAlign = 2, Bits = 16 };
+                var format = new WaveIn.Format { Tag = 1, Channels = 1, SamplesPerSecond = RecordingAudio.SampleRate, BytesPerSecond = 88200, BlockAlign = 2, Bits = 16 };
                 Check(WaveIn.waveInOpen(out _handle, (uint)deviceId, ref format, _ready.SafeWaitHandle.DangerousGetHandle(),
                     IntPtr.Zero, CallbackEvent));
                 for (var i = 0; i < _buffers.Length; i++)
