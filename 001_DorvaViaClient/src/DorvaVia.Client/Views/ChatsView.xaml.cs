@@ -13,7 +13,7 @@ namespace DorvaVia.Client.Views
     public sealed record ChatSessionCard(long SessionId, string Header, string Count, List<HistoryRow> Lines);
 
     /// <summary>
-    /// المحادثات بين الدعم والعملاء (بنود 18-19): الأدمن يختار شركة ثم عميلها من اللائحة؛
+    /// المحادثات بين الدعم والعملاء: الأدمن يختار شركة ثم عميلها من اللائحة؛
     /// كل جلسة رأسها تاريخ (الوقت المحلي) + طرفا المحادثة مع عددها، وفقاعاتها بنفس
     /// أسلوب سجل الاتصالات (نيّر = الدعم، خافت = العميل) مع عنوان المرسل والوقت.
     /// </summary>
@@ -107,7 +107,7 @@ namespace DorvaVia.Client.Views
 
         void Search_Changed(object sender, TextChangedEventArgs e) { if (_loaded) Render(); }
 
-        // الأدمن يختار الشركة ثم العميل من لائحة واحدة (بند 18).
+        // الأدمن يختار الشركة ثم العميل من لائحة واحدة.
         void PickGuest_Click(object sender, RoutedEventArgs e)
         {
             var pick = GuestCompanyPickerDialog.Pick(_session!, Window.GetWindow(this));

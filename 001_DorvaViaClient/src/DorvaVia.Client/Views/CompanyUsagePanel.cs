@@ -6,7 +6,7 @@ using DorvaVia.Core.Api;
 
 namespace DorvaVia.Client.Views;
 
-/// <summary>Company usage (spec §8, §13): a summary line with the budget (plus a usage bar
+/// <summary>Company usage: a summary line with the budget (plus a usage bar
 /// when a quota is defined) and the per-guest breakdown — live time, offline
 /// and its share of the company's live minutes.</summary>
 public sealed class CompanyUsagePanel : StackPanel
@@ -14,7 +14,7 @@ public sealed class CompanyUsagePanel : StackPanel
     public void Show(CompanyUsageDto usage)
     {
         Children.Clear();
-        // "No quota" instead of a number that looks like a limit (§14): an unset quota
+        // "No quota" instead of a number that looks like a limit: an unset quota
         // means the company has no cap, and must never read as "0 minutes allowed".
         var allowed = usage.QuotaMinutes is { } q
             ? Format.Minutes(q)

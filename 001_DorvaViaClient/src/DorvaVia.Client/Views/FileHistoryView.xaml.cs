@@ -18,7 +18,7 @@ public sealed record FileHistoryRow(string Icon, string Name, string Detail,
     string Result, Brush ResultBrush, string Path, Visibility PathVisibility);
 
 /// <summary>The small history of finished file transfers — the "what went where" an
-/// admin asks about (spec §7). Shown from a local, per-account log.</summary>
+/// admin asks about. Shown from a local, per-account log.</summary>
 public partial class FileHistoryView : UserControl, IPage
 {
     private UserSession? _session;

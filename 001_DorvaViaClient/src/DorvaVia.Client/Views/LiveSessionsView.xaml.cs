@@ -14,7 +14,7 @@ namespace DorvaVia.Client.Views
                                  string GuestSub, string Start, string Duration, string Left);
 
     /// <summary>
-    /// Phase L — Aktive Sessions: live, wer GERADE per Fernwartung zugreift (vom Server-Heartbeat
+    /// Aktive Sessions: live, wer GERADE per Fernwartung zugreift (vom Server-Heartbeat
     /// der laufenden Sitzungen, noch nicht vom Protokoll). Begehbar: jede Zeile zeigt die
     /// verbleibende Zeit (sofern der Tarif sie kennt) und laesst sich live WEITERVERFOLGEN.
     /// Nur fuer Administratoren.
