@@ -103,7 +103,7 @@ public partial class CompanyMembersDialog : Window
                 new CompanyMembersDto(_all.Where(p => p.Selected).Select(p => p.Guest.Id).ToList()));
             DialogResult = true;
         }
-        catch (ApiException e2) { ShowError(Loc.Api(e2)); SaveButton.IsEnabled = true; }
+        catch (ApiException ex) { ShowError(Loc.Api(ex)); SaveButton.IsEnabled = true; }
     }
 
     private void ShowError(string text) { ErrorText.Text = text; ErrorBar.Visibility = Visibility.Visible; }

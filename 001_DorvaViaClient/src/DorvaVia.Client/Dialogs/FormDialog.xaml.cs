@@ -470,7 +470,7 @@ public partial class FormDialog : Window
             if (c < 2) grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(10) });
         }
 
-        TextBox Part4(string label, string v, int length, int column)
+        TextBox PartBox(string label, string v, int length, int column)
         {
             var box = new TextBox
             {
@@ -510,9 +510,9 @@ public partial class FormDialog : Window
             return box;
         }
 
-        var year = Part4(Loc.T("Date_Year"), Part(0), 4, 0);
-        var month = Part4(Loc.T("Date_Month"), Part(1), 2, 2);
-        var day = Part4(Loc.T("Date_Day"), Part(2), 2, 4);
+        var year = PartBox(Loc.T("Date_Year"), Part(0), 4, 0);
+        var month = PartBox(Loc.T("Date_Month"), Part(1), 2, 2);
+        var day = PartBox(Loc.T("Date_Day"), Part(2), 2, 4);
 
         year.TextChanged += (_, _) =>
         {

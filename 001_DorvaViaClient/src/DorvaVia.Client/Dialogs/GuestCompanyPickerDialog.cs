@@ -75,12 +75,12 @@ public partial class GuestCompanyPickerDialog : Window
     {
         var text = IdText.Normalize(SearchBox.Text).Trim();
         // جستجوی بی‌فاصله هم، تا متنِ فاصله‌دار به شکلِ پیوستهٔ آن برسد.
-        var digits = text.Replace(" ", "");
+        var compact = text.Replace(" ", "");
 
         return _all
             .Where(p => !_onlyStarred || p.IsFavorite)
             .Where(p => text.Length == 0 || Has(p.Haystack, text)
-                        || (digits.Length > 0 && Has(p.Haystack, digits)))
+                        || (compact.Length > 0 && Has(p.Haystack, compact)))
             // ستاره‌دارها بالا می‌مانند و بقیه زیر آنها به ترتیب الفبا.
             .OrderByDescending(p => p.IsFavorite)
             .ThenBy(p => p.Name, System.StringComparer.CurrentCulture);

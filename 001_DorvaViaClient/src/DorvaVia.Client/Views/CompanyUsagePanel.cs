@@ -19,8 +19,8 @@ public sealed class CompanyUsagePanel : StackPanel
         var allowed = usage.QuotaMinutes is { } q
             ? Format.Minutes(q)
             : Loc.T("CompUsage_Unlimited");
-        var left = usage.RemainingMinutes is { } q2
-            ? Format.Minutes(q2)
+        var left = usage.RemainingMinutes is { } remaining
+            ? Format.Minutes(remaining)
             : Loc.T("CompUsage_Unlimited");
         Children.Add(new TextBlock
         {

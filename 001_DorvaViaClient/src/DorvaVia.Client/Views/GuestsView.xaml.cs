@@ -135,9 +135,9 @@ namespace DorvaVia.Client.Views
         {
             var d = row.Dto;
             // What someone would read off a phone, not off an ID card.
-            var digits = text.Replace(" ", "");
+            var compact = text.Replace(" ", "");
             return Contains(d.Username, text)
-                || digits.Length > 0 && Contains(d.Username, digits)
+                || compact.Length > 0 && Contains(d.Username, compact)
                 || Contains(d.DisplayName, text)
                 || Contains(d.CompanyName, text)
                 || Contains(d.Phone, text)

@@ -93,15 +93,15 @@ namespace DorvaVia.Client.Views
 
         private async void Watch_Click(object sender, RoutedEventArgs e)
         {
-            if (sender is not FrameworkElement { Tag: LiveRow row } b) return;
-            b.IsEnabled = false;
+            if (sender is not FrameworkElement { Tag: LiveRow row } button) return;
+            button.IsEnabled = false;
             try
             {
                 var err = await _watch(row.Dto);
                 WatchText.Text = err ?? "";
                 WatchBar.Visibility = err is null ? Visibility.Collapsed : Visibility.Visible;
             }
-            finally { b.IsEnabled = true; }
+            finally { button.IsEnabled = true; }
         }
     }
 }

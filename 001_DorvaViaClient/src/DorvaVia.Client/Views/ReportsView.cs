@@ -17,9 +17,9 @@ public partial class ReportsView
     void CheckServerClock(DateTime serverNowUtc)
     {
         TimeSpan skew = serverNowUtc - DateTime.UtcNow;
-        bool skewsHour = Math.Abs(skew.TotalMinutes) > 5;
-        ClockWarning.Visibility = skewsHour ? Visibility.Visible : Visibility.Collapsed;
-        if (skewsHour) ClockWarningText.Text = Loc.T("Report_ClockSkew", Format.Minutes(Math.Abs(skew.TotalMinutes)));
+        bool clockSkewed = Math.Abs(skew.TotalMinutes) > 5;
+        ClockWarning.Visibility = clockSkewed ? Visibility.Visible : Visibility.Collapsed;
+        if (clockSkewed) ClockWarningText.Text = Loc.T("Report_ClockSkew", Format.Minutes(Math.Abs(skew.TotalMinutes)));
     }
 
     void FillSupportFilter(List<SupportUserDto> users, int? selected)
@@ -188,7 +188,7 @@ public partial class ReportsView
                     Format.JalaliDate(DateOnly.FromDateTime(local)),
                     local.ToString("HH:mm", CultureInfo.InvariantCulture),
                     DateTime.SpecifyKind(session.StartedUtc, DateTimeKind.Utc),
-                    session.EndedUtc is { } endedLocal ? DateTime.SpecifyKind(endedLocal, DateTimeKind.Utc) : null,
+                    session.EndedUtc is { } endedUtc ? DateTime.SpecifyKind(endedUtc, DateTimeKind.Utc) : null,
                     session.Minutes,
                     session.SupportName,
                     session.SupportUsername,

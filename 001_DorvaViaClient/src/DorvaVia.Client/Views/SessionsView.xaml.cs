@@ -229,7 +229,7 @@ namespace DorvaVia.Client.Views
             foreach (var s in _items)
             {
                 var local = DateTime.SpecifyKind(s.StartedUtc, DateTimeKind.Utc).ToLocalTime();
-                var en = OutcomeCatalog.ExportNames(s.Categories, s.OutcomeGroup, s.OutcomeSub);
+                var exportNames = OutcomeCatalog.ExportNames(s.Categories, s.OutcomeGroup, s.OutcomeSub);
                 var cells = new List<object>
                 {
                     s.Id, Format.JalaliDate(DateOnly.FromDateTime(local)), local.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture),
@@ -241,7 +241,7 @@ namespace DorvaVia.Client.Views
                 var outcome = s.Outcome is not null && s.Outcome.Length > 0 && Loc.Has("Outcome_" + s.Outcome)
                     ? Loc.T("Outcome_" + s.Outcome)
                     : s.Outcome;
-                cells.AddRange(new object[] { outcome, en.Item1, en.Item2, s.PausedMinutes, s.Note });
+                cells.AddRange(new object[] { outcome, exportNames.Group, exportNames.Sub, s.PausedMinutes, s.Note });
                 table.Add(cells.ToArray());
             }
             return table;
