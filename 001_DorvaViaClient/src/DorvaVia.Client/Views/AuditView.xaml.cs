@@ -7,7 +7,6 @@ using System.Windows.Threading;
 using DorvaVia.Client.Dialogs;
 using DorvaVia.Client.Services;
 using DorvaVia.Core.Api;
-using L = DorvaVia.Client.Services.Loc;
 
 namespace DorvaVia.Client.Views;
 
@@ -34,8 +33,8 @@ public partial class AuditView : UserControl, IPage
     {
         _session = session;
         _apiError = apiError;
-        var actions = new List<Choice> { new("", L.T("Audit_AllActions")) };
-        actions.AddRange(Actions.Select(a => new Choice(a, L.T("Audit_" + a))));
+        var actions = new List<Choice> { new("", Loc.T("Audit_AllActions")) };
+        actions.AddRange(Actions.Select(a => new Choice(a, Loc.T("Audit_" + a))));
         ActionBox.ItemsSource = actions;
         ActionBox.SelectedValuePath = "Key";
         ActionBox.SelectedValue = "";
@@ -61,7 +60,7 @@ public partial class AuditView : UserControl, IPage
         if (_session is null) return;
         var version = ++_version;
         ErrorBar.Visibility = Visibility.Collapsed;
-        StateText.Text = L.T("Loading");
+        StateText.Text = Loc.T("Loading");
         try
         {
             var (from, to) = Period();
@@ -72,18 +71,18 @@ public partial class AuditView : UserControl, IPage
             _rows = result.Rows;
             List.ItemsSource = _rows.Select(r => new AuditLine(
                 Format.DateTimeLocal(r.TimeUtc), r.Actor,
-                r.ActorRole is { Length: > 0 } role && L.Has("Role_" + role) ? L.T("Role_" + role) : r.ActorRole ?? "",
-                L.Has("Audit_" + r.Action) ? L.T("Audit_" + r.Action) : r.Action,
+                r.ActorRole is { Length: > 0 } role && Loc.Has("Role_" + role) ? Loc.T("Role_" + role) : r.ActorRole ?? "",
+                Loc.Has("Audit_" + r.Action) ? Loc.T("Audit_" + r.Action) : r.Action,
                 r.Target ?? "", r.Detail ?? "", r.Ip ?? "")).ToList();
-            StateText.Text = _rows.Count == 0 ? L.T("Audit_None") : "";
-            TruncatedText.Text = L.T("Audit_Truncated", result.Limit);
+            StateText.Text = _rows.Count == 0 ? Loc.T("Audit_None") : "";
+            TruncatedText.Text = Loc.T("Audit_Truncated", result.Limit);
             TruncatedText.Visibility = result.Truncated ? Visibility.Visible : Visibility.Collapsed;
         }
         catch (ApiException ex)
         {
             StateText.Text = "";
             if (ex.Status == 401) _apiError(ex);
-            ErrorText.Text = ex.Status is 404 or 405 ? L.T("Audit_ApiOutdated") : L.Api(ex);
+            ErrorText.Text = ex.Status is 404 or 405 ? Loc.T("Audit_ApiOutdated") : Loc.Api(ex);
             ErrorBar.Visibility = Visibility.Visible;
         }
     }
@@ -113,27 +112,27 @@ public partial class AuditView : UserControl, IPage
         ErrorBar.Visibility = Visibility.Collapsed;
         if (_rows.Count == 0)
         {
-            StateText.Text = L.T("Export_Nothing");
+            StateText.Text = Loc.T("Export_Nothing");
             return;
         }
         var path = TableExport.AskPath("DorvaVia-audit");
         if (path is null) return;
-        var sheet = new ExportTable(L.T("Nav_Audit"),
-            L.T("Exp_Time"), L.T("Exp_Actor"), L.T("Exp_Role"), L.T("Exp_Action"),
-            L.T("Exp_Target"), L.T("Exp_Detail"), L.T("Exp_Ip"));
+        var sheet = new ExportTable(Loc.T("Nav_Audit"),
+            Loc.T("Exp_Time"), Loc.T("Exp_Actor"), Loc.T("Exp_Role"), Loc.T("Exp_Action"),
+            Loc.T("Exp_Target"), Loc.T("Exp_Detail"), Loc.T("Exp_Ip"));
         foreach (var r in _rows)
             sheet.Add(System.DateTime.SpecifyKind(r.TimeUtc, System.DateTimeKind.Utc), r.Actor,
-                r.ActorRole is { Length: > 0 } role && L.Has("Role_" + role) ? L.T("Role_" + role) : r.ActorRole,
-                L.Has("Audit_" + r.Action) ? L.T("Audit_" + r.Action) : r.Action,
+                r.ActorRole is { Length: > 0 } role && Loc.Has("Role_" + role) ? Loc.T("Role_" + role) : r.ActorRole,
+                Loc.Has("Audit_" + r.Action) ? Loc.T("Audit_" + r.Action) : r.Action,
                 r.Target, r.Detail, r.Ip);
         try
         {
             await TableExport.SaveAsync(path, sheet);
-            StateText.Text = L.T("Offline_Exported", _rows.Count, path);
+            StateText.Text = Loc.T("Offline_Exported", _rows.Count, path);
         }
         catch (System.Exception ex) when (ex is not System.OperationCanceledException)
         {
-            ErrorText.Text = L.T("Report_ExportFailed", ex.Message);
+            ErrorText.Text = Loc.T("Report_ExportFailed", ex.Message);
             ErrorBar.Visibility = Visibility.Visible;
         }
     }
