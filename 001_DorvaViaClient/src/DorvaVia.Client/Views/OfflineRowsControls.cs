@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using DorvaVia.Core.Api;
-using SysWinBrush = System.Windows.Media.Brush;
 
 namespace DorvaVia.Client.Views;
 
