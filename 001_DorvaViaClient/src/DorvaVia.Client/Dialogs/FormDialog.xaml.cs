@@ -433,9 +433,8 @@ public partial class FormDialog : Window
     internal static string Fold(string text)
     {
         var sb = new System.Text.StringBuilder(text.Length);
-        foreach (var rawC in text.ToLowerInvariant())
+        foreach (var c in text.ToLowerInvariant())
         {
-            char c = rawC;
             sb.Append(c switch
             {
                 >= '۰' and <= '۹' => (char)('0' + c - '۰'),

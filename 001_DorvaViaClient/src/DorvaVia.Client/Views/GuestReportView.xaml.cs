@@ -171,7 +171,7 @@ public partial class GuestReportView : UserControl, IPage
             Body.Children.Add(Heading("GuestReport_ByWeekday"));
             Body.Children.Add(Chart(ChartKit.Bars(
                 r.ByWeekday.Select(w => (Format.WeekdayName(w.Index), Format.Minutes(w.Minutes + w.OfflineMinutes),
-                    new[] { ((double)w.Minutes, "AccentBrush"), (w.OfflineMinutes, "WarningBrush") })).ToList(), 70)));
+                    new[] { (w.Minutes, "AccentBrush"), (w.OfflineMinutes, "WarningBrush") })).ToList(), 70)));
         }
 
         if (r.Sessions.Count > 0)

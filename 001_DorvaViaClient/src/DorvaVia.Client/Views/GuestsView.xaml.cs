@@ -289,7 +289,7 @@ namespace DorvaVia.Client.Views
                             unlimited || values["quota"].Length == 0 ? null : int.Parse(values["quota"]),
                             unlimited,
                             values["tags"], values["note"],
-                            int.Parse(values["company"]) is var company && company > 0 ? company : (int?)null,
+                            int.Parse(values["company"]) is var company && company > 0 ? company : null,
                             values["lockType"], int.TryParse(values["taxpayers"], out var taxpayers) ? taxpayers : null));
                         return null;
                     }

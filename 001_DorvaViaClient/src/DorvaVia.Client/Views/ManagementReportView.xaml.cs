@@ -153,10 +153,10 @@ public partial class ManagementReportView : UserControl, IPage
 
         var outcomes = new List<(string, double, string)>
         {
-            (Loc.T("Outcome_resolved"), (double)r.Resolved, "SuccessBrush"),
-            (Loc.T("Outcome_referred"), (double)r.Referred, "AccentBrush"),
-            (Loc.T("Outcome_incomplete"), (double)r.Incomplete, "DangerBrush"),
-            (Loc.T("Mgmt_Outcome_none"), (double)r.NoOutcome, "WarningBrush"),
+            (Loc.T("Outcome_resolved"), r.Resolved, "SuccessBrush"),
+            (Loc.T("Outcome_referred"), r.Referred, "AccentBrush"),
+            (Loc.T("Outcome_incomplete"), r.Incomplete, "DangerBrush"),
+            (Loc.T("Mgmt_Outcome_none"), r.NoOutcome, "WarningBrush"),
         };
 
         // Support's own taxonomy, group by group.
@@ -168,7 +168,7 @@ public partial class ManagementReportView : UserControl, IPage
             .Select((g, i) => (OutcomeCatalog.GroupNameOf(g.Key), (double)g.Count, Palette[i % Palette.Length]))
             .ToList();
         var otherCategories = groups.Skip(5).Sum(g => g.Count);
-        if (otherCategories > 0) categories.Add((Loc.T("Mgmt_OtherCategories"), (double)otherCategories, "StrokeStrongBrush"));
+        if (otherCategories > 0) categories.Add((Loc.T("Mgmt_OtherCategories"), otherCategories, "StrokeStrongBrush"));
 
         var endReasons = r.EndReasons.Select((e, i) => (e.Reason == "unknown" ? Loc.T("Mgmt_Reason_unknown") : Format.EndReason(e.Reason), (double)e.Count, Palette[i % Palette.Length])).ToList();
 

@@ -174,10 +174,10 @@ namespace DorvaVia.Client.Views
             var dialog = new FormDialog(Loc.T("Dialog_EditSupport", row.Name), null, Loc.T("Btn_Save"), fields,
                 async values =>
                 {
-                    bool? BoolOf(string key) => values.TryGetValue(key, out string? raw) ? raw == "true" : (bool?)null;
+                    bool? BoolOf(string key) => values.TryGetValue(key, out string? raw) ? raw == "true" : null;
                     try
                     {
-                        int? budget = admin ? (int.TryParse(values["budget"], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out int b) ? b : -1) : (int?)null;
+                        int? budget = admin ? (int.TryParse(values["budget"], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out int b) ? b : -1) : null;
                         await _session.Api.UpdateSupportUserAsync(row.Dto.Id, new UpdateSupportUserRequest(
                             DisplayName: values["name"],
                             IsActive: values["active"] == "true",
