@@ -40,7 +40,7 @@ public partial class RatingWindow : Window
         DurationText.Text = Loc.T("Rating_Duration", Format.Minutes(pending.Minutes));
 
         // One star button per whole point; the icon font comes from the application resources.
-        for (var i = 1; i <= 5; i++)
+        for (var i = RatingLimits.Min; i <= RatingLimits.Max; i++)
         {
             var icon = new TextBlock { Text = "\uE735", FontSize = 34, Foreground = Idle, HorizontalAlignment = HorizontalAlignment.Center };
             icon.SetResourceReference(TextBlock.FontFamilyProperty, "IconFont");
@@ -80,7 +80,7 @@ public partial class RatingWindow : Window
         get
         {
             var reason = CurrentReason();
-            return reason != null && reason.Length >= 3;
+            return reason != null && reason.Length >= RatingLimits.ReasonMinLength;
         }
     }
 

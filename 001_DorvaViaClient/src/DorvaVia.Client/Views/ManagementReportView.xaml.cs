@@ -240,7 +240,7 @@ public partial class ManagementReportView : UserControl, IPage
                     + (r.Incomplete > 0 ? " · " + Loc.T("Mgmt_Note_Incomplete", r.Incomplete) : "")
                     + (r.NoOutcome > 0 ? " · " + Loc.T("Mgmt_Note_NoOutcome", r.NoOutcome) : "")),
             Kpi("Mgmt_Kpi_Rating", r.RatingAverage is null ? Loc.T("Value_NoRating") : Format.Rating((decimal)r.RatingAverage.Value),
-                r.RatingAverage is null ? Loc.T("Mgmt_Note_NeedRatings", 5) : Loc.T("Mgmt_Note_Ratings", r.RatingCount)),
+                r.RatingAverage is null ? Loc.T("Mgmt_Note_NeedRatings", RatingLimits.MinRatingsForAverage) : Loc.T("Mgmt_Note_Ratings", r.RatingCount)),
             Kpi("Mgmt_Kpi_Short", r.ShortSessions.ToString(), Loc.T("Mgmt_Note_ShortShare", r.TotalSessions == 0 ? 0 : Math.Round(100.0 * r.ShortSessions / r.TotalSessions))),
             Kpi("Mgmt_Kpi_Supports", r.Supports.Count.ToString(), ""),
         };
@@ -399,7 +399,7 @@ internal static class MgmtRank
     internal static List<(string Id, string Hint, IEnumerable<MgmtLine> Rows)> SupportRankings(List<ManagementSupportRow> supports)
     {
         var rated = supports.Where(s => s.RatingAverage != null).ToList();
-        var ratedHint = Loc.T("Mgmt_Card_Rated_Hint", 5);
+        var ratedHint = Loc.T("Mgmt_Card_Rated_Hint", RatingLimits.MinRatingsForAverage);
 
         return new List<(string Id, string Hint, IEnumerable<MgmtLine> Rows)>
         {

@@ -164,12 +164,12 @@ public partial class ReportsView
         }
         if (error is null && MinRatingBox.Text.Trim().Length > 0)
         {
-            if (TryNumber(MinRatingBox.Text, out var v) && v <= 5) minRating = (decimal)v;
+            if (TryNumber(MinRatingBox.Text, out var v) && v <= RatingLimits.Max) minRating = (decimal)v;
             else error = Loc.T("Filter_BadNumber", Loc.T("Filter_MinRating"));
         }
         if (error is null && MaxRatingBox.Text.Trim().Length > 0)
         {
-            if (TryNumber(MaxRatingBox.Text, out var v) && v <= 5) maxRating = (decimal)v;
+            if (TryNumber(MaxRatingBox.Text, out var v) && v <= RatingLimits.Max) maxRating = (decimal)v;
             else error = Loc.T("Filter_BadNumber", Loc.T("Filter_MaxRating"));
         }
 

@@ -94,7 +94,7 @@ public partial class ReportsView
         RatingOffText.Visibility = _ratings.RatingsEnabled ? Visibility.Collapsed : Visibility.Visible;
         int max = _ratings.Distribution.Count == 0 ? 0 : _ratings.Distribution.Max();
         var bars = new List<BarRow>();
-        for (int star = 5; star >= 1; star--)
+        for (int star = RatingLimits.Max; star >= RatingLimits.Min; star--)
         {
             int count = star - 1 < _ratings.Distribution.Count ? _ratings.Distribution[star - 1] : 0;
             double width = max <= 0 ? 0 : Math.Max(count / (double)max * 100, count > 0 ? 2 : 0);

@@ -54,7 +54,7 @@ namespace DorvaVia.Client.Views
                             ? Loc.T("Value_NoRating")
                             : u.RatingAverage is { } average
                                 ? Loc.T("Fmt_RatingLine", average.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture), u.RatingCount)
-                                : Loc.T("Fmt_RatingFew", u.RatingCount, 5))
+                                : Loc.T("Fmt_RatingFew", u.RatingCount, RatingLimits.MinRatingsForAverage))
                         : "—",
                     Loc.T("Role_" + u.Role),
                     u.Role == UserRole.SeniorSupport ? "—" : Loc.T(u.CanCreateGuests ? "Value_Yes" : "Value_No"),
