@@ -433,9 +433,8 @@ public partial class FormDialog : Window
     internal static string Fold(string text)
     {
         var sb = new System.Text.StringBuilder(text.Length);
-        foreach (var rawC in text.ToLowerInvariant())
+        foreach (var c in text.ToLowerInvariant())
         {
-            char c = rawC;
             sb.Append(c switch
             {
                 >= '۰' and <= '۹' => (char)('0' + c - '۰'),
@@ -470,7 +469,7 @@ public partial class FormDialog : Window
             if (c < 2) grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(10) });
         }
 
-        TextBox Part4(string label, string v, int length, int column)
+        TextBox PartBox(string label, string v, int length, int column)
         {
             var box = new TextBox
             {
@@ -510,9 +509,9 @@ public partial class FormDialog : Window
             return box;
         }
 
-        var year = Part4(Loc.T("Date_Year"), Part(0), 4, 0);
-        var month = Part4(Loc.T("Date_Month"), Part(1), 2, 2);
-        var day = Part4(Loc.T("Date_Day"), Part(2), 2, 4);
+        var year = PartBox(Loc.T("Date_Year"), Part(0), 4, 0);
+        var month = PartBox(Loc.T("Date_Month"), Part(1), 2, 2);
+        var day = PartBox(Loc.T("Date_Day"), Part(2), 2, 4);
 
         year.TextChanged += (_, _) =>
         {

@@ -135,9 +135,9 @@ namespace DorvaVia.Client.Views
         {
             var d = row.Dto;
             // What someone would read off a phone, not off an ID card.
-            var digits = text.Replace(" ", "");
+            var compact = text.Replace(" ", "");
             return Contains(d.Username, text)
-                || digits.Length > 0 && Contains(d.Username, digits)
+                || compact.Length > 0 && Contains(d.Username, compact)
                 || Contains(d.DisplayName, text)
                 || Contains(d.CompanyName, text)
                 || Contains(d.Phone, text)
@@ -289,7 +289,7 @@ namespace DorvaVia.Client.Views
                             unlimited || values["quota"].Length == 0 ? null : int.Parse(values["quota"]),
                             unlimited,
                             values["tags"], values["note"],
-                            int.Parse(values["company"]) is var company && company > 0 ? company : (int?)null,
+                            int.Parse(values["company"]) is var company && company > 0 ? company : null,
                             values["lockType"], int.TryParse(values["taxpayers"], out var taxpayers) ? taxpayers : null));
                         return null;
                     }

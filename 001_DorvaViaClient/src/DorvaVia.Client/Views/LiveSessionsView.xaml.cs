@@ -14,7 +14,7 @@ namespace DorvaVia.Client.Views
                                  string GuestSub, string Start, string Duration, string Left);
 
     /// <summary>
-    /// Phase L — Aktive Sessions: live, wer GERADE per Fernwartung zugreift (vom Server-Heartbeat
+    /// Aktive Sessions: live, wer GERADE per Fernwartung zugreift (vom Server-Heartbeat
     /// der laufenden Sitzungen, noch nicht vom Protokoll). Begehbar: jede Zeile zeigt die
     /// verbleibende Zeit (sofern der Tarif sie kennt) und laesst sich live WEITERVERFOLGEN.
     /// Nur fuer Administratoren.
@@ -93,15 +93,15 @@ namespace DorvaVia.Client.Views
 
         private async void Watch_Click(object sender, RoutedEventArgs e)
         {
-            if (sender is not FrameworkElement { Tag: LiveRow row } b) return;
-            b.IsEnabled = false;
+            if (sender is not FrameworkElement { Tag: LiveRow row } button) return;
+            button.IsEnabled = false;
             try
             {
                 var err = await _watch(row.Dto);
                 WatchText.Text = err ?? "";
                 WatchBar.Visibility = err is null ? Visibility.Collapsed : Visibility.Visible;
             }
-            finally { b.IsEnabled = true; }
+            finally { button.IsEnabled = true; }
         }
     }
 }

@@ -17,9 +17,9 @@ public partial class ReportsView
     void CheckServerClock(DateTime serverNowUtc)
     {
         TimeSpan skew = serverNowUtc - DateTime.UtcNow;
-        bool skewsHour = Math.Abs(skew.TotalMinutes) > 5;
-        ClockWarning.Visibility = skewsHour ? Visibility.Visible : Visibility.Collapsed;
-        if (skewsHour) ClockWarningText.Text = Loc.T("Report_ClockSkew", Format.Minutes(Math.Abs(skew.TotalMinutes)));
+        bool clockSkewed = Math.Abs(skew.TotalMinutes) > 5;
+        ClockWarning.Visibility = clockSkewed ? Visibility.Visible : Visibility.Collapsed;
+        if (clockSkewed) ClockWarningText.Text = Loc.T("Report_ClockSkew", Format.Minutes(Math.Abs(skew.TotalMinutes)));
     }
 
     void FillSupportFilter(List<SupportUserDto> users, int? selected)
@@ -94,7 +94,7 @@ public partial class ReportsView
         RatingOffText.Visibility = _ratings.RatingsEnabled ? Visibility.Collapsed : Visibility.Visible;
         int max = _ratings.Distribution.Count == 0 ? 0 : _ratings.Distribution.Max();
         var bars = new List<BarRow>();
-        for (int star = 5; star >= 1; star--)
+        for (int star = RatingLimits.Max; star >= RatingLimits.Min; star--)
         {
             int count = star - 1 < _ratings.Distribution.Count ? _ratings.Distribution[star - 1] : 0;
             double width = max <= 0 ? 0 : Math.Max(count / (double)max * 100, count > 0 ? 2 : 0);
@@ -188,7 +188,7 @@ public partial class ReportsView
                     Format.JalaliDate(DateOnly.FromDateTime(local)),
                     local.ToString("HH:mm", CultureInfo.InvariantCulture),
                     DateTime.SpecifyKind(session.StartedUtc, DateTimeKind.Utc),
-                    session.EndedUtc is { } endedLocal ? DateTime.SpecifyKind(endedLocal, DateTimeKind.Utc) : null,
+                    session.EndedUtc is { } endedUtc ? DateTime.SpecifyKind(endedUtc, DateTimeKind.Utc) : null,
                     session.Minutes,
                     session.SupportName,
                     session.SupportUsername,
