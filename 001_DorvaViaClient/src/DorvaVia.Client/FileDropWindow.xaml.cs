@@ -55,7 +55,7 @@ namespace DorvaVia.Client
         private IntPtr _hwnd;
         private string _receiveFolder;
         // Generation counter, bumped on revision and visibility changes so stale async work is dropped.
-        private int _lifetime;
+        private int _generation;
 
         private double _anchor = 0.42;
         private int _gripOffset;
@@ -127,7 +127,7 @@ namespace DorvaVia.Client
                 _isGuest = state.IsGuest;
                 ApplyGuestPalette();
             }
-            if (_revision != state.Revision) { _revision = state.Revision; _lifetime++; ClearPending(); }
+            if (_revision != state.Revision) { _revision = state.Revision; _generation++; ClearPending(); }
             _receiveFolder = state.ReceiveFolder;
 
             var incoming = state.Peers;
@@ -156,7 +156,7 @@ namespace DorvaVia.Client
             if (visible != _parentVisible)
             {
                 _parentVisible = visible;
-                _lifetime++;
+                _generation++;
                 if (visible)
                 {
                     SetExpanded(PinPanel.IsChecked == true); Show(); Place(); _hover.Start();
@@ -184,7 +184,7 @@ namespace DorvaVia.Client
         public void Finish()
         {
             _exit = true;
-            _lifetime++;
+            _generation++;
             _hover.Stop();
             Close();
         }
@@ -354,7 +354,7 @@ namespace DorvaVia.Client
 
             _picking = true;
             string revision = _revision;
-            int lifetime = _lifetime;
+            int generation = _generation;
             try
             {
                 var dialog = new Microsoft.Win32.OpenFileDialog
@@ -363,7 +363,7 @@ namespace DorvaVia.Client
                     Multiselect = true,
                     Title = Loc.T("DropBox_PickTitle", peer.Name)
                 };
-                if (dialog.ShowDialog(this) == true && lifetime == _lifetime)
+                if (dialog.ShowDialog(this) == true && generation == _generation)
                     await SubmitAsync(revision, peer.Key, dialog.FileNames);
             }
             finally { _picking = false; }
@@ -372,7 +372,7 @@ namespace DorvaVia.Client
         private async Task SubmitAsync(string revision, string key, IReadOnlyList<string> paths)
         {
             if (revision != _revision) return;
-            int lifetime = _lifetime;
+            int generation = _generation;
             if (paths.Count == 0 || paths.Count > 50)
             { ShowNotice(Loc.T("FileFail_too_many")); return; }
             // Off the UI thread: keep existing files in their original order and trial-encode the
@@ -393,7 +393,7 @@ namespace DorvaVia.Client
             });
             var acceptedFiles = result.Files;
             bool oversized = result.Oversized;
-            if (_exit || !_parentVisible || lifetime != _lifetime || revision != _revision ||
+            if (_exit || !_parentVisible || generation != _generation || revision != _revision ||
                 !_recipients.Any(peer => peer.Key == key))
                 return;
 

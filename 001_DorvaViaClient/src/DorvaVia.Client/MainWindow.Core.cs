@@ -249,7 +249,7 @@ public partial class MainWindow
         }
         ApplyAutoPause();
         if (shown == ViewersPage) FocusSelectedViewer();
-        if (shown is IPage page2) await RefreshPageAsync(page2);
+        if (shown is IPage shownPage) await RefreshPageAsync(shownPage);
     }
 
     private async Task RefreshPageAsync(IPage page)

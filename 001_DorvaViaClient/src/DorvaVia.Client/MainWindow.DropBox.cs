@@ -26,7 +26,7 @@ public partial class MainWindow
     int _dropReceivedFiles;
     // Recent files whose order is at or below this cutoff are left out of the
     // drop box's list.
-    long _blueListCutoff;
+    long _dropListCutoff;
     // The interactive shell last seen while the service runs. A change clears
     // the drop box's history.
     IntPtr? _interactiveShell;
@@ -44,15 +44,15 @@ public partial class MainWindow
         if (!ServiceAgent.IsRunning) return;
         var shell = DropBoxVisibility.InteractiveShell(_session.User.Username);
         if (_interactiveShell is IntPtr previous && previous != shell)
-            ClearBlueHistory();
+            ClearDropHistory();
         _interactiveShell = shell;
     }
 
     /// <summary>Hides the current recent files from the drop box and resets its
     /// received count.</summary>
-    void ClearBlueHistory()
+    void ClearDropHistory()
     {
-        _blueListCutoff = FileTransferInfo.LatestOrder;
+        _dropListCutoff = FileTransferInfo.LatestOrder;
         _dropReceivedFiles = 0;
         RefreshDropFileList();
     }
@@ -139,7 +139,7 @@ public partial class MainWindow
                 {
                     if (_leaving || _dropHost != dropHost || !_dropVisible ||
                         _dropRevision != revision) return;
-                    ClearBlueHistory();
+                    ClearDropHistory();
                 });
             dropHost.RecentFileDismissed += (revision, order) =>
                 Dispatcher.InvokeAsync(() =>
@@ -169,7 +169,7 @@ public partial class MainWindow
             string.IsNullOrWhiteSpace(_settings.ReceiveFolder) ?
                 FileTransferService.ReceiveFolder : _settings.ReceiveFolder,
             peers, _dropReceivedFiles,
-            _recentFiles.Rows.Where(r => r.Order > _blueListCutoff).ToList(),
+            _recentFiles.Rows.Where(r => r.Order > _dropListCutoff).ToList(),
             0, _session.IsGuest));
     }
 

@@ -338,7 +338,7 @@ namespace DorvaVia.Client
         private void OnFileChanged(Slot slot, FileTransferInfo info)
         {
             string peer = slot.PeerName ?? slot.Client.PeerName ?? "?";
-            if (slot.Peer && info.Order > _blueListCutoff && info.State == FileTransferState.Completed && !info.Outgoing)
+            if (slot.Peer && info.Order > _dropListCutoff && info.State == FileTransferState.Completed && !info.Outgoing)
             {
                 _dropReceivedFiles++;
             }

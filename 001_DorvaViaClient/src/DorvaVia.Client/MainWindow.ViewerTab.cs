@@ -38,11 +38,11 @@ public partial class MainWindow
                 TextTrimming = TextTrimming.CharacterEllipsis,
                 VerticalAlignment = VerticalAlignment.Center
             };
-            var x = new System.Windows.Controls.TextBlock { Text = "\uE711", FontSize = 9 };
-            x.SetResourceReference(System.Windows.Controls.Control.StyleProperty, "IconText");
+            var closeGlyph = new System.Windows.Controls.TextBlock { Text = "\uE711", FontSize = 9 };
+            closeGlyph.SetResourceReference(System.Windows.Controls.Control.StyleProperty, "IconText");
             var close = new Button
             {
-                Content = x,
+                Content = closeGlyph,
                 Width = 22,
                 Height = 22,
                 MinHeight = 0,

@@ -23,7 +23,7 @@ namespace DorvaVia.Client
     {
         private void OnGroupFileChanged(GroupPeer peer, FileTransferInfo info)
         {
-            if (info.Order > _blueListCutoff && info != null && info.State == FileTransferState.Completed && !info.Outgoing)
+            if (info.Order > _dropListCutoff && info != null && info.State == FileTransferState.Completed && !info.Outgoing)
                 _dropReceivedFiles++;
             _recentFiles.Record(info, peer.Name);
             RefreshDropFileList();
