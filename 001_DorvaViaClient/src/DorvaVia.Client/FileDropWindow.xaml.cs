@@ -204,7 +204,7 @@ namespace DorvaVia.Client
             long now = Clock.TickCount64;
             if (_pending != null && now >= _pendingUntil) ClearPending();
 
-            var area = _expanded ? (UIElement)Panel : Tab;
+            var area = _expanded ? Panel : Tab;
             var cursor = System.Windows.Forms.Cursor.Position;
             var local = area.PointFromScreen(new Point(cursor.X, cursor.Y));
             bool inside = new Rect(area.RenderSize).Contains(local);

@@ -733,7 +733,7 @@ namespace DorvaVia.Client
             byte[]? pixels = null;
             try
             {
-                var full = (BitmapSource)JpegEncoder.Decode(packet.Data);
+                var full = JpegEncoder.Decode(packet.Data);
                 var converted = new FormatConvertedBitmap(full, PixelFormats.Bgr32, null, 0);
                 var stride = converted.PixelWidth * 4;
                 pixels = System.Buffers.ArrayPool<byte>.Shared.Rent(stride * converted.PixelHeight);
