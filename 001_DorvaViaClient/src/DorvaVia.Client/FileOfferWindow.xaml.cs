@@ -88,8 +88,7 @@ public partial class FileOfferWindow : Window
     {
         _timer.Stop();
         var dialog = new OpenFolderDialog { Title = Loc.T("FileDialog_PickFolder"), InitialDirectory = ExistingParent(SelectedFolder) };
-        bool? picked = dialog.ShowDialog(this);
-        if (picked == true && !string.IsNullOrWhiteSpace(dialog.FolderName))
+        if (dialog.ShowDialog(this) == true && !string.IsNullOrWhiteSpace(dialog.FolderName))
         {
             SelectedFolder = dialog.FolderName;
             FolderBox.Text = SelectedFolder;

@@ -246,8 +246,7 @@ namespace DorvaVia.Client
             }
             if (!slot.QuotaWarned)
             {
-                int secondsLeft = slot.SecondsLeft;
-                if (secondsLeft > 0 && secondsLeft <= QuotaWarningSeconds)
+                if (slot.SecondsLeft > 0 && slot.SecondsLeft <= QuotaWarningSeconds)
                 {
                     WarnQuota(slot);
                 }

@@ -1684,8 +1684,7 @@ namespace DorvaVia.Client
         {
             if (_observeOnly || !CanUseRemote)
                 return;
-            var session = _client.BrowserSession;
-            if (session is not { } token)
+            if (_client.BrowserSession is not { } token)
             {
                 // Without a browser session, say whether the host needs an update or files
                 // cannot travel at all.
