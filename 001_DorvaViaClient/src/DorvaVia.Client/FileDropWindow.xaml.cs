@@ -328,7 +328,7 @@ namespace DorvaVia.Client
             { ShowNotice(Loc.T("DropBox_NothingArrived")); return; }
             ClearPending();
 
-            if (files.Length == 0 || files.Length > 50)
+            if (files.Length == 0 || files.Length > FileDropPipeProtocol.MaxFiles)
             { ShowNotice(Loc.T("FileFail_too_many")); return; }
             e.Effects = DragDropEffects.Copy;
             SetExpanded(true);
@@ -373,14 +373,14 @@ namespace DorvaVia.Client
         {
             if (revision != _revision) return;
             int generation = _generation;
-            if (paths.Count == 0 || paths.Count > 50)
+            if (paths.Count == 0 || paths.Count > FileDropPipeProtocol.MaxFiles)
             { ShowNotice(Loc.T("FileFail_too_many")); return; }
             // Off the UI thread: keep existing files in their original order and trial-encode the
             // request to find out whether the path list is too large.
             var result = await Task.Run(async () =>
             {
                 string[] files = paths
-                    .Where(path => !string.IsNullOrWhiteSpace(path) && path.Length <= 32_767 && File.Exists(path))
+                    .Where(path => !string.IsNullOrWhiteSpace(path) && path.Length <= FileDropPipeProtocol.MaxPathChars && File.Exists(path))
                     .Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
                 using var encoded = new MemoryStream();
                 try

@@ -125,7 +125,7 @@ namespace DorvaVia.Client
         // Awake only while staying online, and only for a holder who asked for it.
         private void UpdateKeepAwake()
         {
-            SetThreadExecutionState(0x80000000 |
+            SetThreadExecutionState(EsContinuous |
                 ((_stayOnline && _session.IsGuest && _settings.KeepAwake) ? 1u : 0u));
         }
 

@@ -226,14 +226,14 @@ public partial class OutcomeWindow : Window
     private void UpdateSave()
     {
         if (SaveButton is null) return;
-        AddPairButton.IsEnabled = Pending is not null && _pairs.Count < 8;
+        AddPairButton.IsEnabled = Pending is not null && _pairs.Count < SessionOutcomes.MaxCategories;
         SaveButton.IsEnabled = Chosen != null && (_pairs.Count > 0 || Pending is not null);
         ErrorBar.Visibility = Visibility.Collapsed;
     }
 
     private void AddPair_Click(object sender, RoutedEventArgs e)
     {
-        if (Pending is not { } pair || _pairs.Count >= 8)
+        if (Pending is not { } pair || _pairs.Count >= SessionOutcomes.MaxCategories)
         {
             return;
         }
@@ -283,7 +283,7 @@ public partial class OutcomeWindow : Window
             return;
         }
         var pairs = _pairs.ToList();
-        if (Pending is { } pending && pairs.Count < 8)
+        if (Pending is { } pending && pairs.Count < SessionOutcomes.MaxCategories)
         {
             pairs.Add(pending);
         }
