@@ -246,8 +246,7 @@ namespace DorvaVia.Client
             }
             if (!slot.QuotaWarned)
             {
-                int secondsLeft = slot.SecondsLeft;
-                if (secondsLeft > 0 && secondsLeft <= QuotaWarningSeconds)
+                if (slot.SecondsLeft > 0 && slot.SecondsLeft <= QuotaWarningSeconds)
                 {
                     WarnQuota(slot);
                 }
@@ -338,7 +337,7 @@ namespace DorvaVia.Client
         private void OnFileChanged(Slot slot, FileTransferInfo info)
         {
             string peer = slot.PeerName ?? slot.Client.PeerName ?? "?";
-            if (slot.Peer && info.Order > _blueListCutoff && info.State == FileTransferState.Completed && !info.Outgoing)
+            if (slot.Peer && info.Order > _dropListCutoff && info.State == FileTransferState.Completed && !info.Outgoing)
             {
                 _dropReceivedFiles++;
             }
