@@ -34,7 +34,7 @@ namespace DorvaVia.Client
             _textClipboard?.Attach(client);
             return slot;
         }
-        /// <summary>Forgets a desk, whatever its state: a connection being set up is dragged back down, a session\'s screens close, the pending clocks go with it.</summary>
+        /// <summary>Forgets a desk, whatever its state: a connection being set up is dragged back down, a session's screens close, the pending clocks go with it.</summary>
         private void RemoveSlot(RemoteClient client)
         {
             _groupFiles?.Detach(client);
@@ -49,7 +49,7 @@ namespace DorvaVia.Client
 
         #region --- One desk ---
 
-        /// <summary>Lights one desk\'s messages up about that one desk; every confirmation a desk gets back leaves through the desk it came from.</summary>
+        /// <summary>Lights one desk's messages up about that one desk; every confirmation a desk gets back leaves through the desk it came from.</summary>
         /// <param name="slot">The desk.</param>
         private void WireSlot(Slot slot)
         {
@@ -60,7 +60,7 @@ namespace DorvaVia.Client
                 if (_leaving) return false;
 
                 // Keyed by the viewer. A redirected request can be in the queue of the desk the viewer
-                // IS hosting too, and answering the one queue\'s ask must not close the other\'s.
+                // IS hosting too, and answering the one queue's ask must not close the other's.
                 ApproveWindow ask = request.PeerView
                     ? ApproveWindow.Custom(Loc.T("Dialog_PeerTitle"), Loc.T("Dialog_PeerText", request.FromName ?? "?", request.FromId ?? "?"))
                     : new ApproveWindow(request.FromName ?? "?", request.FromId ?? "?");
@@ -99,7 +99,7 @@ namespace DorvaVia.Client
             client.Log += line => Dispatcher.InvokeAsync(() => AddLog(line));
             client.ServerError += code => Dispatcher.InvokeAsync(async () =>
             {
-                // The service at this PC has the host\'s connection; the window\'s own goes only when
+                // The service at this PC has the host's connection; the window's own goes only when
                 // the host comes back from that service and signs in here.
                 if (slot.IsMain && !ServiceAgent.IsRunning && client.Unattended && code is "hosted_elsewhere" or "support_here")
                 {
@@ -112,7 +112,7 @@ namespace DorvaVia.Client
                 {
                     // The relay keeps one id per account, so it says no over and over for as long as
                     // the other machine holds it. Every minute is the relay checking that hold again
-                    // on this machine\'s behalf, and the line now says WHY it is no: a guest taken over
+                    // on this machine's behalf, and the line now says WHY it is no: a guest taken over
                     // this way kept getting this answer with the log still ending at the connection.
                     ServiceConfig.PublishRelayHold(_session.User.Username, code);
                     if (_heldElsewhere != code)
@@ -129,9 +129,9 @@ namespace DorvaVia.Client
                     return;
                 }
 
-                // `replaced`, unlike the rest, is also reachable by the desk showing what the service
-                //\'s connection is: restarting the service replaces its own connection, and another
-                // machine\'s login in the middle of that left exactly that last answer here.
+                // `replaced`, unlike the rest, is also reachable by the desk showing what the service's
+                // connection is: restarting the service replaces its own connection, and another
+                // machine's login in the middle of that left exactly that last answer here.
                 if (slot.IsMain && code == "replaced") StayOnline = false;
                 if (slot.IsMain && code == "replaced" && await ServiceHostsThisGuestAsync())
                 {
@@ -165,7 +165,7 @@ namespace DorvaVia.Client
                         {
                             // The pending-send pointer can be repointed while this connection attempt is
                             // blocked, especially when the host refused the first request before the
-                            // relay\'s own reconnect deadline.  In that case this stale attempt has
+                            // relay's own reconnect deadline.  In that case this stale attempt has
                             // nothing to report: the new pending connection still owns its fresh UI.
                             if (!ReferenceEquals(_pendingSend, send)) return;
                         }
@@ -193,7 +193,7 @@ namespace DorvaVia.Client
                 EndSessionUi(slot);
                 slot.Peer = false;
                 if (peer) RebuildDropPeers();
-                // A support pass is not the guest\'s consultation, and marking it `done` server side is
+                // A support pass is not the guest's consultation, and marking it `done` server side is
                 // its own business anyway; only the guest and the support host rate.
                 if (!peer)
                 {
@@ -257,7 +257,7 @@ namespace DorvaVia.Client
                     if (ReferenceEquals(_pendingSlot, slot)) ClearPending();
 
                     // The relay gave the transport away for a redirect, or for another request from a
-                    // desk already under way. The guest waits in the relay\'s handoff window; only a
+                    // desk already under way. The guest waits in the relay's handoff window; only a
                     // failed re-dial below falls back to the normal one-minute relay reconnect.
                     if (client.CanResumeConnection && client.Role.HasValue)
                     {
@@ -270,8 +270,8 @@ namespace DorvaVia.Client
             }
         }
 
-        /// <summary>The capture method, picture quality, frame rate and picture encoding going into a desk from this computer\'s settings, and the default viewer scale for users who may connect.</summary>
-        /// <param name="client">The host side\'s client.</param>
+        /// <summary>The capture method, picture quality, frame rate and picture encoding going into a desk from this computer's settings, and the default viewer scale for users who may connect.</summary>
+        /// <param name="client">The host side's client.</param>
         private void ApplyHostSettings(RemoteClient client)
         {
             HostSettings hostSettings = client.Settings;
@@ -296,7 +296,7 @@ namespace DorvaVia.Client
                 await RequestSessionAsync(TargetIdBox.Text.Trim());
         }
 
-        /// <summary>A list\'s button (or its name\'s double click) for the chosen guest: back to the
+        /// <summary>A list's button (or its name's double click) for the chosen guest: back to the
         /// Home page, where the connecting progress and the viewer itself are.</summary>
         /// <param name="guestId">The chosen guest mobile number.</param>
         private async void ConnectToGuest(string guestId)
@@ -455,10 +455,10 @@ namespace DorvaVia.Client
             ShowLink(slot);
         }
 
-        /// <summary>Logs why a guest\'s drop box cannot be offered: files cannot travel over this connection, the relay is too old, or the guest is not in the group.</summary>
+        /// <summary>Logs why a guest's drop box cannot be offered: files cannot travel over this connection, the relay is too old, or the guest is not in the group.</summary>
         /// <param name="slot">The desk the details travel to.</param>
         /// <param name="guestId">The guest.</param>
-        /// <param name="guestName">The guest\'s name, for the log.</param>
+        /// <param name="guestName">The guest's name, for the log.</param>
         private async Task ExplainMissingDropBoxAsync(Slot slot, string guestId, string guestName)
         {
             await Task.Delay(TimeSpan.FromSeconds(4));
@@ -487,7 +487,7 @@ namespace DorvaVia.Client
             return vm;
         }
 
-        /// <summary>The status line of a desk\'s session row: recovery, a file on its way, waiting, just done or failed, a pause, a swap waiting for an answer, or else the plain role.</summary>
+        /// <summary>The status line of a desk's session row: recovery, a file on its way, waiting, just done or failed, a pause, a swap waiting for an answer, or else the plain role.</summary>
         /// <param name="slot">The desk that changed.</param>
         private void UpdateStatus(Slot slot)
         {
@@ -548,7 +548,7 @@ namespace DorvaVia.Client
             _pendingVmSlot = null;
         }
 
-        /// <summary>Brings a desk\'s viewer to the front, and does nothing while the desk has no viewer.</summary>
+        /// <summary>Brings a desk's viewer to the front, and does nothing while the desk has no viewer.</summary>
         /// <param name="slot">The desk.</param>
         private static void ShowViewer(Slot slot) => slot.Viewer?.Activate();
 
