@@ -78,7 +78,7 @@ public partial class FormDialog : Window
                     var current = DateValue(date);
                     if (current.Length == 0 || current == filled)
                     {
-                        var p = DorvaVia.Core.Api.IdText.Normalize(suggestion).Split(new[] { '/', '-', '.' }, StringSplitOptions.RemoveEmptyEntries);
+                        var p = DateParts(suggestion);
                         date.y.Text = p.Length > 0 ? p[0] : "";
                         date.m.Text = p.Length > 1 ? p[1] : "";
                         date.d.Text = p.Length > 2 ? p[2] : "";
@@ -449,6 +449,10 @@ public partial class FormDialog : Window
         return sb.ToString();
     }
 
+    /// <summary>A date's year, month and day, in that order, as a value or a suggestion writes them.</summary>
+    private static string[] DateParts(string text) =>
+        DorvaVia.Core.Api.IdText.Normalize(text).Split(new[] { '/', '-', '.' }, StringSplitOptions.RemoveEmptyEntries);
+
     /// <summary>
     /// A jalali date as three boxes rather than one: nobody should have
     /// to type the separator or remember the order, and a single box
@@ -459,7 +463,7 @@ public partial class FormDialog : Window
     /// </summary>
     private UIElement BuildDate(FormField field)
     {
-        var parts = DorvaVia.Core.Api.IdText.Normalize(field.Value).Split(new[] { '/', '-', '.' }, StringSplitOptions.RemoveEmptyEntries);
+        var parts = DateParts(field.Value);
         string Part(int i) => i < parts.Length ? parts[i] : "";
 
         var grid = new Grid();
